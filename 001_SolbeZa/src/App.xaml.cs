@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Windows;
+using DynamicIsland.Services;
+using DynamicIsland.Views;
 using SolbeZa;
 
 namespace SolbeZa;
@@ -9,6 +11,15 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // "--fps-helper <pid>": the elevated copy FpsMeter.StartHelper starts. It counts frames for
+        // that process until it exits, and shows no window.
+        int helper = System.Array.IndexOf(e.Args, "--fps-helper");
+        if (helper >= 0 && helper + 1 < e.Args.Length && int.TryParse(e.Args[helper + 1], out var parent))
+        {
+            FpsMeter.RunHelper(parent);
+            Shutdown();
+            return;
+        }
         // Only exact switches match, ignoring case. "/SILENT=1" would not count.
         bool silent = e.Args.Any(a => a.Equals("/SILENT", System.StringComparison.OrdinalIgnoreCase) ||
                         a.Equals("/VERYSILENT", System.StringComparison.OrdinalIgnoreCase));

@@ -149,7 +149,7 @@ namespace DynamicIsland.Services
             // Runs outside the lock so the capture thread is never held up by the transform.
             Spectrum.Fft(_re, _im);
             Spectrum.Bands(_re, _im, _edges, _now);
-            Spectrum.Smooth(Bands, _now, attack: 0.6f, release: 0.12f);
+            Spectrum.Smooth(Bands, _now, attack: 0.6f, decay: 0.12f);
 
         }
 

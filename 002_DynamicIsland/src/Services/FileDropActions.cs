@@ -28,7 +28,7 @@ public static class FileDropActions
 		var col = new StringCollection();
 		col.AddRange(files.ToArray());
 		// The WPF Clipboard needs an STA thread, such as the UI thread.
-		Clipboard.SetFileDropList(col); // system clipboard, not ours: paste works wherever someone would paste
+		System.Windows.Clipboard.SetFileDropList(col); // system clipboard, not ours: paste works wherever someone would paste
 	}
 
 	public static long SizeOf(IEnumerable<string> paths) => paths.Sum(p =>

@@ -356,6 +356,3 @@ public sealed partial class LyricsService
     private static partial Regex MainArtistSplit();
     #endregion
 }
-
-public record LyricLine(TimeSpan Time, string Text);
-public record Lyrics(IReadOnlyList<LyricLine> Lines, bool Synced, bool Instrumental = false);

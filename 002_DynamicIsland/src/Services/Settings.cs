@@ -325,6 +325,7 @@ public sealed class Settings
     /// condition. Off = the old subtle glow.</summary>
     public bool WeatherAtmosphere { get; set; } = true;
     public DateTime? StickyNote { get; set; }           // the note card's last value, remembered across runs
+    public List<Note>? Notes { get; set; }              // the sticky notes, newest first (StickyNote picks one by Created)
 
     public string PhotoMode { get; set; } = "Off";  // on the island: Off / Single / Folder
     public string PhotoFolder { get; set; } = "";   // Folder mode: rotate everything in it
