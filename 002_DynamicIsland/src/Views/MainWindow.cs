@@ -326,6 +326,14 @@ public sealed partial class MainWindow : Window
     /// the quick-action menu, the tray and the voice commands.</summary>
     private readonly Dictionary<string, Action> _actions = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>The forecast the home part last loaded or fetched (null until one is in), for
+    /// whatever else shows the weather; WeatherChanged follows it.</summary>
+    private WeatherData? _weather;
+    private event Action? WeatherChanged;
+
+    /// <summary>The system series the tools part feeds once a second, for whatever else draws them.</summary>
+    private readonly SystemHistory _history = new();
+
     /// <summary>A short sound for a finished timer or a ringing alarm, when the user wants sounds.</summary>
     private void Chime()
     {
