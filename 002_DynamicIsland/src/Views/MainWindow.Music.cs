@@ -94,6 +94,7 @@ public sealed partial class MainWindow
         _legacyPoll.Tick += (_, _) => _media.PollLegacy();
         _legacyPoll.Start();
         StatusLine(30, MusicLine);
+        MenuRows += menu => menu.Items.Add(Toggle(Loc.T("Караоке в пилюле"), () => _s.Karaoke, on => _s.Karaoke = on));
         Ticked += MusicTick;
         PageShown += _ => UpdateViz();
         Opened += _ => { UpdateViz(); MusicTick(); };

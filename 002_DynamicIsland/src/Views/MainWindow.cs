@@ -83,6 +83,7 @@ public sealed partial class MainWindow : Window
         BuildExtras();
         BuildTabs();
         BuildTray();
+        Loc.TranslateTree(this);
         _second.Tick += (_, _) => Refresh();
         _second.Start();
         Refresh();
