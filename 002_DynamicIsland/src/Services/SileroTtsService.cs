@@ -574,6 +574,8 @@ namespace DynamicIsland.Services
                 // codes are not checked; success is judged later by IsEnvironmentValid.
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location torch --index-url https://download.pytorch.org/whl/cpu", RootDir, ct);
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location numpy", RootDir, ct);
+                // The server's speech-to-text; kept out of IsEnvironmentValid, so a failed install leaves speech working.
+                await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location faster-whisper", RootDir, ct);
             }
 
             // The 35,000,000-byte floor must match IsInstalledLocally, or a model that passes here
