@@ -53,6 +53,7 @@ public sealed partial class MainWindow : Window
             if (StartupGuard.PreviousFailed) Settings.Current.EnterSafeMode();
         }
         _s = Settings.Current;
+        _relaunch = relaunch;
         Loc.Init(_s.Language);
         Theme.Apply(_s.DarkTheme, _s.IslandColor, _s.GlassOpacity, _s.AccentColor);
 
