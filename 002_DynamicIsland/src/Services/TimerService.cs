@@ -65,9 +65,9 @@ public sealed class TimerService
     public void Pause()
     {
         if (!Running) return;
-        Running = false;
         if (Kind == TimerKind.Stopwatch) _accumulated += DateTime.Now - _startedAt;
         else _remainingWhenPaused = Remaining;
+        Running = false;
     }
 
     public void Reset()
