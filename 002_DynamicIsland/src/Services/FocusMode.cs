@@ -23,15 +23,15 @@ public static class FocusMode
 		var s = Settings.Current;
 		// The original value is only recorded when none is pending, so a second Start does not
 		// record 0 as the state to restore.
-		if (string.IsNullOrEmpty(s.RestoreToasts))
+		if (string.IsNullOrEmpty(s.ToastsBeforeFocus))
 		{
 			using var key = Registry.CurrentUser.OpenSubKey(Key);
 			// A missing value is recorded as 1, meaning toasts are enabled.
-			s.RestoreToasts = (key?.GetValue(Value) as int? ?? 1).ToString();
+			s.ToastsBeforeFocus = (key?.GetValue(Value) as int? ?? 1).ToString();
 			s.Save();
 		}
 		Set(0);
-		// Until is not persisted. After a crash, recovery relies only on RestoreToasts.
+		// Until is not persisted. After a crash, recovery relies only on ToastsBeforeFocus.
 		Until = DateTime.Now + duration;
 	}
 
@@ -39,17 +39,17 @@ public static class FocusMode
 	{
 		Until = null;
 		var s = Settings.Current;
-		if (string.IsNullOrEmpty(s.RestoreToasts)) return;
+		if (string.IsNullOrEmpty(s.ToastsBeforeFocus)) return;
 		// Any stored value other than "0" restores toasts as enabled.
-		Set(s.RestoreToasts == "0" ? 0 : 1);
-		s.RestoreToasts = "";
+		Set(s.ToastsBeforeFocus == "0" ? 0 : 1);
+		s.ToastsBeforeFocus = "";
 		s.Save();
 	}
 
 	/// A restore value left from a previous run means it ended with focus on: restore now.
 	public static void RecoverAfterCrash()
 	{
-		if (!string.IsNullOrEmpty(Settings.Current.RestoreToasts)) End();
+		if (!string.IsNullOrEmpty(Settings.Current.ToastsBeforeFocus)) End();
 	}
 
 	public static void Tick()

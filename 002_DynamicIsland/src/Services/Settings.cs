@@ -336,6 +336,7 @@ public sealed class Settings
     public bool PhotoKenBurns { get; set; }         // Photos page: slow pan-and-zoom while you watch
     public Dictionary<string, double[]>? PhotoFocus { get; set; } // normalized 0..1 focus point per photo
     public string RestoreToasts { get; set; } = "Ask"; // "Ask" | "Restore" | "Leave" — what happens with toasts swallowed at startup
+    public string ToastsBeforeFocus { get; set; } = ""; // FocusMode's record of Windows' toast switch ("0"/"1") to put back; "" = none pending
     public bool HideInFullscreen { get; set; } = true; // a fullscreen/F11 app hides the island; off = stays up
     public bool Docked { get; set; } = true;            // pulls up to the screen edge when the mouse leaves, and back when it reaches the top
     public bool ExpandOnHover { get; set; } = false;    // for Docked mode: hovering the docked edge slides the island back down — off by default

@@ -9,6 +9,6 @@ public sealed class Settings
     public static Settings Current { get; } = new();
     public string? CalendarIcs { get; set; }
     public List<Reminder>? Reminders { get; set; }
-    public string RestoreToasts { get; set; } = "Ask";
+    public string ToastsBeforeFocus { get; set; } = "";
     public void Save() { }
 }
