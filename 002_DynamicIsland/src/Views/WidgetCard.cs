@@ -200,8 +200,8 @@ public sealed class WidgetCard
         _tint.Background = glassed
             ? new LinearGradientBrush(Mul(t.A, s), Mul(t.B, s), 90)
             : new LinearGradientBrush(Opaque(t.Fallback), Opaque(Mix(t.Fallback, t.B)), 90);
-        _backdrop.Visibility = kind == GlassKind.Solid ? Visibility.Visible : Visibility.Collapsed;
-        if (kind != GlassKind.Solid) _scrim.Background = null;
+        _backdrop.Visibility = kind == GlassKind.Image ? Visibility.Visible : Visibility.Collapsed;
+        if (kind != GlassKind.Image) _scrim.Background = null;
         var r = Card.Resources;
         r["WFg"] = new SolidColorBrush(t.Fg);
         r["WDim"] = new SolidColorBrush(t.Dim);
@@ -263,7 +263,7 @@ public sealed class WidgetCard
         System.Windows.Media.Imaging.BitmapSource? clear,
         Rect sourcePx, double refraction, Color scrim)
     {
-        if (picture == null || _kind != GlassKind.Solid) { _backdrop.Fill = null; return; }
+        if (picture == null || _kind != GlassKind.Image) { _backdrop.Fill = null; return; }
         // When the source bitmap is unchanged, only the viewbox moves. This reuses the brush
         // instead of allocating one on every update.
         if (_backdrop.Fill is ImageBrush prev && Equals(prev.ImageSource, picture))
