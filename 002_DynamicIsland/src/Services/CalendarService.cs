@@ -49,7 +49,7 @@ public sealed partial class CalendarService
 
     public async Task RefreshAsync(bool force = false)
     {
-        var url = Settings.Current.CalendarIcs.Trim();
+        var url = (Settings.Current.CalendarIcs ?? "").Trim();
         if (url.Length == 0) { _ics = new(); Error = null; return; }
         // The feed is fetched at most every 15 minutes unless forced. On failure _icsLoaded is
         // left as it was, so the next call tries again.
@@ -73,7 +73,7 @@ public sealed partial class CalendarService
         // Reminders stay visible for 30 minutes after their time, feed events for 15, and
         // whole-day events for their whole day.
         var events = _ics
-            .Concat(Settings.Current.Reminders.Where(r => r.When > now.AddMinutes(-30))
+            .Concat((Settings.Current.Reminders ?? []).Where(r => r.When > now.AddMinutes(-30))
                 .Select(r => new Event(r.Title, r.When, false, true)))
             .Where(e => e.AllDay ? e.Start.Date >= now.Date : e.Start > now.AddMinutes(-15))
             .Where(e => e.Start < now.AddDays(days))

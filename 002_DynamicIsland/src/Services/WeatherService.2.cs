@@ -227,7 +227,7 @@ public sealed class WeatherService
             var w = JsonSerializer.Deserialize<WeatherData>(File.ReadAllText(CacheFile));
             // Matches case-insensitively against the stored place name, which is the geocoder's
             // name rather than necessarily the text the user typed.
-            return w != null && string.Equals(w.City, city.Trim(), StringComparison.OrdinalIgnoreCase)
+            return w != null && string.Equals(w.Place, city.Trim(), StringComparison.OrdinalIgnoreCase)
                 ? w : null;
         }
         catch (Exception ex) { Log.Write("weather cache read: " + ex.Message); return null; }
