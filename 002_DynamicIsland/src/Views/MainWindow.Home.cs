@@ -402,7 +402,7 @@ public sealed partial class MainWindow
         _noteBox.Text = _note?.Text ?? "";
         // Kept after a short pause in typing, and when the box is left.
         _noteBox.TextChanged += (_, _) => { _notePause.Stop(); _notePause.Start(); };
-        _noteBox.LostFocus += (_, _) => CommitNote();
+        _noteBox.LostKeyboardFocus += (_, _) => CommitNote();
         _notePause.Tick += (_, _) => CommitNote();
         ShowNotePicker();
         var part = new StackPanel();
@@ -489,7 +489,7 @@ public sealed partial class MainWindow
     /// <summary>Hands the trimmed text on when the user presses Enter or leaves the box.</summary>
     private static void OnCommit(TextBox box, Action<string> commit)
     {
-        box.LostFocus += (_, _) => commit(box.Text.Trim());
+        box.LostKeyboardFocus += (_, _) => commit(box.Text.Trim());
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) commit(box.Text.Trim()); };
     }
 }
