@@ -90,12 +90,13 @@ public class CalendarTests
         s.Reminders =
         [
             new Reminder { Title = "давно", When = now.AddHours(-2) },
+            new Reminder { Title = "только что", When = now.AddMinutes(-20) },   // kept for 30 minutes
             new Reminder { Title = "скоро", When = now.AddHours(3) },
             new Reminder { Title = "потом", When = now.AddDays(10) },
         ];
-        var shown = Assert.Single(calendar.Upcoming(7));
-        Assert.Equal(new CalendarService.Event("скоро", now.AddHours(3), false, true), shown);
-        Assert.Equal(2, calendar.Upcoming(14).Count);
+        Assert.Equal(["только что", "скоро"], calendar.Upcoming(7).Select(e => e.Title));
+        Assert.Equal(new CalendarService.Event("скоро", now.AddHours(3), false, true), calendar.Upcoming(7)[1]);
+        Assert.Equal(3, calendar.Upcoming(14).Count);
         s.Reminders = null;
     }
 }

@@ -75,7 +75,7 @@ public sealed partial class CalendarService
         var events = _ics
             .Concat((Settings.Current.Reminders ?? []).Where(r => r.When > now.AddMinutes(-30))
                 .Select(r => new Event(r.Title, r.When, false, true)))
-            .Where(e => e.AllDay ? e.Start.Date >= now.Date : e.Start > now.AddMinutes(-15))
+            .Where(e => e.AllDay ? e.Start.Date >= now.Date : e.IsReminder || e.Start > now.AddMinutes(-15))
             .Where(e => e.Start < now.AddDays(days))
             .OrderBy(e => e.Start);
         return events.ToList();
