@@ -368,6 +368,7 @@ public sealed partial class MainWindow : Window
             new(IsVisible ? Loc.T("Скрыть остров") : Loc.T("Показать остров"), "\uE7B3", "", ToggleShown),
         };
         TrayRows?.Invoke(rows);
+        rows.Add(new(Loc.T("Настройки"), "\uE713", "", () => { if (!IsVisible) ToggleShown(); SetOpen(true); ShowMenu(); }));
         rows.Add(new(Loc.T("Выход"), "\uE7E8", "", () => Application.Current.Shutdown(), Destructive: true, SeparatorBefore: true));
         return rows;
     }
