@@ -131,7 +131,7 @@ public sealed class FpsMeter : IDisposable
         // Name matching ignores case and needs the whole process name, without extension, to equal
         // an entry.
         if (NotGames.Contains(processName, StringComparer.OrdinalIgnoreCase)) return false;
-        return !onlyListed || AppList.Contains(listed, processName, path);
+        return !onlyListed || AppList.Contains(listed, processName, path ?? "");
     }
 
     // ------------------------------------------------------------------
