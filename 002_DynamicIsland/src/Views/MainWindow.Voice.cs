@@ -14,7 +14,7 @@ public sealed partial class MainWindow
 {
     private readonly DockPanel _voiceRow = new() { Margin = new Thickness(0, 10, 0, 0) };
     private readonly SiriWaveView _wave = new() { Height = 36, Margin = new Thickness(8, 0, 0, 0) };
-    private readonly DispatcherTimer _micLevel = new() { Interval = TimeSpan.FromMilliseconds(60) };
+    private readonly DispatcherTimer _voiceLevel = new() { Interval = TimeSpan.FromMilliseconds(60) };
     /// <summary>The apps a spoken name can start; the voice keeps its own index.</summary>
     private readonly AppIndex _voiceApps = new();
     private readonly MemoryStream _pcm = new();
@@ -35,10 +35,10 @@ public sealed partial class MainWindow
         _open.Children.Add(_voiceRow);
         _voiceRow.Visibility = _s.AssistantEnabled ? Visibility.Visible : Visibility.Collapsed;
 
-        _micLevel.Tick += (_, _) => _wave.Level = _audio.MicPeak;
+        _voiceLevel.Tick += (_, _) => _wave.Level = _audio.MicPeak;
         Stopping += () =>
         {
-            _micLevel.Stop();
+            _voiceLevel.Stop();
             _recorder?.Dispose();
             _speaker?.Dispose();
             SileroTtsService.StopServer();
@@ -114,7 +114,7 @@ public sealed partial class MainWindow
             });
             rec.StartRecording();
             _listening = true;
-            _micLevel.Start();
+            _voiceLevel.Start();
             UpdateWave();
         }
         catch (Exception ex)
@@ -130,7 +130,7 @@ public sealed partial class MainWindow
     {
         if (!_listening) return;
         _listening = false;
-        _micLevel.Stop();
+        _voiceLevel.Stop();
         UpdateWave();
         try { _recorder?.StopRecording(); } catch (Exception ex) { Log.Write("voice: stop: " + ex.Message); }
         _recorder = null;
