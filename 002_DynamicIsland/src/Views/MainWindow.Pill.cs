@@ -12,7 +12,7 @@ namespace DynamicIsland.Views;
 
 // What the tools part keeps going all the time: the pill's indicators (microphone and camera in
 // use, another program's progress, the game's frame rate, the headset's and the laptop's
-// battery), the quick-action menu, and the system series fed once a second, with the system and
+// battery), the quick-action menu at the open island's foot, and the system series fed once a second, with the system and
 // upkeep sections of the tools page that show them.
 public sealed partial class MainWindow
 {
@@ -43,15 +43,15 @@ public sealed partial class MainWindow
         _progressRing.Visibility = Visibility.Collapsed;
         foreach (var e in new FrameworkElement[] { _micDot, _camDot, _progressRing, _fpsText, _headset, _batteryText }) _pillRight.Children.Add(e);
 
+        // The fan flies up from its toggle, so it sits at the foot of the open island, where the
+        // page above leaves it room; at the top of the screen the folded pill has none.
         var names = _s.Actions.ToList();
-        var quick = new GooMenu(24, names.Select(n => (QuickGlyph(n), n)).ToList())
+        var quick = new GooMenu(30, names.Select(n => (QuickGlyph(n), n)).ToList())
         {
-            Bounds = _shell, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0)
+            Bounds = _shell, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0)
         };
         quick.Picked += i => RunQuick(names[i]);
-        // A press on the menu is the menu's, not the pill's (which would open the island).
-        quick.MouseLeftButtonUp += (_, e) => e.Handled = true;
-        _pillRight.Children.Add(quick);
+        _open.Children.Add(quick);
 
         _progressWatch.Finished += app => ShowToast("\uE73E", Loc.F("{0}: готово", ProgressWatcher.Friendly(app)));
         _toolsTick.Tick += (_, _) => ToolsTick();
