@@ -12,8 +12,8 @@ namespace DynamicIsland.Views;
 
 // What the tools part keeps going all the time: the pill's indicators (microphone and camera in
 // use, another program's progress, the game's frame rate, the headset's and the laptop's
-// battery), the quick-action menu at the open island's foot, and the system series fed once a second, with the system and
-// upkeep sections of the tools page that show them.
+// battery), the quick-action menu at the open island's foot, and the system series fed once a
+// second, with the system and upkeep sections of the tools page that show them.
 public sealed partial class MainWindow
 {
     private readonly DispatcherTimer _toolsTick = new() { Interval = TimeSpan.FromSeconds(1) };
