@@ -96,14 +96,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>The quick action: the island opens on the photos page, shown on the strip or not.</summary>
-    private void OpenPhotos()
-    {
-        SetOpen(true);
-        var tile = _tabs.Children.OfType<RadioButton>().FirstOrDefault(t => Equals(t.Tag, "\uE91B"));
-        if (tile != null) { tile.IsChecked = true; if (_shown == "Photos") return; }
-        foreach (var t in _tabs.Children.OfType<RadioButton>()) t.IsChecked = false;
-        ShowPage("Photos");
-    }
+    private void OpenPhotos() => OpenOn("Photos");
 
     private void SetPhotoFolder(string folder)
     {

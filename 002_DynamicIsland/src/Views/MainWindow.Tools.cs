@@ -61,11 +61,7 @@ public sealed partial class MainWindow
     /// <summary>Opens the island on this page, scrolled to <paramref name="at"/>.</summary>
     private void ShowTools(FrameworkElement at)
     {
-        SetOpen(true);
-        // A tab kept off the strip has no tile: the page is shown without one.
-        var tile = _tabs.Children.OfType<RadioButton>().FirstOrDefault(t => Equals(t.Content, Loc.T("Инструменты")));
-        if (tile != null) tile.IsChecked = true;
-        if (_shown != "Tools") ShowPage("Tools");
+        OpenOn("Tools");
         Dispatcher.BeginInvoke(at.BringIntoView, DispatcherPriority.Loaded);
     }
 

@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
         foreach (var (name, glyph, label, view) in _pages)
         {
             if (_s.HiddenTabs.Contains(name)) continue;
-            var tile = new RadioButton { GroupName = "tabs", Style = style, Tag = glyph, Content = label };
+            var tile = new RadioButton { GroupName = "tabs", Style = style, Tag = glyph, Content = label, Uid = name };
             tile.Checked += (_, _) => ShowPage(name);
             _tabs.Children.Add(tile);
         }
@@ -217,6 +217,20 @@ public sealed partial class MainWindow : Window
         _shown = name;
         _page.Content = _pages.First(p => p.Name == name).View;
         PageShown?.Invoke(name);
+    }
+
+    /// <summary>Opens the island on a page, whether its tab is on the strip or kept off it.</summary>
+    private void OpenOn(string name)
+    {
+        SetOpen(true);
+        var tile = _tabs.Children.OfType<RadioButton>().FirstOrDefault(t => t.Uid == name);
+        // A tile's Checked shows its page; a page with no tile is shown with none lit.
+        if (tile is { IsChecked: false }) tile.IsChecked = true;
+        else if (tile is null)
+        {
+            foreach (var t in _tabs.Children.OfType<RadioButton>()) t.IsChecked = false;
+            ShowPage(name);
+        }
     }
 
     /// <summary>A page came up; its part may start what only runs while it shows.</summary>
