@@ -16,6 +16,7 @@ namespace DynamicIsland.Views;
 // in MainWindow.Pill.cs.
 public sealed partial class MainWindow
 {
+    /// <summary>The installed apps: the search box, the quick actions and the voice start them.</summary>
     private readonly AppIndex _toolsApps = new();
     private readonly DispatcherTimer _micMeter = new() { Interval = TimeSpan.FromMilliseconds(100) };
     /// <summary>What each section reads again when the page comes up.</summary>

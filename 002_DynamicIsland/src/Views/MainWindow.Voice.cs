@@ -15,8 +15,6 @@ public sealed partial class MainWindow
     private readonly DockPanel _voiceRow = new() { Margin = new Thickness(0, 10, 0, 0) };
     private readonly SiriWaveView _wave = new() { Height = 36, Margin = new Thickness(8, 0, 0, 0) };
     private readonly DispatcherTimer _voiceLevel = new() { Interval = TimeSpan.FromMilliseconds(60) };
-    /// <summary>The apps a spoken name can start; the voice keeps its own index.</summary>
-    private readonly AppIndex _voiceApps = new();
     private readonly MemoryStream _pcm = new();
     private WaveIn? _recorder;
     private WaveOut? _speaker;
@@ -167,8 +165,8 @@ public sealed partial class MainWindow
             action();
             return;
         }
-        await _voiceApps.EnsureLoadedAsync();
-        if (_voiceApps.Search(words, 1).FirstOrDefault() is { } app)
+        await _toolsApps.EnsureLoadedAsync();
+        if (_toolsApps.Search(words, 1).FirstOrDefault() is { } app)
         {
             ShowToast("\uE720", app.Name);
             AppIndex.Launch(app.Path);
