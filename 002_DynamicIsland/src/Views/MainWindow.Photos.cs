@@ -280,6 +280,7 @@ public sealed partial class MainWindow
     private void VkSignIn()
     {
         var login = new VkLoginWindow();
+        Loc.TranslateTree(login);
         _menuOpen = true;
         try
         {
