@@ -25,13 +25,21 @@ public class LanguageTests
             {
                 if (file.EndsWith(".cs"))
                     foreach (Match m in Regex.Matches(File.ReadAllText(file), @"(?<!@)""((?:[^""\\\r\n]|\\.)*)"""))
-                        found.Add(Regex.Unescape(m.Groups[1].Value));
+                        found.Add(Unescape(m.Groups[1].Value));
                 else if (file.EndsWith(".xaml"))
                     foreach (Match m in Regex.Matches(File.ReadAllText(file), @"=""([^""]*)"""))
                         found.Add(m.Groups[1].Value);
             }
         return found;
     }
+
+    /// <summary>A C# literal's text: \n, \", \\ and \uXXXX read as what they stand for.</summary>
+    static string Unescape(string s) => Regex.Replace(s, @"\\(u[0-9a-fA-F]{4}|.)", m => m.Groups[1].Value switch
+    {
+        ['u', ..] u => ((char)Convert.ToInt32(u[1..], 16)).ToString(),
+        "n" => "\n", "t" => "\t", "r" => "\r", "0" => "\0",
+        var c => c
+    });
 
     [Fact]
     public void Every_language_but_Russian_has_a_table_that_parses_and_holds_only_the_codes_strings()
