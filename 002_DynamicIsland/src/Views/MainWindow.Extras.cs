@@ -124,6 +124,7 @@ public sealed partial class MainWindow
     private void Greet()
     {
         var hello = new GhostGreetingWindow();
+        Loc.TranslateTree(hello);
         hello.Left = Left + ActualWidth / 2 - hello.Width / 2;
         hello.Top = Top + ActualHeight + 8;
         hello.Show();
