@@ -203,11 +203,14 @@ public sealed partial class MainWindow : Window
             _tabs.Children.Add(tile);
         }
         if (_tabs.Children.Count == 0)
+        {
+            _shown = "";
             _page.Content = new TextBlock
             {
                 Text = Loc.T("Все вкладки скрыты: верните нужные в меню ⋮ → Вкладки."),
                 TextWrapping = TextWrapping.Wrap, Opacity = .7
             };
+        }
         else ((RadioButton)_tabs.Children[0]).IsChecked = true;
     }
 
