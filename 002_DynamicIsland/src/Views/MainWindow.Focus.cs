@@ -127,7 +127,7 @@ public sealed partial class MainWindow
             menu.Items.Add(Toggle(Loc.T("Уведомления под островом"), () => _s.MirrorNotifications, on => { _s.MirrorNotifications = on; MirrorSwitched(); }));
             menu.Items.Add(Toggle(Loc.T("Уведомления всех приложений"), () => _s.MirrorAllApps, on => _s.MirrorAllApps = on));
         };
-        Dispatcher.BeginInvoke(async () => { await _mirror.InitAsync(); MirrorSwitched(); });
+        Dispatcher.BeginInvoke(MirrorSwitched);
 
         _open.Children.Insert(0, _asks);
         _bridge.PermissionRequested += req => Dispatcher.BeginInvoke(() => Ask(req));
@@ -196,9 +196,11 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Turns the poll on or off with the setting, and says why nothing can come when
-    /// Windows' notification centre is switched off by policy.</summary>
-    private void MirrorSwitched()
+    /// Windows' notification centre is switched off by policy. Windows asks the user for the
+    /// notifications only once the mirror is wanted, at start or when it is switched on.</summary>
+    private async void MirrorSwitched()
     {
+        if (_s.MirrorNotifications && !_mirror.Available) await _mirror.InitAsync();
         _mirrorPoll.IsEnabled = _s.MirrorNotifications;
         if (_s.MirrorNotifications && NotificationMirror.CenterDisabled())
             ShowToast("\uE7BA", Loc.T("Центр уведомлений выключен политикой Windows: уведомления не прочитать"));
