@@ -5,8 +5,8 @@ namespace DynamicIsland.Views;
 
 /// <summary>
 /// CSS cubic-bezier(x1, y1, x2, y2): the curve from (0,0) to (1,1) through two control points.
-/// Ease(t) is the curve itself, for views that step their own frames; as a WPF easing function it
-/// runs in EaseIn mode, because EasingFunctionBase's default EaseOut would mirror the curve.
+/// It runs in EaseIn mode, because EasingFunctionBase's default EaseOut would mirror the curve; so
+/// Ease(t) is the curve itself, for animations and for views that step their own frames alike.
 /// </summary>
 public sealed class CubicBezierEase : EasingFunctionBase
 {
@@ -19,7 +19,7 @@ public sealed class CubicBezierEase : EasingFunctionBase
     }
 
     /// <summary>Progress in time (0..1) to progress of the value.</summary>
-    public double Ease(double t)
+    protected override double EaseInCore(double t)
     {
         if (t <= 0) return 0;
         if (t >= 1) return 1;
@@ -49,8 +49,6 @@ public sealed class CubicBezierEase : EasingFunctionBase
 
     private static double Slope(double s, double p1, double p2) =>
         3 * (1 - s) * (1 - s) * p1 + 6 * (1 - s) * s * (p2 - p1) + 3 * s * s * (1 - p2);
-
-    protected override double EaseInCore(double normalizedTime) => Ease(normalizedTime);
 
     protected override Freezable CreateInstanceCore() => new CubicBezierEase(_x1, _y1, _x2, _y2);
 }
