@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using DynamicIsland.Services;
@@ -20,12 +19,13 @@ public class ClaudeBridgeTests : IClassFixture<ClaudeBridgeTests.Running>
     readonly ClaudeBridge _bridge;
     public ClaudeBridgeTests(Running r) { _bridge = r.Bridge; Assert.True(_bridge.IsRunning); }
 
-    static async Task<HttpResponseMessage> Post(string path, string json, string? token)
+    static async Task<HttpResponseMessage> Post(string path, string json, string? token, string? origin = null)
     {
         using var http = new HttpClient();
         var req = new HttpRequestMessage(HttpMethod.Post, $"http://localhost:{ClaudeBridge.Port}{path}")
         { Content = new StringContent(json, Encoding.UTF8, "application/json") };
         if (token != null) req.Headers.Add("X-Island-Token", token);
+        if (origin != null) req.Headers.Add("Origin", origin);
         return await http.SendAsync(req);
     }
 
@@ -70,12 +70,7 @@ public class ClaudeBridgeTests : IClassFixture<ClaudeBridgeTests.Running>
             var body = """{"hook_event_name":"Notification","message":"hi"}""";
             Assert.Equal(HttpStatusCode.Forbidden, (await Post("/notify", body, null)).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await Post("/notify", body, new string('0', 64))).StatusCode);
-            using var http = new HttpClient();
-            var req = new HttpRequestMessage(HttpMethod.Post, $"http://localhost:{ClaudeBridge.Port}/notify")
-            { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-            req.Headers.Add("X-Island-Token", Token);
-            req.Headers.Add("Origin", "https://evil.example");
-            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(req)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Post("/notify", body, Token, origin: "https://evil.example")).StatusCode);
             Assert.False(raised);
         }
         finally { _bridge.Notified -= on; }
