@@ -18,9 +18,11 @@ public static class Uninstaller
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DynamicIsland");
 
     /// <summary>The package's own uninstaller (unins*.exe) beside the
-    /// executable, or null when there is none.</summary>
+    /// executable, or null when there is none. An exe named "Uninstall…" is
+    /// this program itself, so it is never its own uninstaller.</summary>
     public static string InstalledUninstaller =>
-        Directory.EnumerateFiles(AppContext.BaseDirectory, "unins*.exe").FirstOrDefault();
+        Directory.EnumerateFiles(AppContext.BaseDirectory, "unins*.exe")
+            .FirstOrDefault(f => !string.Equals(f, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// A source build has a project file at or above the executable; the

@@ -67,7 +67,8 @@ public sealed partial class MainWindow : Window
         Title = "Teldelia Island";
         // The island only hides; the program ends from the tray (or with the window itself).
         Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        if (uninstall) { Dispatcher.BeginInvoke(Uninstall); return; }
+        // Started to uninstall, the program ends whatever the answer.
+        if (uninstall) { Dispatcher.BeginInvoke(() => { Uninstall(); Application.Current.Shutdown(); }); return; }
 
         SmoothScroll.Register();
         FocusMode.RecoverAfterCrash();
@@ -193,6 +194,8 @@ public sealed partial class MainWindow : Window
     /// <summary>One tile per page that Settings.HiddenTabs does not keep off the strip.</summary>
     private void BuildTabs()
     {
+        // The strip's pill follows the checked tile, so it is let go before the tiles go.
+        foreach (var t in _tabs.Children.OfType<RadioButton>()) t.IsChecked = false;
         _tabs.Children.Clear();
         var style = Application.Current.TryFindResource("Tile") as Style;
         foreach (var (name, glyph, label, view) in _pages)
@@ -416,8 +419,9 @@ public sealed partial class MainWindow : Window
         _s.Save();
     }
 
-    /// <summary>"--uninstall": asks, unwinds what the app registered, then removes the program
-    /// (its own uninstaller when installed, else a delayed delete) and leaves without saving.</summary>
+    /// <summary>"--uninstall", the Tools page or the tray: asks, unwinds what the app registered, then
+    /// removes the program (its own uninstaller when installed, after a delayed delete of the
+    /// settings; else a delayed delete of all) and leaves without saving. "No" keeps it running.</summary>
     private void Uninstall()
     {
         var answer = MessageBox.Show(
@@ -428,12 +432,16 @@ public sealed partial class MainWindow : Window
             Uninstaller.RemoveRegistrations();
             try
             {
-                if (Uninstaller.InstalledUninstaller is { } exe) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
+                if (Uninstaller.InstalledUninstaller is { } exe)
+                {
+                    Uninstaller.ScheduleDelete(data: true, appFolder: false);
+                    Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
+                }
                 else Uninstaller.ScheduleDelete(data: true, appFolder: true);
             }
             catch (Exception ex) { Log.Write("uninstall: " + ex.Message); }
             Settings.ReadOnly = true;
+            Application.Current.Shutdown();
         }
-        Application.Current.Shutdown();
     }
 }
