@@ -73,12 +73,14 @@ public sealed partial class MainWindow
 
     private void MascotShown(object sender, DependencyPropertyChangedEventArgs e) => UpdateMascotFrames();
 
-    /// <summary>What the island knows: a song playing is Music, else Idle (what agents or apps do
-    /// is not seen here).</summary>
+    /// <summary>What the island knows: the assistant speaking is Talk, an agent's card waiting for
+    /// an answer is Think, a song playing is Music, else Idle.</summary>
     private void MascotMood()
     {
         if (_mascot == null) return;
-        var mood = _now is { IsPlaying: true } ? CharacterMood.Music : CharacterMood.Idle;
+        var mood = _speaking ? CharacterMood.Talk
+            : _asks.Children.Count > 0 ? CharacterMood.Think
+            : _now is { IsPlaying: true } ? CharacterMood.Music : CharacterMood.Idle;
         if (_mascot.Mood != mood) _mascot.Mood = mood;
     }
 
@@ -156,6 +158,7 @@ public sealed partial class MainWindow
         menu.Items.Add(right);
 
         menu.Items.Add(Toggle(Loc.T("Голосовой помощник"), () => _s.AssistantEnabled, SetAssistant));
+        menu.Items.Add(Toggle(Loc.T("Звуки"), () => _s.Sounds, on => _s.Sounds = on));
 
         var language = new MenuItem { Header = Loc.T("Язык") };
         foreach (var (code, native) in Loc.Languages)

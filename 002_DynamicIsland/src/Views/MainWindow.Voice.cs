@@ -44,7 +44,7 @@ public sealed partial class MainWindow
         if (_s.AssistantEnabled)
         {
             SileroTtsService.StartInBackground();
-            if (_s.AssistantGreeting) _ = GreetAloudAsync();
+            if (_s.AssistantGreeting && !_relaunch) _ = GreetAloudAsync();
         }
     }
 
