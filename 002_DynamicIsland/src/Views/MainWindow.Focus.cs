@@ -32,6 +32,7 @@ public sealed partial class MainWindow
     private readonly ClaudeBridge _bridge = new();
     private readonly TaskListView _plan = new() { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0) };
     private readonly StackPanel _asks = new();
+    private bool _focusByPomodoro;
 
     partial void BuildFocus()
     {
@@ -41,7 +42,7 @@ public sealed partial class MainWindow
 
         foreach (var (kind, label) in new[] { (TimerKind.Timer, Loc.T("Таймер")), (TimerKind.Pomodoro, Loc.T("Помодоро")), (TimerKind.Stopwatch, Loc.T("Секундомер")) })
         {
-            var b = TextButton(label, () => { _timer.SetKind(kind); FocusChanged(); });
+            var b = TextButton(label, () => { _timer.SetKind(kind); EndPomodoroFocus(); FocusChanged(); });
             b.Tag = kind;
             _kinds.Children.Add(b);
         }
@@ -52,7 +53,7 @@ public sealed partial class MainWindow
         start.Click += (_, _) => StartPause();
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         controls.Children.Add(start);
-        controls.Children.Add(IconButton("\uE72C", Loc.T("Сбросить"), () => { _timer.Reset(); FocusChanged(); }));
+        controls.Children.Add(IconButton("\uE72C", Loc.T("Сбросить"), () => { _timer.Reset(); EndPomodoroFocus(); FocusChanged(); }));
 
         var dial = new Grid { Margin = new Thickness(0, 0, 16, 0) };
         dial.Children.Add(_ring);
@@ -92,7 +93,7 @@ public sealed partial class MainWindow
             ShowToast("\uE916", title + " · " + detail);
             Chime();
             // A break just ended: the new work round is quiet for as long as it runs.
-            if (_timer.Kind == TimerKind.Pomodoro && _timer.PomodoroWork && _s.PomodoroFocus) StartFocus(TimerService.Work);
+            if (_timer.Kind == TimerKind.Pomodoro && _timer.PomodoroWork && _s.PomodoroFocus) StartFocus(TimerService.Work, pomodoro: true);
         };
         _timer.WorkDone += () =>
         {
@@ -147,7 +148,7 @@ public sealed partial class MainWindow
         {
             _timer.Start();
             // A work round is quiet until it ends: focus mode ends with it (FocusMode.Tick).
-            if (_timer.Kind == TimerKind.Pomodoro && _timer.PomodoroWork && _s.PomodoroFocus) StartFocus(_timer.Remaining);
+            if (_timer.Kind == TimerKind.Pomodoro && _timer.PomodoroWork && _s.PomodoroFocus) StartFocus(_timer.Remaining, pomodoro: true);
         }
         FocusChanged();
     }
@@ -159,11 +160,19 @@ public sealed partial class MainWindow
         Refresh();
     }
 
-    private void StartFocus(TimeSpan span)
+    private void StartFocus(TimeSpan span, bool pomodoro = false)
     {
+        _focusByPomodoro = pomodoro;
         try { FocusMode.Start(span); }
         catch (Exception ex) { Log.Write("focus mode: " + ex.Message); ShowToast("\uE783", ex.Message); }
         ShowFocus();
+    }
+
+    /// <summary>A reset, or another kind, ends the round: the quiet its work round started ends too.</summary>
+    private void EndPomodoroFocus()
+    {
+        if (_focusByPomodoro) FocusMode.End();
+        _focusByPomodoro = false;
     }
 
     private void ShowFocus()
@@ -207,7 +216,8 @@ public sealed partial class MainWindow
     }
 
     /// <summary>An agent asks to run a tool: the island opens on a card that answers for it. A card
-    /// put away or left alone sets nothing, and the agent asks in its terminal instead.</summary>
+    /// put away settles it with no answer at once, one left alone when the bridge's wait runs out;
+    /// either way the agent asks in its terminal instead.</summary>
     private void Ask(ClaudeBridge.PermissionRequest req)
     {
         var text = new StackPanel();
@@ -220,7 +230,7 @@ public sealed partial class MainWindow
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         buttons.Children.Add(TextButton(Loc.T("Разрешить"), () => req.Decision.TrySetResult("allow")));
         buttons.Children.Add(TextButton(Loc.T("Запретить"), () => req.Decision.TrySetResult("deny")));
-        buttons.Children.Add(TextButton(Loc.T("Скрыть"), () => _asks.Children.Remove(card)));
+        buttons.Children.Add(TextButton(Loc.T("Скрыть"), () => req.Decision.TrySetResult(null)));
         text.Children.Add(buttons);
         _asks.Children.Add(card);
         // Answered here, or given up by the bridge when the hook's wait runs out: the card goes.
