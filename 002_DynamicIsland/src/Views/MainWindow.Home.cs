@@ -9,8 +9,9 @@ using DynamicIsland.Services;
 
 namespace DynamicIsland.Views;
 
-// The home page: the weather card, the agenda with quick reminders, the alarms and the sticky
-// note; the alarm on the pill; and the season scene behind the whole island.
+// The weather page with its card; the home page: the agenda with quick reminders and the alarms;
+// the notes page: the sticky note and the drop shelf; the alarm on the pill; and the season scene
+// behind the whole island.
 public sealed partial class MainWindow
 {
     private readonly WeatherService _weatherSource = new();
@@ -43,16 +44,20 @@ public sealed partial class MainWindow
     partial void BuildHome()
     {
         _s.Notes ??= new();
+        AddPage("Weather", "\uE753", Loc.T("Погода"), WeatherCard());
         var page = new StackPanel { Margin = new Thickness(0, 0, 6, 0) };
-        page.Children.Add(WeatherCard());
         page.Children.Add(Caption(Loc.T("Календарь")));
         page.Children.Add(AgendaPart());
         page.Children.Add(Caption(Loc.T("Будильники")));
         page.Children.Add(AlarmPart());
-        page.Children.Add(Caption(Loc.T("Заметка")));
-        page.Children.Add(NotePart());
         AddPage("Home", "\uE80F", Loc.T("Главная"),
             new ScrollViewer { Content = page, MaxHeight = 440, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var notes = new StackPanel { Margin = new Thickness(0, 0, 6, 0) };
+        notes.Children.Add(Caption(Loc.T("Заметка")));
+        notes.Children.Add(NotePart());
+        notes.Children.Add(_shelfSection = ToolsShelf());
+        AddPage("Notes", "\uE70B", Loc.T("Заметки"),
+            new ScrollViewer { Content = notes, MaxHeight = 440, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
         // The scene fills the whole shell, padding included, inside its rounded outline.
         var pad = _shell.Padding;
@@ -75,7 +80,7 @@ public sealed partial class MainWindow
         _ringPoll.Tick += (_, _) => RingTick();
         Stopping += () =>
         {
-            CommitNote();
+            CommitNote(_noteBox.Text);
             _weatherPoll.Stop(); _calendarPoll.Stop(); _ringPoll.Stop(); _sceneFrame.Stop(); _notePause.Stop();
             _atmo.Running = false;
         };
@@ -191,15 +196,14 @@ public sealed partial class MainWindow
         _wxError.Visibility = Visibility.Visible;
     }
 
-    /// <summary>What only runs or changes while the home page shows: the weather effects, the
-    /// advice line (it counts from now) and the agenda.</summary>
+    /// <summary>What only runs or changes while its page shows: the weather effects and the advice
+    /// line (it counts from now) on the weather page, the agenda on the home page.</summary>
     private void UpdateHome()
     {
-        bool shown = Showing("Home");
-        _atmo.Running = shown && _s.WeatherEffects;
-        if (!shown) return;
-        if (_weather is { } w) _wxAdvice.Text = WeatherAdvice.Build(w, w.PlaceNow);
-        ShowAgenda();
+        bool weather = Showing("Weather");
+        _atmo.Running = weather && _s.WeatherEffects;
+        if (weather && _weather is { } w) _wxAdvice.Text = WeatherAdvice.Build(w, w.PlaceNow);
+        if (Showing("Home")) ShowAgenda();
     }
 
     // ── calendar and reminders ────────────────────────────────────────────────
@@ -402,8 +406,8 @@ public sealed partial class MainWindow
         _noteBox.Text = _note?.Text ?? "";
         // Kept after a short pause in typing, and when the box is left.
         _noteBox.TextChanged += (_, _) => { _notePause.Stop(); _notePause.Start(); };
-        _noteBox.LostKeyboardFocus += (_, _) => CommitNote();
-        _notePause.Tick += (_, _) => CommitNote();
+        _noteBox.LostKeyboardFocus += (_, _) => CommitNote(_noteBox.Text);
+        _notePause.Tick += (_, _) => CommitNote(_noteBox.Text);
         ShowNotePicker();
         var part = new StackPanel();
         part.Children.Add(_notePicker);
@@ -411,21 +415,23 @@ public sealed partial class MainWindow
         return part;
     }
 
-    /// <summary>The editor's text into the notes: a new note, an edit, or (emptied) a delete.</summary>
-    private void CommitNote()
+    /// <summary>An editor's text (this page's or the note widget's) into the notes: a new note, an
+    /// edit, or (emptied) a delete. The page's box shows the result while nobody types in it.</summary>
+    private void CommitNote(string text)
     {
         _notePause.Stop();
-        if (_noteBox.Text == (_note?.Text ?? "")) return;
-        _note = StickyNote.Commit(_s.Notes!, _note, _noteBox.Text, DateTime.Now);
+        if (text == (_note?.Text ?? "")) return;
+        _note = StickyNote.Commit(_s.Notes!, _note, text, DateTime.Now);
         _s.StickyNote = _note?.Created;
         _s.Save();
+        if (!_noteBox.IsKeyboardFocused) _noteBox.Text = _note?.Text ?? "";
         ShowNotePicker();
     }
 
     /// <summary>Keeps what is typed, then edits the picked note (null: a new one).</summary>
     private void PickNote(Note? note)
     {
-        CommitNote();
+        CommitNote(_noteBox.Text);
         _note = note;
         _s.StickyNote = note?.Created;
         _s.Save();

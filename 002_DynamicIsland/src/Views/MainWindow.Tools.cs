@@ -11,8 +11,8 @@ using DynamicIsland.Services;
 
 namespace DynamicIsland.Views;
 
-// The tools page: quick settings, sound, the equalizer, apps, the drop shelf, the system graphs
-// and the upkeep rows. The pill's indicators, the quick actions and the once-a-second reads are
+// The tools page: quick settings, sound, the equalizer, apps, the system graphs and the upkeep
+// rows; and the drop shelf, which stands on the notes page. The pill's indicators, the quick actions and the once-a-second reads are
 // in MainWindow.Pill.cs.
 public sealed partial class MainWindow
 {
@@ -30,7 +30,6 @@ public sealed partial class MainWindow
         page.Children.Add(ToolsSound());
         page.Children.Add(_eqSection = ToolsEqualizer());
         page.Children.Add(ToolsAppSearch());
-        page.Children.Add(_shelfSection = ToolsShelf());
         page.Children.Add(ToolsSystem());
         page.Children.Add(ToolsUpkeep());
         AddPage("Tools", "\uE90F", Loc.T("Инструменты"),
@@ -46,7 +45,7 @@ public sealed partial class MainWindow
         _actions["Equalizer"] = () => ShowTools(_eqSection);
         // Files dragged onto the folded pill open it on the shelf, or there is nowhere to drop them.
         _shell.AllowDrop = true;
-        _shell.DragEnter += (_, _) => { if (!Showing("Tools")) ShowTools(_shelfSection); };
+        _shell.DragEnter += (_, _) => { if (!Showing("Notes")) ShowTools(_shelfSection, "Notes"); };
         BuildPill();
         BuildUpkeepRows();
         Stopping += _micMeter.Stop;
@@ -59,10 +58,10 @@ public sealed partial class MainWindow
         _micMeter.Start();
     }
 
-    /// <summary>Opens the island on this page, scrolled to <paramref name="at"/>.</summary>
-    private void ShowTools(FrameworkElement at)
+    /// <summary>Opens the island on this page (or the one named), scrolled to <paramref name="at"/>.</summary>
+    private void ShowTools(FrameworkElement at, string page = "Tools")
     {
-        OpenOn("Tools");
+        OpenOn(page);
         Dispatcher.BeginInvoke(at.BringIntoView, DispatcherPriority.Loaded);
     }
 
