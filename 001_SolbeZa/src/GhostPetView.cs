@@ -31,25 +31,6 @@ public sealed class GhostPetView : System.Windows.FrameworkElement
     static readonly System.Windows.Media.Pen MouthPen = FreezePen(new System.Windows.Media.Pen(EyeBrush, 1.5) { StartLineCap = System.Windows.Media.PenLineCap.Round, EndLineCap = System.Windows.Media.PenLineCap.Round });
 
     public GhostMood Mood { get; set; }
-
-    /// <summary>
-    /// Null keeps the stock violet. A colour replaces the violet wash over the body (at its alpha
-    /// of 42) and the calm halo (at 72); only its RGB is used. The Sad, Scared and Celebrate halos
-    /// keep their own colours, since those show the mood.
-    /// </summary>
-    public System.Windows.Media.Color? Tint
-    {
-        get => _tint;
-        set
-        {
-            _tint = value;
-            _shade = value is { } c ? Freeze(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(42, c.R, c.G, c.B))) : GhostShade;
-            InvalidateVisual();
-        }
-    }
-    System.Windows.Media.Color? _tint;
-    System.Windows.Media.Brush _shade = GhostShade;
-
     public double LookX { get; set; }
     public double LookY { get; set; }
 
@@ -119,7 +100,6 @@ public sealed class GhostPetView : System.Windows.FrameworkElement
         var halo = new System.Windows.Media.RadialGradientBrush(
             Mood is GhostMood.Sad or GhostMood.Scared ? System.Windows.Media.Color.FromArgb(68, 0xF4, 0x72, 0xB6)
             : Mood == GhostMood.Celebrate ? System.Windows.Media.Color.FromArgb(80, 0x34, 0xD3, 0x99)
-            : _tint is { } t ? System.Windows.Media.Color.FromArgb(72, t.R, t.G, t.B)
             : System.Windows.Media.Color.FromArgb(72, 0x8B, 0x5C, 0xF6),
             System.Windows.Media.Colors.Transparent);
         dc.DrawEllipse(halo, null, new System.Windows.Point(cx + shakeX, h - 18 - hopLift), 20, 20);
@@ -140,7 +120,7 @@ public sealed class GhostPetView : System.Windows.FrameworkElement
         fig.Segments.Add(new System.Windows.Media.QuadraticBezierSegment(new System.Windows.Point(-r * 0.66, baseY + 3 + waver), new System.Windows.Point(-r, baseY - 2), true));
         var geo = new System.Windows.Media.PathGeometry(new[] { fig });
         dc.DrawGeometry(GhostBody, RimPen, geo);
-        dc.DrawGeometry(_shade, null, geo);
+        dc.DrawGeometry(GhostShade, null, geo);
 
         double look = _lookCurX * 2.8;
         double eyeBob = _lookCurY * 2.2;

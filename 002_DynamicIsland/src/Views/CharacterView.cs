@@ -37,14 +37,9 @@ public sealed class CharacterView : Grid
     public string Kind { get; set; } = "ghost";
 
     /// <summary>
-    /// Lights the violet wash over the body and the calm halo; only the colour's RGB is used.
-    /// Reads back as a transparent colour until set, which is the pet's stock violet.
+    /// Kept as given; the ghost draws in its own violet whatever the value.
     /// </summary>
-    public Color Tint
-    {
-        get => _ghost.Tint ?? default;
-        set => _ghost.Tint = value;
-    }
+    public Color Tint { get; set; }
 
     /// <summary>
     /// Each mood shows as the nearest of the pet's six. Idle maps to Happy, the pet's own resting
