@@ -311,21 +311,6 @@ public sealed partial class MainWindow
         _s.CleanDesktop = on;
     }
 
-    /// <summary>A check box for a setting, like the menu's Toggle: it sets, reads back and saves.</summary>
-    private CheckBox ToolCheck(string label, Func<bool> get, Action<bool> set)
-    {
-        var box = new CheckBox { Content = label, Margin = new Thickness(0, 0, 0, 6) };
-        box.SetResourceReference(Control.ForegroundProperty, "Fg");
-        box.Click += (_, _) =>
-        {
-            TryTool(label, () => set(box.IsChecked == true));
-            box.IsChecked = get();
-            _s.Save();
-        };
-        _toolsShown.Add(() => box.IsChecked = get());
-        return box;
-    }
-
     private FrameworkElement ToolsUpkeep()
     {
         var fpsAccess = ToolRow(ToolLabel(Loc.T("Счётчику кадров нужен доступ к событиям Windows")), TextButton(Loc.T("Выдать доступ"), GrantFps));
@@ -338,9 +323,6 @@ public sealed partial class MainWindow
             magnifier.Visibility = MagCapture.CrashedBefore ? Visibility.Visible : Visibility.Collapsed;
         });
         return ToolSection(Loc.T("Обслуживание"),
-            ToolCheck(Loc.T("Запускать вместе с Windows"), () => Autostart.IsEnabled, Autostart.Set),
-            ToolCheck(Loc.T("Чистый рабочий стол"), () => _s.CleanDesktop, SetCleanDesktop),
-            ToolCheck(Loc.T("Счётчик кадров в играх"), () => _s.GameStats, SetGameStats),
             fpsAccess, magnifier,
             ToolRow(TextButton(Loc.T("Удалить программу…"), Uninstall)));
     }
