@@ -5,6 +5,7 @@ namespace DynamicIsland;
 
 /// <summary>
 /// The Win32 calls several parts share: window styles and z-order for the desktop widgets,
+/// the foreground window for the game's frame rate, the island kept out of captures,
 /// window titles for the progress watcher, the desktop and its icon view for the glass and the
 /// clean desktop, the Magnification API for the glass backdrop, the keyboard state, and a
 /// process's package family.
@@ -16,6 +17,7 @@ public static class Native
     public const int WS_EX_TOOLWINDOW = 0x00000080;
     public const int WS_EX_NOACTIVATE = 0x08000000;
     public const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOACTIVATE = 0x0010;
+    public const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern nint FindWindow(string? cls, string? title);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern nint FindWindowEx(nint parent, nint after, string? cls, string? title);
@@ -25,6 +27,8 @@ public static class Native
     [DllImport("user32.dll")] public static extern int SetWindowLong(nint h, int index, int value);
     [DllImport("user32.dll")] public static extern bool SetWindowPos(nint h, nint after, int x, int y, int w, int ht, uint flags);
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(nint h);
+    [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
+    [DllImport("user32.dll")] public static extern bool SetWindowDisplayAffinity(nint h, uint affinity);
     [DllImport("user32.dll")] public static extern bool IsWindow(nint h);
     [DllImport("user32.dll")] public static extern bool IsWindowVisible(nint h);
     [DllImport("user32.dll")] public static extern bool DestroyWindow(nint h);

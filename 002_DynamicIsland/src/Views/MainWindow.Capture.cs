@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -13,9 +12,6 @@ namespace DynamicIsland.Views;
 // (also from the quick actions, the tray and the pill) and finding a text on the screen.
 public sealed partial class MainWindow
 {
-    private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
-    [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
-
     private readonly ScreenRecording _recording = new();
     private readonly Border _swatch = new() { Width = 16, Height = 16, CornerRadius = new CornerRadius(4), Margin = new Thickness(6, 0, 6, 0), Visibility = Visibility.Collapsed };
     private readonly TextBlock _hex = new() { VerticalAlignment = VerticalAlignment.Center };
@@ -32,8 +28,8 @@ public sealed partial class MainWindow
         if (_s.CaptureHidden ?? true)
         {
             var handle = new WindowInteropHelper(this).Handle;
-            if (handle != 0) SetWindowDisplayAffinity(handle, WDA_EXCLUDEFROMCAPTURE);
-            else SourceInitialized += (_, _) => SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, WDA_EXCLUDEFROMCAPTURE);
+            if (handle != 0) Native.SetWindowDisplayAffinity(handle, Native.WDA_EXCLUDEFROMCAPTURE);
+            else SourceInitialized += (_, _) => Native.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, Native.WDA_EXCLUDEFROMCAPTURE);
         }
 
         var shots = new StackPanel { Orientation = Orientation.Horizontal };

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -26,8 +25,6 @@ public sealed partial class MainWindow
     private readonly TextBlock _fpsText = PillDot("", null), _headset = PillDot("", null), _batteryText = PillDot("", null);
     private int _toolsTicks;
     private bool _privacyBusy, _headsetBusy, _fpsBusy;
-
-    [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")] private static extern nint ForegroundWindow();
 
     private static TextBlock PillDot(string glyph, Color? color)
     {
@@ -184,7 +181,7 @@ public sealed partial class MainWindow
         var listed = _s.GameStatsApps?.ToList() ?? new();
         var fps = await Task.Run(() =>
         {
-            Native.GetWindowThreadProcessId(ForegroundWindow(), out var pid);
+            Native.GetWindowThreadProcessId(Native.GetForegroundWindow(), out var pid);
             string name;
             string? path = null;
             try
