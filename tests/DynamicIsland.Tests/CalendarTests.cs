@@ -100,19 +100,3 @@ public class CalendarTests
         s.Reminders = null;
     }
 }
-
-public class AlarmRuleTests
-{
-    // Monday 2026-12-14.
-    static readonly DateTime Monday = new(2026, 12, 14);
-
-    [Fact]
-    public void A_time_moved_later_rings_again_that_day_and_a_one_day_alarm_comes_round_a_week_on()
-    {
-        var a = new Alarm { Days = AlarmService.DayBit(DayOfWeek.Monday), Time = new TimeSpan(7, 0, 0) };
-        AlarmService.Rang(a, Monday.AddHours(7));
-        a.Time = new TimeSpan(8, 0, 0);
-        Assert.True(AlarmService.IsDue(a, Monday.AddHours(8.05)));
-        Assert.Equal(Monday.AddDays(7).AddHours(8), AlarmService.Next(a, Monday.AddHours(9)));
-    }
-}

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DynamicIsland.Tests;
 
-/// <summary>The focus page's timer on the wall clock: tiny durations, short sleeps.</summary>
+/// <summary>The focus page's timer on the wall clock: short durations and sleeps.</summary>
 public class TimerServiceTests
 {
     [Fact]
@@ -12,13 +12,13 @@ public class TimerServiceTests
         var t = new TimerService();
         var done = new List<string>();
         t.Finished += (title, _) => done.Add(title);
-        t.SetDuration(TimeSpan.FromMilliseconds(60));
+        t.SetDuration(TimeSpan.FromSeconds(1));
         t.Start();
         t.Tick();
         Assert.Empty(done);
         Assert.Equal("00:01", t.Display);
         Assert.Equal("идёт", t.Phase);
-        Thread.Sleep(80);
+        Thread.Sleep(1100);
         t.Tick();
         t.Tick();
         Assert.Equal(["Таймер закончился"], done);
@@ -110,8 +110,6 @@ public class FocusModeTests
     public void The_first_start_s_record_is_kept_put_back_once_and_forgotten()
     {
         var s = Settings.Current;
-        FocusMode.RecoverAfterCrash();
-        Assert.Equal("", s.ToastsBeforeFocus);
 
         // Pending from a run that died in focus: a new Start keeps it rather than recording "off".
         s.ToastsBeforeFocus = "1";

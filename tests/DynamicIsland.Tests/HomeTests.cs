@@ -46,6 +46,16 @@ public class AlarmTests
         var culture = System.Globalization.CultureInfo.InvariantCulture;
         Assert.Equal("Mon, Sun", AlarmService.DaysText(AlarmService.DayBit(DayOfWeek.Monday) | AlarmService.DayBit(DayOfWeek.Sunday), culture));
     }
+
+    [Fact]
+    public void A_time_moved_later_rings_again_that_day_and_a_one_day_alarm_comes_round_a_week_on()
+    {
+        var a = new Alarm { Days = AlarmService.DayBit(DayOfWeek.Monday), Time = new TimeSpan(7, 0, 0) };
+        AlarmService.Rang(a, Monday.AddHours(7));
+        a.Time = new TimeSpan(8, 0, 0);
+        Assert.True(AlarmService.IsDue(a, Monday.AddHours(8.05)));
+        Assert.Equal(Monday.AddDays(7).AddHours(8), AlarmService.Next(a, Monday.AddHours(9)));
+    }
 }
 
 public class PomodoroCountTests
@@ -88,7 +98,7 @@ public class StickyNoteTests
 
 public class WeatherTests
 {
-    const string OpenMeteo = """
+    internal const string OpenMeteo = """
     {"utc_offset_seconds":10800,
      "current":{"time":"2026-12-14T10:00","temperature_2m":-2.5,"apparent_temperature":-6,"relative_humidity_2m":80,
                 "weather_code":71,"is_day":1,"surface_pressure":1000,"wind_speed_10m":4,"wind_direction_10m":350,
@@ -115,14 +125,6 @@ public class WeatherTests
         Assert.Equal(-8, w.Days[0].Min);
         Assert.Equal((42, 9.5), WeatherService.ParseAirQuality("""{"current":{"european_aqi":42,"pm2_5":9.5}}"""));
         Assert.Equal((null, null), WeatherService.ParseAirQuality("""{"current":{"european_aqi":null}}"""));
-    }
-
-    [Fact]
-    public void The_advice_line_says_when_falling_snow_stops()
-    {
-        var w = WeatherService.ParseOpenMeteo(OpenMeteo, "Тверь");
-        // Wet now, then two dry quarters in a row from 10:30: it stops around 10:15.
-        Assert.Equal("Снег закончится около 10:15", WeatherAdvice.Build(w, new DateTime(2026, 12, 14, 10, 0, 0)));
     }
 
     [Fact]

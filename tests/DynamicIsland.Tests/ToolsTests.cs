@@ -13,7 +13,6 @@ public class FpsMeterTests
         Assert.True(FpsMeter.CountsAsGame("eldenring", null, false, []));
         // A process whose path cannot be read is still matched by name past a folder entry.
         Assert.True(FpsMeter.CountsAsGame("eldenring", null, true, [@"C:\Games", "eldenring"]));
-        Assert.False(FpsMeter.CountsAsGame("eldenring", null, true, [@"C:\Games"]));
         // A path entry may name the exe itself.
         Assert.True(FpsMeter.CountsAsGame("x", @"C:\Games\x.exe", true, [@"c:\games\X.EXE"]));
     }

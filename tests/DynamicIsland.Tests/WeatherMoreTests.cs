@@ -52,6 +52,14 @@ public class WeatherAdviceTests
     }
 
     [Fact]
+    public void The_advice_line_says_when_falling_snow_stops()
+    {
+        var w = WeatherService.ParseOpenMeteo(WeatherTests.OpenMeteo, "Тверь");
+        // Wet now, then two dry quarters in a row from 10:30: it stops around 10:15.
+        Assert.Equal("Снег закончится около 10:15", WeatherAdvice.Build(w, new DateTime(2026, 12, 14, 10, 0, 0)));
+    }
+
+    [Fact]
     public void Rain_to_come_reads_as_imminent_or_at_its_lead_time()
     {
         Assert.Equal("Дождь начнётся в ближайшие минуты", WeatherAdvice.Build(W(q: [Q(15, 0), Q(30, .3)]), Now));
