@@ -168,7 +168,6 @@ public sealed partial class MainWindow
     private void ShowWeather(WeatherData w)
     {
         _weather = w;
-        WeatherChanged?.Invoke();
         _wxGlyph.Text = WeatherService.Glyph(w.Code, w.IsDay);
         _wxTemp.Text = Loc.F("{0}°", Math.Round(w.Temp));
         _wxPlace.Text = w.Place;

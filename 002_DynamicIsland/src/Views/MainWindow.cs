@@ -348,10 +348,9 @@ public sealed partial class MainWindow : Window
     /// the quick-action menu, the tray and the voice commands.</summary>
     private readonly Dictionary<string, Action> _actions = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>The forecast the home part last loaded or fetched (null until one is in), for
-    /// whatever else shows the weather; WeatherChanged follows it.</summary>
+    /// <summary>The forecast the weather page last loaded or fetched (null until one is in); its
+    /// advice line is built again from it while the page shows.</summary>
     private WeatherData? _weather;
-    private event Action? WeatherChanged;
 
     /// <summary>The system series the tools part feeds once a second, for whatever else draws them.</summary>
     private readonly SystemHistory _history = new();
