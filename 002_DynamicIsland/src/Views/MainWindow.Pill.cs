@@ -294,8 +294,11 @@ public sealed partial class MainWindow
             line.Show(s.ToArray(), max(), color);
             value.Text = s.Count > 0 ? text(s.Last) : "—";
         }
-        _topText.Text = string.Join("\n", _cpuTopList.Take(5).Select(e => $"{e.Name}  {e.Percent:0.#}%"));
+        _topText.Text = CpuTopText();
     }
+
+    /// <summary>The CPU VIEW rows: the five processes taking the most CPU.</summary>
+    private string CpuTopText() => string.Join("\n", _cpuTopList.Take(5).Select(e => $"{e.Name}  {e.Percent:0.#}%"));
 
     // ── upkeep ────────────────────────────────────────────────────────────────
 
