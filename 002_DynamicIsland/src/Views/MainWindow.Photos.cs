@@ -30,6 +30,8 @@ public sealed partial class MainWindow
     private int _photoIndex;
     private bool _scanned;
     private int _scanId;
+    /// <summary>The next sign-in starts from an empty browser session, not the account just left.</summary>
+    private bool _vkSignedOut;
 
     private static readonly string[] PhotoModes = { "Off", "Single", "Folder" };
 
@@ -74,6 +76,7 @@ public sealed partial class MainWindow
         page.Children.Add(_singleRow);
         page.Children.Add(_picture);
         page.Children.Add(under);
+        page.Children.Add(PhotoCheck(Loc.T("Фото на фоне острова"), () => _s.IslandPhoto, v => _s.IslandPhoto = v));
         page.Children.Add(Caption(Loc.T("Аккаунты")));
         page.Children.Add(_vkRow);
         _photoMode.HorizontalAlignment = HorizontalAlignment.Left;
@@ -83,6 +86,7 @@ public sealed partial class MainWindow
         _actions["Photos"] = OpenPhotos;
         _slideshow.Tick += (_, _) => StepPhoto(1);
         PageShown += name => { if (name == "Photos") PhotosChanged(rescan: false); };
+        Opened += open => { if (open && Showing("Photos")) PhotosChanged(rescan: false); };
         Stopping += () => _slideshow.Stop();
         PhotosChanged(rescan: false);
     }
@@ -138,7 +142,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Rows and timer follow the mode; the folder is read the first time it is needed
-    /// (the page shows) and again whenever its settings change.</summary>
+    /// (the page shows, or at once for the island's background) and again whenever its settings change.</summary>
     private void PhotosChanged(bool rescan)
     {
         bool folder = _s.PhotoMode == "Folder", single = _s.PhotoMode == "Single";
@@ -151,7 +155,7 @@ public sealed partial class MainWindow
         if (_slideshow.Interval != every) _slideshow.Interval = every;
         if (folder) _slideshow.Start(); else _slideshow.Stop();
         if (rescan) _scanned = false;
-        if (!Showing("Photos")) return;
+        if (!Showing("Photos") && !_s.IslandPhoto) return;
         if (folder && !_scanned) { _ = ScanPhotosAsync(); return; }
         ShowPhoto();
     }
@@ -195,7 +199,7 @@ public sealed partial class MainWindow
     {
         if (_s.PhotoMode != "Folder" || _photos.Count == 0) return;
         _photoIndex = (_photoIndex + by) % _photos.Count;
-        if (Showing("Photos")) ShowPhoto();
+        if (Showing("Photos") || _s.IslandPhoto) ShowPhoto();
     }
 
     private string? CurrentPhoto() => _s.PhotoMode switch
@@ -208,6 +212,7 @@ public sealed partial class MainWindow
     private async void ShowPhoto()
     {
         var path = CurrentPhoto();
+        if (path is null || !_s.IslandPhoto) _shell.SetResourceReference(Border.BackgroundProperty, "IslandBg");
         if (path is null)
         {
             _picture.Background = null;
@@ -227,6 +232,15 @@ public sealed partial class MainWindow
                 bmp.DecodePixelWidth = 1200;
                 bmp.CacheOption = BitmapCacheOption.OnLoad;
                 bmp.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+                // BitmapImage ignores the EXIF orientation; the faces are found on the upright picture.
+                try
+                {
+                    using var file = File.OpenRead(path);
+                    if (BitmapFrame.Create(file, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Metadata is BitmapMetadata meta
+                        && meta.GetQuery("/app1/ifd/{ushort=274}") is ushort turn)
+                        bmp.Rotation = turn switch { 3 or 4 => Rotation.Rotate180, 5 or 6 => Rotation.Rotate90, 7 or 8 => Rotation.Rotate270, _ => Rotation.Rotate0 };
+                }
+                catch { /* no orientation: as stored */ }
                 bmp.EndInit();
                 bmp.Freeze();
                 return ((BitmapSource)bmp, _taken.TryGetValue(path, out var t) ? t : PhotoLibrary.TakenOn(path, out _));
@@ -239,6 +253,7 @@ public sealed partial class MainWindow
 
         var brush = new ImageBrush(image) { Stretch = Stretch.Fill, ViewboxUnits = BrushMappingMode.RelativeToBoundingBox };
         _picture.Background = brush;
+        if (_s.IslandPhoto) _shell.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
         var today = DateTime.Today;
         _photoCaption.Text = _memories.Contains(path) || (_s.PhotoMode == "Single" && PhotoLibrary.ThisDay([(path, taken)], today).Count > 0)
             ? Loc.F("В этот день · {0}", PhotoLibrary.YearsAgo(taken, today))
@@ -279,7 +294,7 @@ public sealed partial class MainWindow
 
     private void VkSignIn()
     {
-        var login = new VkLoginWindow();
+        var login = new VkLoginWindow(clearSessionFirst: _vkSignedOut);
         Loc.TranslateTree(login);
         _menuOpen = true;
         try
@@ -297,6 +312,7 @@ public sealed partial class MainWindow
 
     private async Task VkSignOutAsync()
     {
+        _vkSignedOut = true;
         _s.VkCookies = null;
         _s.VkUserId = 0;
         _s.VkUserName = null;
