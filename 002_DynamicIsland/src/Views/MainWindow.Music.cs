@@ -25,7 +25,7 @@ public sealed partial class MainWindow
     private readonly MusicRecordView _record = new() { Width = 96, Height = 96, Margin = new Thickness(0, 0, 14, 0) };
     private readonly RollingLine _title = new();
     private readonly RollingLine _artist = new() { Opacity = .7 };
-    private readonly Scrubber _scrub = new() { Margin = new Thickness(0, 8, 0, 6) };
+    private readonly Scrubber _scrub = new() { Margin = new Thickness(0, 8, 0, 6), SmallChange = 5 };
     private readonly LyricsView _lyricsView = new() { Height = 140 };
     private readonly VisualizerView _vizView = new() { Height = 140, Opacity = .35 };
     private readonly KaraokeView _karaoke = new() { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 2, 0, 0) };
@@ -86,7 +86,8 @@ public sealed partial class MainWindow
         // once-a-second updates set the value with _selfScrub up.
         _scrub.ValueChanged += (_, e) => { if (!_selfScrub && !_scrub.IsMouseCaptured) SeekTo(TimeSpan.FromSeconds(e.NewValue)); };
         _scrub.LostMouseCapture += (_, _) => SeekTo(TimeSpan.FromSeconds(_scrub.Value));
-        _lyricsView.LineClicked += SeekTo;
+        // The words follow LyricClock, which runs behind the player by the lead and the trim.
+        _lyricsView.LineClicked += at => { if (_now is { } n) SeekTo(at + (_clock.Now - LyricClock(n))); };
         _volume.ValueChanged += (_, e) => { if (_volume.IsDragging && _now is { } n) _audio.SetVolume(n.AppId, (float)e.NewValue); };
         _volume.Released += v => { if (_now is { } n) _audio.SetVolume(n.AppId, (float)v); };
 
