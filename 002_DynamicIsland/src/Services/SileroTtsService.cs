@@ -295,7 +295,8 @@ namespace DynamicIsland.Services
             File.Exists(PyExe) &&
             File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "torch", "__init__.py")) &&
             File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "torch", "package", "__init__.py")) &&
-            File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "numpy", "__init__.py"));
+            File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "numpy", "__init__.py")) &&
+            File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "faster_whisper", "__init__.py"));
 
         public static bool IsInstalledLocally =>
             IsEnvironmentValid &&
@@ -574,7 +575,7 @@ namespace DynamicIsland.Services
                 // codes are not checked; success is judged later by IsEnvironmentValid.
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location torch --index-url https://download.pytorch.org/whl/cpu", RootDir, ct);
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location numpy", RootDir, ct);
-                // The server's speech-to-text; kept out of IsEnvironmentValid, so a failed install leaves speech working.
+                // The server's speech-to-text; IsEnvironmentValid looks for it too, so a failed install is tried again.
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location faster-whisper", RootDir, ct);
             }
 
