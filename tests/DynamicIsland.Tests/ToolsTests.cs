@@ -80,6 +80,18 @@ public class EqualizerApoTests
     }
 }
 
+public class VoiceWordsTests
+{
+    [Fact]
+    public void Only_the_prompts_pause_stop_and_screenshot_name_a_part_of_the_island()
+    {
+        Assert.Equal("Pause", SileroTtsService.IslandPart("Пауза"));
+        Assert.Equal("Pause", SileroTtsService.IslandPart("стоп"));
+        Assert.Equal("Screenshot region", SileroTtsService.IslandPart("Скриншот"));
+        Assert.Null(SileroTtsService.IslandPart("музыка"));
+    }
+}
+
 public class SystemSeriesTests
 {
     [Fact]

@@ -427,6 +427,15 @@ namespace DynamicIsland.Services
             catch (Exception ex) { Log.Write("silero tts: " + ex.Message); _isReady = false; return null; }
         }
 
+        /// <summary>The prompt's words that name a part of the island, by the island's name for it
+        /// ("Pause" is every player paused at once); null for any other words.</summary>
+        public static string? IslandPart(string words) => words.ToLowerInvariant() switch
+        {
+            "пауза" or "стоп" => "Pause",
+            "скриншот" => "Screenshot region",
+            _ => null
+        };
+
         public static async Task<string> TranscribePcm16Async(byte[] pcm16, string wakeWord = null, CancellationToken ct = default)
         {
             // 3200 bytes is 1600 16-bit samples, matching the server's own minimum, so shorter

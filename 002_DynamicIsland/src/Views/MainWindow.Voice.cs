@@ -140,7 +140,8 @@ public sealed partial class MainWindow
         _wave.Speaking = _speaking && !_listening;
     }
 
-    /// <summary>The words become a quick action of that name, else the app that best matches them.</summary>
+    /// <summary>The words become the part of the island they name, else a quick action of that
+    /// name, else the app that best matches them.</summary>
     private async Task RunSpokenAsync(byte[] pcm)
     {
         if (!SileroTtsService.IsReady)
@@ -159,18 +160,9 @@ public sealed partial class MainWindow
         foreach (var verb in new[] { "открой ", "запусти ", "включи " })
             if (words.StartsWith(verb, StringComparison.OrdinalIgnoreCase)) { words = words[verb.Length..].Trim(); break; }
 
-        if (_actions.TryGetValue(words, out var action))
-        {
-            ShowToast("\uE720", words);
-            action();
-            return;
-        }
-        await _toolsApps.EnsureLoadedAsync();
-        if (_toolsApps.Search(words, 1).FirstOrDefault() is { } app)
-        {
-            ShowToast("\uE720", app.Name);
-            AppIndex.Launch(app.Path);
-        }
-        else ShowToast("\uE720", Loc.F("Не понял: {0}", text));
+        ShowToast("\uE720", words);
+        var part = SileroTtsService.IslandPart(words);
+        if (part == "Pause") _media.PauseAllPlaying();
+        else RunQuick(part ?? words);
     }
 }
