@@ -110,11 +110,12 @@ public sealed class EqualizerApo
 	public Result Apply(IReadOnlyList<double> gains, bool bypass)
 	{
 		// The config line is written before the curve, so a denied config write leaves no curve
-		// file that nothing includes.
+		// file that nothing includes. The curve is written in place: the grant covers that file,
+		// not new ones beside it in the admin-only folder.
 		try
 		{
 			EnsureIncluded();
-			WriteAtomic(WidgetFile, Build(gains, bypass));
+			File.WriteAllText(WidgetFile, Build(gains, bypass), new UTF8Encoding(false));
 			return Result.Ok;
 		}
 		catch (UnauthorizedAccessException) { return Result.NoAccess; }

@@ -328,7 +328,8 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Writes the curve for Equalizer APO. Its folder is for administrators: the first
-    /// refusal asks once (UAC) for the right to the widget's file, then writes again.</summary>
+    /// refusal asks once a run (UAC) for the right to the widget's file, then writes again; a
+    /// refused or failed grant is not asked again.</summary>
     private async void ApplyEq()
     {
         MarkEq();
@@ -342,7 +343,6 @@ public sealed partial class MainWindow
         }
         _eqGranting = true;
         if (await Task.Run(_eq.GrantAccess)) result = _eq.Apply(_eqView.Gains, _s.EqBypass);
-        _eqGranting = false;
         if (result != EqualizerApo.Result.Ok) ShowToast("\uE783", Loc.T("Нет доступа к настройкам Equalizer APO"));
     }
 
