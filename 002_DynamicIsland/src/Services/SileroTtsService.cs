@@ -295,7 +295,8 @@ namespace DynamicIsland.Services
             File.Exists(PyExe) &&
             File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "torch", "__init__.py")) &&
             File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "torch", "package", "__init__.py")) &&
-            File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "numpy", "__init__.py"));
+            File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "numpy", "__init__.py")) &&
+            File.Exists(Path.Combine(PyDir, "Lib", "site-packages", "faster_whisper", "__init__.py"));
 
         public static bool IsInstalledLocally =>
             IsEnvironmentValid &&
@@ -425,6 +426,15 @@ namespace DynamicIsland.Services
             catch (OperationCanceledException) { throw; }
             catch (Exception ex) { Log.Write("silero tts: " + ex.Message); _isReady = false; return null; }
         }
+
+        /// <summary>The prompt's words that name a part of the island, by the island's name for it
+        /// ("Pause" is every player paused at once); null for any other words.</summary>
+        public static string? IslandPart(string words) => words.ToLowerInvariant() switch
+        {
+            "пауза" or "стоп" => "Pause",
+            "скриншот" => "Screenshot region",
+            _ => null
+        };
 
         public static async Task<string> TranscribePcm16Async(byte[] pcm16, string wakeWord = null, CancellationToken ct = default)
         {
@@ -574,7 +584,7 @@ namespace DynamicIsland.Services
                 // codes are not checked; success is judged later by IsEnvironmentValid.
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location torch --index-url https://download.pytorch.org/whl/cpu", RootDir, ct);
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location numpy", RootDir, ct);
-                // The server's speech-to-text; kept out of IsEnvironmentValid, so a failed install leaves speech working.
+                // The server's speech-to-text; IsEnvironmentValid looks for it too, so a failed install is tried again.
                 await RunHiddenAsync(PyExe, "-m pip install --no-cache-dir --no-warn-script-location faster-whisper", RootDir, ct);
             }
 
