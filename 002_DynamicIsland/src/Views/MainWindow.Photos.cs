@@ -209,6 +209,29 @@ public sealed partial class MainWindow
         _ => null
     };
 
+    /// <summary>A photo decoded at <paramref name="width"/>, upright: BitmapImage ignores the EXIF
+    /// orientation, and the faces are found on the upright picture.</summary>
+    private static BitmapSource UprightPhoto(string path, int width)
+    {
+        var bmp = new BitmapImage();
+        bmp.BeginInit();
+        bmp.UriSource = new Uri(path);
+        bmp.DecodePixelWidth = width;
+        bmp.CacheOption = BitmapCacheOption.OnLoad;
+        bmp.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+        try
+        {
+            using var file = File.OpenRead(path);
+            if (BitmapFrame.Create(file, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Metadata is BitmapMetadata meta
+                && meta.GetQuery("/app1/ifd/{ushort=274}") is ushort turn)
+                bmp.Rotation = turn switch { 3 or 4 => Rotation.Rotate180, 5 or 6 => Rotation.Rotate90, 7 or 8 => Rotation.Rotate270, _ => Rotation.Rotate0 };
+        }
+        catch { /* no orientation: as stored */ }
+        bmp.EndInit();
+        bmp.Freeze();
+        return bmp;
+    }
+
     private async void ShowPhoto()
     {
         var path = CurrentPhoto();
@@ -225,26 +248,7 @@ public sealed partial class MainWindow
         try
         {
             (image, taken) = await Task.Run(() =>
-            {
-                var bmp = new BitmapImage();
-                bmp.BeginInit();
-                bmp.UriSource = new Uri(path);
-                bmp.DecodePixelWidth = 1200;
-                bmp.CacheOption = BitmapCacheOption.OnLoad;
-                bmp.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
-                // BitmapImage ignores the EXIF orientation; the faces are found on the upright picture.
-                try
-                {
-                    using var file = File.OpenRead(path);
-                    if (BitmapFrame.Create(file, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Metadata is BitmapMetadata meta
-                        && meta.GetQuery("/app1/ifd/{ushort=274}") is ushort turn)
-                        bmp.Rotation = turn switch { 3 or 4 => Rotation.Rotate180, 5 or 6 => Rotation.Rotate90, 7 or 8 => Rotation.Rotate270, _ => Rotation.Rotate0 };
-                }
-                catch { /* no orientation: as stored */ }
-                bmp.EndInit();
-                bmp.Freeze();
-                return ((BitmapSource)bmp, _taken.TryGetValue(path, out var t) ? t : PhotoLibrary.TakenOn(path, out _));
-            });
+                (UprightPhoto(path, 1200), _taken.TryGetValue(path, out var t) ? t : PhotoLibrary.TakenOn(path, out _)));
         }
         catch (Exception ex) { Log.Write($"photos: {Path.GetFileName(path)}: {ex.Message}"); }
         // Another photo came up while this one loaded.
