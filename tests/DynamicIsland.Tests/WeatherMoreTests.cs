@@ -15,18 +15,18 @@ public class WeatherCacheTests
     """;
 
     [Fact]
-    public void A_saved_forecast_loads_back_by_its_place_name()
+    public void A_saved_forecast_loads_back_by_the_typed_city_name()
     {
-        var w = WeatherService.ParseOpenMeteo(Bare, "Тверь");
+        var w = WeatherService.ParseOpenMeteo(Bare, "Тверь") with { City = "Tver" };
         Assert.Empty(w.Minutely);
         Assert.Equal(TimeSpan.Zero, w.UtcOffset);
 
         WeatherService.Save(w);
-        var back = WeatherService.LoadSaved(" тверь ")!;
+        var back = WeatherService.LoadSaved(" tver ")!;
         Assert.Equal(("Тверь", 18.4, 2), (back.Place, back.Temp, back.Code));
         Assert.Equal(w.Hours, back.Hours);
         Assert.Equal(w.Hourly, back.Hourly);
-        Assert.Null(WeatherService.LoadSaved("Москва"));
+        Assert.Null(WeatherService.LoadSaved("Тверь"));
     }
 }
 

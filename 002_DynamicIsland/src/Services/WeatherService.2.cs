@@ -225,9 +225,9 @@ public sealed class WeatherService
         {
             if (!File.Exists(CacheFile)) return null;
             var w = JsonSerializer.Deserialize<WeatherData>(File.ReadAllText(CacheFile));
-            // Matches case-insensitively against the stored place name, which is the geocoder's
-            // name rather than necessarily the text the user typed.
-            return w != null && string.Equals(w.Place, city.Trim(), StringComparison.OrdinalIgnoreCase)
+            // Matches case-insensitively against the city the user typed, which the forecast was
+            // saved under; the geocoder's place name may differ from it.
+            return w != null && string.Equals(w.City, city.Trim(), StringComparison.OrdinalIgnoreCase)
                 ? w : null;
         }
         catch (Exception ex) { Log.Write("weather cache read: " + ex.Message); return null; }

@@ -71,7 +71,7 @@ public sealed partial class MainWindow
         _sceneFrame.Tick += (_, _) => { _scene.Step(_sceneClock.Elapsed.TotalSeconds); _sceneClock.Restart(); };
 
         StatusLine(40, AlarmLine);
-        MenuRows += menu => menu.Items.Add(Toggle(Loc.T("Погодные эффекты"), () => _s.WeatherEffects, on => { _s.WeatherEffects = on; UpdateHome(); }));
+        MenuRows += menu => menu.Items.Add(Toggle(Loc.T("Погодные эффекты"), () => _s.WeatherEffects, on => { _s.WeatherEffects = on; if (_weather is { } w) ShowWeather(w); UpdateHome(); }));
         PageShown += _ => UpdateHome();
         Opened += _ => { UpdateScene(); UpdateHome(); };
         IsVisibleChanged += (_, _) => { UpdateScene(); UpdateHome(); };
@@ -146,7 +146,8 @@ public sealed partial class MainWindow
             var w = await Task.Run<WeatherData?>(async () =>
             {
                 if (await _weatherSource.ResolveAsync(city) is not { } place) return null;
-                var got = await _weatherSource.GetAsync(place);
+                // Saved under the typed name, which the next start looks up.
+                var got = await _weatherSource.GetAsync(place) with { City = city };
                 WeatherService.Save(got);
                 return got;
             });
@@ -186,7 +187,7 @@ public sealed partial class MainWindow
             ? Loc.F("Источник: {0}", _weatherSource.Source)
             : Loc.F("Сохранено {0}", w.FetchedAt.ToString("d MMM", Loc.Culture) + " " + HomeTime(w.FetchedAt));
         _wxError.Visibility = Visibility.Collapsed;
-        _atmo.Show(WeatherAtmosphere.For(w.Code, w.IsDay));
+        _atmo.Show(_s.WeatherEffects ? WeatherAtmosphere.For(w.Code, w.IsDay) : WeatherAtmosphere.Kind.None);
     }
 
     private void WeatherError(string text)
@@ -424,7 +425,8 @@ public sealed partial class MainWindow
         _s.StickyNote = _note?.Created;
         _s.Save();
         if (!_noteBox.IsKeyboardFocused) _noteBox.Text = _note?.Text ?? "";
-        ShowNotePicker();
+        // After the press that left the box is handled: a picker button it lands on keeps its click.
+        Dispatcher.BeginInvoke(ShowNotePicker);
     }
 
     /// <summary>Keeps what is typed, then edits the picked note (null: a new one).</summary>
