@@ -41,14 +41,18 @@ public sealed partial class MainWindow
         foreach (var e in new FrameworkElement[] { _micDot, _camDot, _progressRing, _fpsText, _headset, _batteryText }) _pillRight.Children.Add(e);
 
         // The fan flies up from its toggle, so it sits at the foot of the open island, where the
-        // page above leaves it room; at the top of the screen the folded pill has none.
-        var names = _s.Actions.ToList();
-        var quick = new GooMenu(30, names.Select(n => (QuickGlyph(n), n)).ToList())
+        // page above leaves it room; at the top of the screen the folded pill has none. It carries
+        // the quick actions that name a part of the island, so it is filled once every part has
+        // registered its own; the other names are reached by name through RunQuick.
+        var fan = new Border { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
+        _open.Children.Add(fan);
+        Dispatcher.BeginInvoke(() =>
         {
-            Bounds = _shell, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0)
-        };
-        quick.Picked += i => RunQuick(names[i]);
-        _open.Children.Add(quick);
+            var names = _s.Actions.Where(_actions.ContainsKey).ToList();
+            var quick = new GooMenu(30, names.Select(n => (QuickGlyph(n), n)).ToList()) { Bounds = _shell };
+            quick.Picked += i => RunQuick(names[i]);
+            fan.Child = quick;
+        });
 
         _progressWatch.Finished += app => ShowToast("\uE73E", Loc.F("{0}: готово", ProgressWatcher.Friendly(app)));
         _toolsTick.Tick += (_, _) => ToolsTick();
