@@ -174,8 +174,7 @@ public sealed partial class MainWindow
         var item = new MenuItem { Header = header, Icon = icon, IsChecked = current };
         item.Click += (_, _) =>
         {
-            try { pick(); }
-            catch (Exception ex) { Log.Write("settings: " + ex.Message); ShowToast("\uE783", ex.Message); }
+            TryTool("settings", pick);
             _s.Save();
         };
         return item;

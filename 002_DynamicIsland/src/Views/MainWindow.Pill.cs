@@ -40,20 +40,6 @@ public sealed partial class MainWindow
         _progressRing.Visibility = Visibility.Collapsed;
         foreach (var e in new FrameworkElement[] { _micDot, _camDot, _progressRing, _fpsText, _headset, _batteryText }) _pillRight.Children.Add(e);
 
-        // The fan flies up from its toggle, so it sits at the foot of the open island, where the
-        // page above leaves it room; at the top of the screen the folded pill has none. It carries
-        // the quick actions that name a part of the island, so it is filled once every part has
-        // registered its own; the other names are reached by name through RunQuick.
-        var fan = new Border { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
-        _open.Children.Add(fan);
-        Dispatcher.BeginInvoke(() =>
-        {
-            var names = _s.Actions.Where(_actions.ContainsKey).ToList();
-            var quick = new GooMenu(30, names.Select(n => (QuickGlyph(n), n)).ToList()) { Bounds = _shell };
-            quick.Picked += i => RunQuick(names[i]);
-            fan.Child = quick;
-        });
-
         _progressWatch.Finished += app => ShowToast("\uE73E", Loc.F("{0}: готово", ProgressWatcher.Friendly(app)));
         _toolsTick.Tick += (_, _) => ToolsTick();
         _headsetTick.Tick += (_, _) => ReadHeadset();
@@ -73,11 +59,25 @@ public sealed partial class MainWindow
         if (job != null) _progressRing.Value = job.Percent / 100.0;
         ShowBattery();
         if (_s.GameStats) ReadFps();
-        else _fpsText.Visibility = Visibility.Collapsed;
         if (++_toolsTicks % 2 == 0) ReadPrivacy();
     }
 
     // ── quick actions ─────────────────────────────────────────────────────────
+
+    /// <summary>The fan of the quick actions that name a part of the island, so it is built once
+    /// every part has registered its own; the other names are reached by name through RunQuick.
+    /// It flies up from its toggle, so it sits under the page, at the foot of the open island,
+    /// where the page above leaves it room; at the top of the screen the folded pill has none.</summary>
+    private void BuildQuick()
+    {
+        var names = _s.Actions.Where(_actions.ContainsKey).ToList();
+        var quick = new GooMenu(30, names.Select(n => (QuickGlyph(n), n)).ToList())
+        {
+            Bounds = _shell, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0)
+        };
+        quick.Picked += i => RunQuick(names[i]);
+        _open.Children.Insert(_open.Children.IndexOf(_page) + 1, quick);
+    }
 
     private static string QuickGlyph(string name) => name.ToLowerInvariant() switch
     {

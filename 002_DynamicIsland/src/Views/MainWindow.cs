@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
         _s = Settings.Current;
         _relaunch = relaunch;
         Loc.Init(_s.Language);
-        Theme.Apply(_s.DarkTheme, _s.IslandColor, _s.GlassOpacity, _s.AccentColor);
+        ApplyTheme();
 
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
@@ -83,6 +83,7 @@ public sealed partial class MainWindow : Window
         BuildTools();
         BuildWidgets();
         BuildExtras();
+        BuildQuick();
         BuildTabs();
         BuildTray();
         Loc.TranslateTree(this);
@@ -248,7 +249,7 @@ public sealed partial class MainWindow : Window
 
     private void ShowMenu()
     {
-        var menu = new ContextMenu { Placement = PlacementMode.Bottom, PlacementTarget = _shell };
+        var menu = new ContextMenu();
         var tabs = new MenuItem { Header = Loc.T("Вкладки") };
         foreach (var (name, _, label, _) in _pages)
             tabs.Items.Add(Toggle(label, () => !_s.HiddenTabs.Contains(name), on =>
@@ -258,10 +259,9 @@ public sealed partial class MainWindow : Window
             }));
         menu.Items.Add(tabs);
         MenuRows?.Invoke(menu);
-        menu.Opened += (_, _) => { _menuOpen = true; MenuMorph.Open(menu, _s.Glass); };
-        menu.Closed += (_, _) => _menuOpen = false;
+        menu.Opened += (_, _) => MenuMorph.Open(menu, _s.Glass);
         Loc.TranslateTree(menu);
-        menu.IsOpen = true;
+        OpenToolMenu(menu, _shell);
     }
 
     /// <summary>Each part adds its own toggles to the settings menu.</summary>
@@ -275,8 +275,7 @@ public sealed partial class MainWindow : Window
         icon.Open = item.IsChecked;
         item.Click += (_, _) =>
         {
-            try { set(item.IsChecked); }
-            catch (Exception ex) { Log.Write("settings: " + ex.Message); ShowToast("\uE783", ex.Message); }
+            TryTool("settings", () => set(item.IsChecked));
             item.IsChecked = get();
             icon.Open = item.IsChecked;
             _s.Save();
