@@ -32,7 +32,6 @@ public sealed partial class MainWindow
     private readonly JellySlider _volume = new() { Width = 130, VerticalAlignment = VerticalAlignment.Center };
     private readonly Border _hairline = new() { Height = 2, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(1) };
     private readonly TextBlock _playGlyph = new() { FontSize = 16 };
-    private readonly TextBlock _repeatGlyph = new() { FontSize = 14 };
     private Button _repeat = null!, _player = null!;
 
     private MediaSnapshot? _now;
@@ -49,11 +48,10 @@ public sealed partial class MainWindow
         _body.Children.Insert(_body.Children.IndexOf(_pillRow) + 1, _karaoke);
         _body.Children.Insert(_body.Children.IndexOf(_karaoke) + 1, _hairline);
 
-        _playGlyph.FontFamily = _repeatGlyph.FontFamily = IconFont;
+        _playGlyph.FontFamily = IconFont;
         var play = new Button { Content = _playGlyph, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(2, 0, 2, 0), Style = Application.Current.TryFindResource("Pill") as Style };
         play.Click += (_, _) => _media.TogglePlayPause();
-        _repeat = new Button { Content = _repeatGlyph, ToolTip = Loc.T("Повтор"), Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(2, 0, 2, 0), Style = play.Style };
-        _repeat.Click += (_, _) => _media.CycleRepeat();
+        _repeat = IconButton("\uE8EE", Loc.T("Повтор"), () => _media.CycleRepeat());
         _player = TextButton(Loc.T("Плеер"), ShowPlayers);
         _player.Margin = new Thickness(6, 0, 6, 0);
         var controls = new StackPanel { Orientation = Orientation.Horizontal };
@@ -97,13 +95,13 @@ public sealed partial class MainWindow
         StatusLine(30, MusicLine);
         MenuRows += menu => menu.Items.Add(Toggle(Loc.T("Караоке в пилюле"), () => _s.Karaoke, on => _s.Karaoke = on));
         Ticked += MusicTick;
-        PageShown += _ => UpdateViz();
-        Opened += _ => { UpdateViz(); MusicTick(); };
+        PageShown += _ => { UpdateViz(); UpdateFrames(); };
+        Opened += _ => UpdateViz();
         IsVisibleChanged += (_, _) => { UpdateViz(); UpdateFrames(); };
         Stopping += () => { _legacyPoll.Stop(); StopViz(); _viz.Dispose(); };
         OnMedia();
         // Started at once, so a silent start follows the music too.
-        Dispatcher.BeginInvoke(async () => { await _media.InitAsync(); OnMedia(); });
+        Dispatcher.BeginInvoke(() => _media.InitAsync());
     }
 
     /// <summary>The pill's line while a song plays.</summary>
@@ -122,7 +120,6 @@ public sealed partial class MainWindow
             _artist.Text = "";
             _record.SetCover(null);
             _record.SetPlaying(false);
-            _record.SetProgress(0);
             _lyricsView.ShowMessage(Loc.T("Включите музыку в любом плеере"));
         }
         else
@@ -137,12 +134,11 @@ public sealed partial class MainWindow
         }
         _playGlyph.Text = n is { IsPlaying: true } ? "\uE769" : "\uE768";
         _repeat.Visibility = _media.CanRepeat ? Visibility.Visible : Visibility.Collapsed;
-        _repeatGlyph.Text = _media.Repeat == MediaPlaybackAutoRepeatMode.Track ? "\uE8ED" : "\uE8EE";
+        SetButtonGlyph(_repeat, _media.Repeat == MediaPlaybackAutoRepeatMode.Track ? "\uE8ED" : "\uE8EE");
         _repeat.Opacity = _media.Repeat is null or MediaPlaybackAutoRepeatMode.None ? .5 : 1;
         _player.Content = n?.SourceApp is { Length: > 0 } app ? app : Loc.T("Плеер");
         Refresh();
         UpdateViz();
-        UpdateFrames();
     }
 
     /// <summary>Once a second: the progress ring, the scrubber, the hairline, the karaoke line's
@@ -170,6 +166,7 @@ public sealed partial class MainWindow
             _volume.Visibility = found ? Visibility.Visible : Visibility.Collapsed;
             if (found) _volume.Value = volume;
         }
+        UpdateFrames();
     }
 
     private void SeekTo(TimeSpan to)
@@ -197,10 +194,11 @@ public sealed partial class MainWindow
         else _lyricsView.Show(found);
     }
 
-    /// <summary>Frames run only while a song plays and the island is up.</summary>
+    /// <summary>Frames run only while a song plays and the island is up, for the lyrics on the
+    /// music page or the karaoke line on the pill.</summary>
     private void UpdateFrames()
     {
-        bool need = IsVisible && _now is { IsPlaying: true };
+        bool need = IsVisible && _now is { IsPlaying: true } && (Showing("Music") || _karaoke.Visibility == Visibility.Visible);
         if (need == _framing) return;
         _framing = need;
         if (need) CompositionTarget.Rendering += MusicFrame;
@@ -248,7 +246,7 @@ public sealed partial class MainWindow
     /// <summary>The players with a media session; picking one pins the island to it.</summary>
     private void ShowPlayers()
     {
-        var menu = new ContextMenu { PlacementTarget = _player, Placement = PlacementMode.Bottom };
+        var menu = new ContextMenu();
         foreach (var (id, name, playing) in _media.Sessions())
         {
             var item = new MenuItem { Header = playing ? name + "  ▶" : name, IsChecked = id == _now?.AppId };
@@ -256,8 +254,6 @@ public sealed partial class MainWindow
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0) menu.Items.Add(new MenuItem { Header = Loc.T("Других плееров нет"), IsEnabled = false });
-        menu.Opened += (_, _) => _menuOpen = true;
-        menu.Closed += (_, _) => _menuOpen = false;
-        menu.IsOpen = true;
+        OpenToolMenu(menu, _player);
     }
 }
