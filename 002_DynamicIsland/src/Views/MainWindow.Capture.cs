@@ -26,11 +26,7 @@ public sealed partial class MainWindow
     {
         // Null (settings older than the toggle) counts as on.
         if (_s.CaptureHidden ?? true)
-        {
-            var handle = new WindowInteropHelper(this).Handle;
-            if (handle != 0) Native.SetWindowDisplayAffinity(handle, Native.WDA_EXCLUDEFROMCAPTURE);
-            else SourceInitialized += (_, _) => Native.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, Native.WDA_EXCLUDEFROMCAPTURE);
-        }
+            SourceInitialized += (_, _) => Native.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, Native.WDA_EXCLUDEFROMCAPTURE);
 
         var shots = new StackPanel { Orientation = Orientation.Horizontal };
         shots.Children.Add(TextButton(Loc.T("Снимок области"), Screenshot));

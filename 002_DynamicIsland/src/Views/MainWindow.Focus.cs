@@ -183,12 +183,15 @@ public sealed partial class MainWindow
         _startGlyph.Text = _timer.Running ? "\uE769" : "\uE768";
         foreach (Button b in _kinds.Children) b.Opacity = (TimerKind)b.Tag == _timer.Kind ? 1 : .5;
         _presets.Visibility = _timer.Kind == TimerKind.Timer ? Visibility.Visible : Visibility.Collapsed;
-        _pomodoros.Text = Loc.F("Помодоро сегодня: {0}", PomodoroCount.Today(_s.PomodoroCountedOn, _s.PomodoroDone, DateTime.Now));
+        _pomodoros.Text = PomodorosToday();
         _focusLine.Text = FocusMode.IsOn && FocusMode.Until is { } until
             ? Loc.F("до {0}", until.ToString(_s.Clock12 ? "h:mm" : "HH:mm", Loc.Culture))
             : Loc.T("выключен");
         _endFocus.IsEnabled = FocusMode.IsOn;
     }
+
+    /// <summary>Today's count, on the focus page and the Pomodoro widget.</summary>
+    private string PomodorosToday() => Loc.F("Помодоро сегодня: {0}", PomodoroCount.Today(_s.PomodoroCountedOn, _s.PomodoroDone, DateTime.Now));
 
     /// <summary>Installs or removes an agent's hooks; the box shows what is in the agent's config.</summary>
     private CheckBox HookToggle(string agent, Func<bool> installed, Action install, Action uninstall)

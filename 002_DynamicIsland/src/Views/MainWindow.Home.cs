@@ -260,8 +260,7 @@ public sealed partial class MainWindow
                 DockPanel.SetDock(open, Dock.Right);
                 row.Children.Add(open);
             }
-            var when = e.Start.ToString("ddd d MMM", Loc.Culture) + " " + (e.AllDay ? Loc.T("весь день") : HomeTime(e.Start));
-            row.Children.Add(new TextBlock { Text = when, Opacity = .65, Width = 150, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = AgendaWhen(e), Opacity = .65, Width = 150, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(new TextBlock
             {
                 Text = (e.IsReminder ? "• " : "") + e.Title,
@@ -473,6 +472,10 @@ public sealed partial class MainWindow
     }
 
     // ── small pieces ──────────────────────────────────────────────────────────
+
+    /// <summary>An agenda entry's day and time, on the home page and the calendar widget.</summary>
+    private string AgendaWhen(CalendarService.Event e) =>
+        e.Start.ToString("ddd d MMM", Loc.Culture) + " " + (e.AllDay ? Loc.T("весь день") : HomeTime(e.Start));
 
     private string HomeTime(DateTime t) => t.ToString(_s.Clock12 ? "h:mm tt" : "HH:mm", Loc.Culture).Trim();
 

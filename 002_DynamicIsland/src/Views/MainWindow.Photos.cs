@@ -25,7 +25,6 @@ public sealed partial class MainWindow
     private readonly StackPanel _vkRow = new() { Orientation = Orientation.Horizontal };
 
     private List<string> _photos = new();
-    private HashSet<string> _memories = new();
     private Dictionary<string, DateTime> _taken = new();
     private int _photoIndex;
     private bool _scanned;
@@ -52,8 +51,7 @@ public sealed partial class MainWindow
         };
 
         _photoFolder.Text = _s.PhotoFolder;
-        _photoFolder.LostKeyboardFocus += (_, _) => SetPhotoFolder(_photoFolder.Text.Trim());
-        _photoFolder.KeyDown += (_, e) => { if (e.Key == Key.Enter) SetPhotoFolder(_photoFolder.Text.Trim()); };
+        OnCommit(_photoFolder, SetPhotoFolder);
         _folderRow.Children.Add(_photoFolder);
         _folderRow.Children.Add(IconButton("\uE838", Loc.T("Выбрать папку"), PickPhotoFolder));
         _folderRow.Children.Add(PhotoCheck(Loc.T("С подпапками"), () => _s.PhotoSubfolders, v => _s.PhotoSubfolders = v));
@@ -64,7 +62,7 @@ public sealed partial class MainWindow
 
         _picture.SetResourceReference(Border.BackgroundProperty, "WellBg");
         var under = new DockPanel();
-        var next = IconButton("\uE893", Loc.T("Следующее фото"), () => StepPhoto(1));
+        var next = IconButton("\uE893", Loc.T("Следующее фото"), StepPhoto);
         DockPanel.SetDock(next, Dock.Right);
         under.Children.Add(next);
         under.Children.Add(_photoCaption);
@@ -76,7 +74,7 @@ public sealed partial class MainWindow
         page.Children.Add(_singleRow);
         page.Children.Add(_picture);
         page.Children.Add(under);
-        page.Children.Add(PhotoCheck(Loc.T("Фото на фоне острова"), () => _s.IslandPhoto, v => _s.IslandPhoto = v));
+        page.Children.Add(PhotoCheck(Loc.T("Фото на фоне острова"), () => _s.IslandPhoto, v => _s.IslandPhoto = v, rescan: false));
         page.Children.Add(Caption(Loc.T("Аккаунты")));
         page.Children.Add(_vkRow);
         _photoMode.HorizontalAlignment = HorizontalAlignment.Left;
@@ -84,18 +82,19 @@ public sealed partial class MainWindow
         ShowVkRow();
 
         _actions["Photos"] = OpenPhotos;
-        _slideshow.Tick += (_, _) => StepPhoto(1);
+        _slideshow.Tick += (_, _) => StepPhoto();
         PageShown += name => { if (name == "Photos") PhotosChanged(rescan: false); };
         Opened += open => { if (open && Showing("Photos")) PhotosChanged(rescan: false); };
         Stopping += () => _slideshow.Stop();
         PhotosChanged(rescan: false);
     }
 
-    private CheckBox PhotoCheck(string text, Func<bool> get, Action<bool> set)
+    /// <summary>A check box over a photo setting; a folder option reads the folder again.</summary>
+    private CheckBox PhotoCheck(string text, Func<bool> get, Action<bool> set, bool rescan = true)
     {
         var box = new CheckBox { Content = text, IsChecked = get(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
         box.SetResourceReference(ForegroundProperty, "Fg");
-        box.Click += (_, _) => { set(box.IsChecked == true); _s.Save(); PhotosChanged(rescan: true); };
+        box.Click += (_, _) => { set(box.IsChecked == true); _s.Save(); PhotosChanged(rescan); };
         return box;
     }
 
@@ -168,37 +167,34 @@ public sealed partial class MainWindow
         int id = ++_scanId;
         string folder = _s.PhotoFolder;
         bool sub = _s.PhotoSubfolders, shuffle = _s.PhotoShuffle;
-        _picture.Background = null;
         _picture.SetResourceReference(Border.BackgroundProperty, "WellBg");
         _photoCaption.Text = Loc.T("Ищу фото…");
         List<string> order;
-        HashSet<string> memories;
         Dictionary<string, DateTime> taken;
         try
         {
-            (order, memories, taken) = await Task.Run(() =>
+            (order, taken) = await Task.Run(() =>
             {
                 var files = PhotoLibrary.Scan(folder, sub);
                 var dates = files.ToDictionary(f => f, f => PhotoLibrary.TakenOn(f, out _));
                 var ago = PhotoLibrary.ThisDay(dates.Select(d => (d.Key, d.Value)), DateTime.Today);
                 var rest = PhotoLibrary.Order(files.Except(ago).ToList(), shuffle, Environment.TickCount);
-                return (ago.Concat(rest).ToList(), ago.ToHashSet(), dates);
+                return (ago.Concat(rest).ToList(), dates);
             });
         }
-        catch (Exception ex) { Log.Write("photos: scan: " + ex.Message); (order, memories, taken) = (new(), new(), new()); }
+        catch (Exception ex) { Log.Write("photos: scan: " + ex.Message); (order, taken) = (new(), new()); }
         // The folder or its options changed while this one was read.
         if (id != _scanId) return;
         _photos = order;
-        _memories = memories;
         _taken = taken;
         _photoIndex = 0;
         ShowPhoto();
     }
 
-    private void StepPhoto(int by)
+    private void StepPhoto()
     {
         if (_s.PhotoMode != "Folder" || _photos.Count == 0) return;
-        _photoIndex = (_photoIndex + by) % _photos.Count;
+        _photoIndex = (_photoIndex + 1) % _photos.Count;
         if (Showing("Photos") || _s.IslandPhoto) ShowPhoto();
     }
 
@@ -238,7 +234,6 @@ public sealed partial class MainWindow
         if (path is null || !_s.IslandPhoto) _shell.SetResourceReference(Border.BackgroundProperty, "IslandBg");
         if (path is null)
         {
-            _picture.Background = null;
             _picture.SetResourceReference(Border.BackgroundProperty, "WellBg");
             _photoCaption.Text = _s.PhotoMode == "Off" ? Loc.T("Фото выключены") : Loc.T("Фото не найдены");
             return;
@@ -259,7 +254,7 @@ public sealed partial class MainWindow
         _picture.Background = brush;
         if (_s.IslandPhoto) _shell.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
         var today = DateTime.Today;
-        _photoCaption.Text = _memories.Contains(path) || (_s.PhotoMode == "Single" && PhotoLibrary.ThisDay([(path, taken)], today).Count > 0)
+        _photoCaption.Text = PhotoLibrary.ThisDay([(path, taken)], today).Count > 0
             ? Loc.F("В этот день · {0}", PhotoLibrary.YearsAgo(taken, today))
             : taken == DateTime.MinValue ? Path.GetFileName(path) : taken.ToString("D", Loc.Culture);
 
