@@ -9,11 +9,10 @@ namespace DynamicIsland.Tests;
 /// <summary>The bridge as the hook script reaches it: real requests on loopback.</summary>
 public class ClaudeBridgeTests : IClassFixture<ClaudeBridgeTests.Running>
 {
-    public sealed class Running : IDisposable
+    public sealed class Running
     {
         public readonly ClaudeBridge Bridge = new();
         public Running() => Bridge.Start();
-        public void Dispose() { }
     }
 
     readonly ClaudeBridge _bridge;
@@ -144,9 +143,8 @@ public class ClaudePlanTests
 /// <summary>Hooks written into the agents' own configs, in the sandbox home.</summary>
 public class HookTests
 {
-    static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-    static string CodexConfig => Path.Combine(Home, ".codex", "config.toml");
-    static string ClaudeSettings => Path.Combine(Home, ".claude", "settings.json");
+    static string CodexConfig => Path.Combine(Sandbox.Home, ".codex", "config.toml");
+    static string ClaudeSettings => Path.Combine(Sandbox.Home, ".claude", "settings.json");
 
     [Fact]
     public void Codex_notify_goes_in_first_comes_out_cleanly_and_never_replaces_the_users_own()

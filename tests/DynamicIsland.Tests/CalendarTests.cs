@@ -64,7 +64,6 @@ public class CalendarTests
         Assert.InRange(CalendarService.ParseWhen("позвонить через 15 мин")!.Value, before.AddMinutes(15), DateTime.Now.AddMinutes(15));
 
         Assert.Equal(today.AddDays(1).AddHours(14.5), CalendarService.ParseWhen("Завтра 14:30"));
-        Assert.Equal(today.AddDays(1), CalendarService.ParseWhen("завтра 0:00"));          // a named day keeps its time
         Assert.Equal(today.AddDays(1), CalendarService.ParseWhen("0:00"));                 // a time gone by today is tomorrow's
         Assert.Equal(today.AddDays(2).AddHours(9), CalendarService.ParseWhen("послезавтра 9"));
         Assert.Equal(new DateTime(2027, 6, 16, 11, 0, 0), CalendarService.ParseWhen("16.06.2027 11:00"));

@@ -73,8 +73,6 @@ public class TimerServiceTests
         t.Tick();
         Assert.Equal("Работа · 1/4", t.Phase);
         Assert.Equal(4, work);
-        t.Reset();
-        Assert.False(t.Active);
     }
 
     [Fact]

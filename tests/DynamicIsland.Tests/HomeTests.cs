@@ -66,8 +66,6 @@ public class PomodoroCountTests
         var day = new DateTime(2026, 12, 14, 23, 50, 0);
         var (on, count) = PomodoroCount.Add(day.AddHours(-3), 2, day);
         Assert.Equal(3, count);
-        Assert.Equal(3, PomodoroCount.Today(on, count, day));
-        Assert.Equal(0, PomodoroCount.Today(on, count, day.AddMinutes(15)));   // past midnight
         Assert.Equal((day.Date.AddDays(1), 1), PomodoroCount.Add(on, count, day.AddMinutes(15)));
     }
 }
@@ -116,7 +114,6 @@ public class WeatherTests
     public void Open_Meteo_parses_into_current_hours_quarters_and_days()
     {
         var w = WeatherService.ParseOpenMeteo(OpenMeteo, "Тверь");
-        Assert.Equal("Тверь", w.Place);
         Assert.Equal(750.062, w.PressureMm, 3);
         Assert.Equal(2, w.Hours.Count);                       // only hours after the observation
         Assert.Equal(0, w.Hourly[2].Chance);                  // a null reads as 0

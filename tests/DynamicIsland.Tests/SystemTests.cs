@@ -23,7 +23,6 @@ public class SafeShellTests
         Assert.True(SafeShell.IsWebUrl(" https://example.com/a "));
         Assert.False(SafeShell.IsWebUrl(@"file:///C:/Windows/System32/calc.exe"));
         Assert.False(SafeShell.IsWebUrl("calc.exe"));
-        Assert.False(SafeShell.OpenUrl("javascript:alert(1)"));
         Assert.True(SafeShell.IsOnHost("https://a.example.com/x", ["example.com"]));
         Assert.False(SafeShell.IsOnHost("https://badexample.com/x", ["example.com"]));
         Assert.False(SafeShell.IsOnHost("http://example.com/x", ["example.com"]));

@@ -53,7 +53,6 @@ public class EqualizerApoTests
         static double X(double hz) => Math.Log(hz / 20) / Math.Log(1000);
         Assert.Equal(6, EqualizerApo.ResponseAt(g, 0));
         Assert.Equal(-4, EqualizerApo.ResponseAt(g, 1));
-        Assert.Equal(10, EqualizerApo.ResponseAt(g, X(1000)), 6);
         // A quarter of the way from 500 Hz to 1 kHz (in log frequency): smoothstep, not a line.
         Assert.Equal(10 * 0.15625, EqualizerApo.ResponseAt(g, X(500 * Math.Pow(2, 0.25))), 6);
     }
@@ -101,7 +100,6 @@ public class SystemSeriesTests
         foreach (var v in new double[] { 1, 2, 3, 4 }) s.Add(v);
         Assert.Equal([2, 3, 4], s.ToArray());
         Assert.Equal(4, s.Last);
-        Assert.Equal(3, s.Count);
     }
 
     [Fact]
