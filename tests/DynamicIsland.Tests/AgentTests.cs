@@ -136,6 +136,10 @@ public class ClaudePlanTests
         Assert.Equal([("Other", ClaudePlan.Status.Done)],
             plan.Apply(Hook("TaskUpdate", """{"taskId":"1","status":"completed"}"""), "b")!.Items.Select(i => (i.Text, i.Status)));
         Assert.Equal(ClaudePlan.Status.Running, plan.Apply(Hook("TaskUpdate", """{"taskId":"1"}"""), "a")!.Items[0].Status);
+        plan.Apply(Hook("TaskCreate", """{"subject":"Lint"}""", """{"id":"2"}"""), "b");
+        plan.Apply(Hook("TaskUpdate", """{"taskId":"1","status":"deleted"}"""), "b");
+        // Without an id in the answer, a new task takes the number after the highest.
+        Assert.Equal(["2", "3"], plan.Apply(Hook("TaskCreate", """{"subject":"Docs"}"""), "b")!.Items.Select(i => i.Key));
         Assert.Null(plan.Apply(Hook("Bash", """{"command":"ls"}"""), "a"));
     }
 }

@@ -56,8 +56,9 @@ public sealed partial class ClaudePlan
             case "TaskCreate":
             {
                 // The new id comes back in the tool's answer; tasks are numbered from 1 in order,
-                // so without one the next number is the id the agent will use.
-                var key = IdOf(root["tool_response"]) ?? (plan.Count + 1).ToString();
+                // so without one the number after the highest is the id the agent will use (a
+                // deleted task's number is not the count's).
+                var key = IdOf(root["tool_response"]) ?? (plan.Select(e => int.TryParse(e.Key, out var n) ? n : 0).DefaultIfEmpty().Max() + 1).ToString();
                 plan.RemoveAll(e => e.Key == key);
                 plan.Add(new Entry
                 {
