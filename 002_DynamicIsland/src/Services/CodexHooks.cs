@@ -46,7 +46,7 @@ public static class CodexHooks
         if (at is { } found)
         {
             // Codex takes one notify command; somebody else's is not ours to replace.
-            if (!string.Join("\n", lines.GetRange(found.Start, found.Count)).Contains(Marker))
+            if (!Ours(lines, found))
                 throw new InvalidOperationException(Loc.T("В config.toml Codex уже задана своя команда notify"));
             lines.RemoveRange(found.Start, found.Count);
         }
@@ -59,7 +59,7 @@ public static class CodexHooks
     {
         if (!File.Exists(ConfigPath)) return;
         var lines = Load();
-        if (Notify(lines) is not { } found || !string.Join("\n", lines.GetRange(found.Start, found.Count)).Contains(Marker)) return;
+        if (Notify(lines) is not { } found || !Ours(lines, found)) return;
         lines.RemoveRange(found.Start, found.Count);
         Save(lines);
     }
@@ -82,6 +82,9 @@ public static class CodexHooks
         }
         return null;
     }
+
+    static bool Ours(List<string> lines, (int Start, int Count) at) =>
+        string.Join("\n", lines.GetRange(at.Start, at.Count)).Contains(Marker);
 
     static List<string> Load() =>
         File.Exists(ConfigPath) ? File.ReadAllText(ConfigPath).Replace("\r\n", "\n").Split('\n').ToList() : [];
