@@ -15,16 +15,15 @@ public static class LegacyPlayers
     public sealed record Track(string Title, string Artist, string App, bool Playing);
 
     /// <summary>Process is the exe name without ".exe"; App is the display name, and a title that
-    /// starts with it without a separator is the idle window. ArtistFirst tells which side of
-    /// " - " the artist is on.</summary>
-    private sealed record Player(string Process, string App, bool ArtistFirst);
+    /// starts with it without a separator is the idle window.</summary>
+    private sealed record Player(string Process, string App);
 
     // MediaService names no player of its own here, so the table holds the music player the rest
     // of the app already knows by its exe name. The video players MediaService hides (VLC, MPC,
     // PotPlayer, mpv, KMPlayer) are left out on purpose: adopting them here would bring video back.
     private static readonly Player[] Players =
     [
-        new("Spotify", "Spotify", ArtistFirst: true),   // "Artist - Title"; "Spotify Premium" when paused
+        new("Spotify", "Spotify"),   // "Spotify Premium" when paused
     ];
 
     private const string Separator = " - ";
@@ -107,9 +106,7 @@ public static class LegacyPlayers
         var left = title[..i].Trim();
         var right = title[(i + Separator.Length)..].Trim();
         if (left.Length == 0 || right.Length == 0) return null;
-        return player.ArtistFirst
-            ? new Track(right, left, player.App, true)
-            : new Track(left, right, player.App, true);
+        return new Track(right, left, player.App, true);
     }
 
     // The bare name, or the name with a plan or version after it ("Spotify Premium").
