@@ -24,7 +24,8 @@ public sealed partial class MainWindow
     private readonly DispatcherTimer _notePause = new() { Interval = TimeSpan.FromSeconds(1.5) };
     private readonly Stopwatch _sceneClock = new();
     private readonly SeasonView _scene = new() { IsHitTestVisible = false };
-    private readonly WeatherAtmosphere _atmo = new() { ClipToBounds = true };
+    // Runs only while the card shows (the weather page, open) and the forecast has an effect.
+    private readonly WeatherAtmosphere _atmo = new() { ClipToBounds = true, Running = true };
 
     private readonly TextBlock _wxGlyph = new() { FontSize = 30, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock _wxTemp = new() { FontSize = 24, FontWeight = FontWeights.SemiBold };
@@ -71,7 +72,7 @@ public sealed partial class MainWindow
         _sceneFrame.Tick += (_, _) => { _scene.Step(_sceneClock.Elapsed.TotalSeconds); _sceneClock.Restart(); };
 
         StatusLine(40, AlarmLine);
-        MenuRows += menu => menu.Items.Add(Toggle(Loc.T("Погодные эффекты"), () => _s.WeatherEffects, on => { _s.WeatherEffects = on; if (_weather is { } w) ShowWeather(w); UpdateHome(); }));
+        MenuRows += menu => menu.Items.Add(Toggle(Loc.T("Погодные эффекты"), () => _s.WeatherEffects, on => { _s.WeatherEffects = on; if (_weather is { } w) ShowWeather(w); }));
         PageShown += _ => UpdateHome();
         Opened += _ => { UpdateScene(); UpdateHome(); };
         IsVisibleChanged += (_, _) => { UpdateScene(); UpdateHome(); };
@@ -82,7 +83,6 @@ public sealed partial class MainWindow
         {
             CommitNote(_noteBox.Text);
             _weatherPoll.Stop(); _calendarPoll.Stop(); _ringPoll.Stop(); _sceneFrame.Stop(); _notePause.Stop();
-            _atmo.Running = false;
         };
 
         // The last forecast shows at once; the fresh one follows.
@@ -196,13 +196,11 @@ public sealed partial class MainWindow
         _wxError.Visibility = Visibility.Visible;
     }
 
-    /// <summary>What only runs or changes while its page shows: the weather effects and the advice
-    /// line (it counts from now) on the weather page, the agenda on the home page.</summary>
+    /// <summary>What only changes while its page shows: the advice line (it counts from now) on
+    /// the weather page, the agenda on the home page.</summary>
     private void UpdateHome()
     {
-        bool weather = Showing("Weather");
-        _atmo.Running = weather && _s.WeatherEffects;
-        if (weather && _weather is { } w) _wxAdvice.Text = WeatherAdvice.Build(w, w.PlaceNow);
+        if (Showing("Weather") && _weather is { } w) _wxAdvice.Text = WeatherAdvice.Build(w, w.PlaceNow);
         if (Showing("Home")) ShowAgenda();
     }
 
