@@ -185,7 +185,7 @@ public sealed partial class MainWindow
         _presets.Visibility = _timer.Kind == TimerKind.Timer ? Visibility.Visible : Visibility.Collapsed;
         _pomodoros.Text = PomodorosToday();
         _focusLine.Text = FocusMode.IsOn && FocusMode.Until is { } until
-            ? Loc.F("до {0}", until.ToString(_s.Clock12 ? "h:mm" : "HH:mm", Loc.Culture))
+            ? Loc.F("до {0}", Clock(until))
             : Loc.T("выключен");
         _endFocus.IsEnabled = FocusMode.IsOn;
     }

@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
         if (_s.Sounds) System.Media.SystemSounds.Exclamation.Play();
     }
 
-    private string Clock() => DateTime.Now.ToString(_s.Clock12 ? "h:mm" : "HH:mm", Loc.Culture);
+    private string Clock(DateTime? at = null) => (at ?? DateTime.Now).ToString(_s.Clock12 ? "h:mm" : "HH:mm", Loc.Culture);
 
     // ── tray ──────────────────────────────────────────────────────────────────
 
