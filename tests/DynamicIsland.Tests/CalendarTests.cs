@@ -34,12 +34,15 @@ public class CalendarTests
             "SUMMARY:Неделя\r\nDTSTART:20261202T100000\r\nRRULE:FREQ=WEEKLY;BYDAY=MO,WE;COUNT=4\r\nEXDATE:20261209T100000",
             // Every other day from 28 November: the two before the window use up the count.
             "SUMMARY:Через день\r\nDTSTART:20261128T080000\r\nRRULE:FREQ=DAILY;INTERVAL=2;COUNT=3",
-            "SUMMARY:До пятого\r\nDTSTART:20261203T090000\r\nRRULE:FREQ=DAILY;UNTIL=20261205T235959"), From, To);
+            "SUMMARY:До пятого\r\nDTSTART:20261203T090000\r\nRRULE:FREQ=DAILY;UNTIL=20261205T235959",
+            // The 31st of each month: February's 28th does not move the months after it.
+            "SUMMARY:Месяц\r\nDTSTART:20260131T090000\r\nRRULE:FREQ=MONTHLY"), From, To);
 
         DateTime[] Of(string title) => events.Where(e => e.Title == title).Select(e => e.Start).ToArray();
         Assert.Equal([new(2026, 12, 2, 10, 0, 0), new(2026, 12, 7, 10, 0, 0), new(2026, 12, 14, 10, 0, 0)], Of("Неделя"));
         Assert.Equal([new DateTime(2026, 12, 2, 8, 0, 0)], Of("Через день"));
         Assert.Equal(3, Of("До пятого").Length);
+        Assert.Equal([new DateTime(2026, 12, 31, 9, 0, 0)], Of("Месяц"));
     }
 
     [Fact]

@@ -139,6 +139,7 @@ public class LyricsTests
         Assert.Equal(("Artist", "Song"), LyricsService.Clean("Channel - Topic", "Artist - Song (Official Video) [feat. X]"));
         Assert.Equal(("Band", "Song"), LyricsService.Clean("Band", "Song - 2011 Remaster"));
         Assert.Equal(("Band", "Half-Life"), LyricsService.Clean("Band", "Half-Life | Music Service"));
+        Assert.Equal(("Artist", "Olive Tree"), LyricsService.Clean("", "Artist - Olive Tree"));   // "live" is inside a word
     }
 }
 

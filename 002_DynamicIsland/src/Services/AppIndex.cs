@@ -15,6 +15,7 @@ public sealed class AppIndex
     public sealed record App(string Name, string Path);
 
     private Task _loading;
+    private readonly object _loadingLock = new();
     private List<App> _apps = new();
     private readonly Dictionary<string, ImageSource> _icons = new();
 
@@ -22,7 +23,7 @@ public sealed class AppIndex
     /// The first call starts loading once and every later call gets the same task, so concurrent
     /// callers never trigger a second scan.
     /// </summary>
-    public Task EnsureLoadedAsync() => _loading ??= Task.Run(Load);
+    public Task EnsureLoadedAsync() { lock (_loadingLock) return _loading ??= Task.Run(Load); }
 
     private void Load()
     {
@@ -36,10 +37,11 @@ public sealed class AppIndex
                      Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)
                  })
         {
-            // A missing or unreadable folder only skips that folder; the others are still scanned.
+            // A missing folder only skips that folder, and an unreadable subfolder only itself; the
+            // others are still scanned.
             try
             {
-                foreach (var file in Directory.EnumerateFiles(dir, "*.lnk", SearchOption.AllDirectories))
+                foreach (var file in Directory.EnumerateFiles(dir, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
                 {
                     var name = Path.GetFileNameWithoutExtension(file);
                     if (name.Contains("uninstall", StringComparison.OrdinalIgnoreCase) ||
@@ -51,8 +53,9 @@ public sealed class AppIndex
         }
         AddStoreApps(found);
         // The list is replaced in one assignment, so readers see either the empty list or the
-        // complete sorted one.
-        _apps = found.Values.OrderBy(a => a.Name).ToList();
+        // complete sorted one. The lock keeps a Store enumeration still running past the join
+        // from adding entries while the dictionary is read.
+        lock (found) _apps = found.Values.OrderBy(a => a.Name).ToList();
     }
 
     private static void AddStoreApps(Dictionary<string, App> found)

@@ -99,8 +99,9 @@ public sealed partial class AudioService
             }
             catch
             {
-                // The device reference is dropped without being disposed. The next Device read
-                // re-resolves it immediately, since a null _device skips the five-second wait.
+                // The device is disposed and dropped. The next Device read re-resolves it
+                // immediately, since a null _device skips the five-second wait.
+                try { _device?.Dispose(); } catch { }
                 _device = null; // force re-resolve on the next poll only
                 _meter = null;
                 return _peak = 0;
@@ -524,11 +525,15 @@ public sealed partial class AudioService
             string? defId = null;
             // The default is looked up separately so each entry can be flagged. If that lookup
             // fails, no entry is marked default.
-            try { defId = _enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)?.ID; } catch { }
+            // Each device object is disposed once its id and name are read.
+            try { using var def = _enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia); defId = def?.ID; } catch { }
             foreach (var d in _enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
             {
-                try { list.Add(new OutputDeviceInfo(d.ID, d.FriendlyName, d.ID == defId)); }
-                catch { }
+                using (d)
+                {
+                    try { list.Add(new OutputDeviceInfo(d.ID, d.FriendlyName, d.ID == defId)); }
+                    catch { }
+                }
             }
         }
         catch (Exception ex) { Log.Write("audio devices: " + ex.Message); }
@@ -550,6 +555,7 @@ public sealed partial class AudioService
             cfg.SetDefaultEndpoint(deviceId, ERole.eMultimedia);
             cfg.SetDefaultEndpoint(deviceId, ERole.eCommunications);
             // The bound device just changed; rebind the level meter too.
+            try { _device?.Dispose(); } catch { }
             _device = null;
             _meter = null;
             _foundFor = "";

@@ -52,9 +52,10 @@ namespace DynamicIsland.Services
         public void Start()
         {
             if (_rec != null) return;
+            NAudio.Wave.WasapiRecorder? rec = null;
             try
             {
-                var rec = new NAudio.Wave.WasapiRecorderBuilder()
+                rec = new NAudio.Wave.WasapiRecorderBuilder()
                     .WithLoopbackCapture()
                     .Build();
                 var wf = rec.WaveFormat;
@@ -80,7 +81,8 @@ namespace DynamicIsland.Services
                 rec.StartRecording();
                 _rec = rec;
             }
-            catch (Exception ex) { Log.Write("visualiser: " + ex.Message); FailedAt = DateTime.Now; _rec = null; }
+            // A recorder built but not started is disposed here, so a retry does not leave it behind.
+            catch (Exception ex) { try { rec?.Dispose(); } catch { } Log.Write("visualiser: " + ex.Message); FailedAt = DateTime.Now; _rec = null; }
         }
 
         public void Stop()

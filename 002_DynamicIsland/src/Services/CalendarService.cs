@@ -129,8 +129,8 @@ public sealed partial class CalendarService
         var tm = Regex.Match(s, @"(\d{1,2})[:.](\d{2})");
         // The empty second group leaves the minutes empty, so a bare "14" means 14:00.
         if (!tm.Success) tm = Regex.Match(s, @"\b(\d{1,2})\b()");
-        // A date with no time defaults to 09:00; text with neither date nor time yields null.
-        if (!tm.Success) return !datem.Success ? null : date.AddHours(9);
+        // A day word or a date with no time defaults to 09:00; text with neither yields null.
+        if (!tm.Success) return !datem.Success && date == now.Date ? null : date.AddHours(9);
 
         int h = int.Parse(tm.Groups[1].Value), mi = tm.Groups[2].Length > 0 ? int.Parse(tm.Groups[2].Value) : 0;
         if (h > 23 || mi > 59) return null;
@@ -195,11 +195,11 @@ public sealed partial class CalendarService
         var byday = r.TryGetValue("BYDAY", out var bd) ? bd.Split(',').Select(d => d[^2..]).Select(DayOf).Where(d => d != null).Select(d => d!.Value).ToList()
                     : new List<DayOfWeek>();
 
-        int produced = 0;
-        // Stops at the window end, at UNTIL, at COUNT, or after 2000 occurrences, so a daily rule
-        // starting decades back cannot loop without bound. Occurrences before the window still
-        // count toward COUNT.
-        for (var cursor = start; cursor <= to && cursor <= until && (count == 0 || produced < count) && produced < 2000;)
+        int produced = 0, shown = 0;
+        // Stops at the window end, at UNTIL, at COUNT, or after 2000 occurrences in the window.
+        // Occurrences before the window still count toward COUNT, but not toward that cap, so a
+        // daily rule starting years back still reaches the window.
+        for (var cursor = start; cursor <= to && cursor <= until && (count == 0 || produced < count) && shown < 2000;)
         {
             if (freq == "WEEKLY" && byday.Count > 0)
             {
@@ -215,7 +215,7 @@ public sealed partial class CalendarService
                     if (t < start || t > until) continue;
                     if (count > 0 && produced >= count) break;
                     produced++;
-                    if (t >= from && t <= to && !exdates.Contains(t)) output.Add(new Event(title, t, allDay, false, link));
+                    if (t >= from && t <= to && !exdates.Contains(t)) { output.Add(new Event(title, t, allDay, false, link)); shown++; }
                 }
                 // Jumps from the week's Monday by INTERVAL weeks and keeps DTSTART's time of day,
                 // so with INTERVAL=2 a Wednesday start next visits the Monday two weeks later.
@@ -226,15 +226,16 @@ public sealed partial class CalendarService
             // No upper check here because the loop condition already keeps cursor at or below the
             // window end. EXDATE matching needs an exact DateTime, so an exception date in another
             // form or time zone never matches.
-            if (cursor >= from && !exdates.Contains(cursor)) output.Add(new Event(title, cursor, allDay, false, link));
+            if (cursor >= from && !exdates.Contains(cursor)) { output.Add(new Event(title, cursor, allDay, false, link)); shown++; }
             // An unknown or missing FREQ yields MaxValue, which ends the loop after the first
-            // occurrence.
+            // occurrence. Months and years are counted from DTSTART, so a day cut short in a short
+            // month (the 31st to 28 February) does not carry over to the months after it.
             cursor = freq switch
             {
                 "DAILY" => cursor.AddDays(interval),
                 "WEEKLY" => cursor.AddDays(7 * interval),
-                "MONTHLY" => cursor.AddMonths(interval),
-                "YEARLY" => cursor.AddYears(interval),
+                "MONTHLY" => start.AddMonths(interval * produced),
+                "YEARLY" => start.AddYears(interval * produced),
                 _ => DateTime.MaxValue
             };
         }

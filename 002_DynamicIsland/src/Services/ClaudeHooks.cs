@@ -149,7 +149,9 @@ public static class ClaudeHooks
         // The backup is taken only once, so it keeps the state from before the first save.
         if (File.Exists(SettingsPath) && !File.Exists(backup)) File.Copy(SettingsPath, backup);
         // Comments and trailing commas from the original are skipped on load and do not survive
-        // this write.
-        File.WriteAllText(SettingsPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        // this write. Letters outside ASCII, as in a Cyrillic user name, are written as they are,
+        // so PointsHere finds the script path in the text.
+        File.WriteAllText(SettingsPath, root.ToJsonString(new JsonSerializerOptions
+            { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
 }

@@ -199,7 +199,8 @@ public static class ControlCenter
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             }
             .Where(Directory.Exists)
-            .SelectMany(r => { try { return Directory.EnumerateFiles(r, "*.lnk", SearchOption.AllDirectories); } catch { return Array.Empty<string>(); } })
+            // An unreadable subfolder is skipped by the walk itself, so the rest of its root is kept.
+            .SelectMany(r => { try { return Directory.EnumerateFiles(r, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }); } catch { return Array.Empty<string>(); } })
             .ToList();
             // VpnApps order is the priority, so "AmneziaVPN" is tried before its shorter prefix
             // "Amnezia".

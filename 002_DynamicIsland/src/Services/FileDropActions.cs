@@ -19,6 +19,8 @@ public static class FileDropActions
 	/// This is the IID that GetForWindow is asked to return.
 	/// </summary>
 	private static readonly Guid DtmIid = new(0xa5caee9b, 0x8708, 0x49d1, 0x8d, 0x36, 0x67, 0xd2, 0x5a, 0x8d, 0xa0, 0x0c); // IDataTransferManager
+	/// <summary>The last share's request handler, taken off before the next share adds its own.</summary>
+	private static Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>? _onRequest;
 	public static bool IsImage(string path) => ImageExt.Contains(Path.GetExtension(path).ToLowerInvariant());
 
 	// ---------------------------------------------------------- copy / zip
@@ -137,7 +139,9 @@ public static class FileDropActions
 		var iid = DtmIid;
 		var mgr = MarshalInterface<DataTransferManager>.FromAbi(dtm.GetForWindow(hwnd, ref iid));
 
-		mgr.DataRequested += async (_, args) =>
+		// Only this share's files answer the request, not those of an earlier share.
+		if (_onRequest != null) mgr.DataRequested -= _onRequest;
+		mgr.DataRequested += _onRequest = async (_, args) =>
 		{
 			// The deferral keeps the request open across the awaits. The finally block completes
 			// it even when a path cannot be resolved.

@@ -234,13 +234,15 @@ public static class HeadsetBattery
         fs.Write(msg, 0, msg.Length);
         fs.Flush();
 
-        // The 700 ms deadline covers all reads together, not each one.
+        // The 700 ms deadline covers all reads together, not each one. A read still pending at the
+        // deadline is cancelled, so it cannot take the reply to a later request.
         var deadline = DateTime.Now.AddMilliseconds(700);
+        using var cancel = new CancellationTokenSource();
         var buf = new byte[20];
         while (DateTime.Now < deadline)
         {
-            var t = fs.ReadAsync(buf, 0, buf.Length);
-            if (!t.Wait(deadline - DateTime.Now)) return null;
+            var t = fs.ReadAsync(buf, 0, buf.Length, cancel.Token);
+            if (!t.Wait(deadline - DateTime.Now)) { cancel.Cancel(); return null; }
             // Reads shorter than 7 bytes are ignored.
             if (t.Result < 7) continue;
             // Only 0x10 or 0x11 reports from this device index count, and traffic from other

@@ -121,11 +121,17 @@ public static class Loc
             {
                 // a TextBlock with a single run is translated through its Text
                 case TextBlock tb:
-                    // A TextBlock with several inlines is left alone here, because setting Text
-                    // would replace its runs and lose their formatting; those runs are translated
-                    // below.
-                    if (tb.Inlines.Count <= 1 && HasCyrillic(tb.Text))
+                    // A TextBlock with several inlines, or with one hyperlink or bold span, is left
+                    // alone here, because setting Text would replace its inlines and lose their
+                    // formatting and clicks; those runs are translated below.
+                    if (tb.Inlines.Count <= 1 && tb.Inlines.FirstInline is Run && HasCyrillic(tb.Text))
                         tb.Text = T(tb.Text);
+                    break;
+                // the runs inside a hyperlink, bold or other span
+                case Span span:
+                    foreach (var run in span.Inlines.OfType<Run>())
+                        if (HasCyrillic(run.Text))
+                            run.Text = T(run.Text);
                     break;
                 case ContentControl cc when cc.Content is string cs && HasCyrillic(cs):
                     cc.Content = T(cs);
@@ -134,6 +140,9 @@ public static class Loc
                     hic.Header = T(hs);
                     break;
             }
+            // A group box, tab or expander has a header beside its content.
+            if (d is HeaderedContentControl hcc && hcc.Header is string hh && HasCyrillic(hh))
+                hcc.Header = T(hh);
 
             // ContextMenu / ToolTip live OUTSIDE the logical children walk:
             // the context menu is walked on its own, a string tooltip and

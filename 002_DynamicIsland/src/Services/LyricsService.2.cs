@@ -348,9 +348,10 @@ public sealed partial class LyricsService
     private static partial Regex Featuring();
     /// <summary>
     /// [^-]* cannot cross a hyphen, so only the last dash part is removed. Example: "Song - 2011
-    /// Remaster" becomes "Song".
+    /// Remaster" becomes "Song". The keyword must be a whole word ("Remastered" and "Remix" count),
+    /// so "Artist - Olive Tree" keeps its song.
     /// </summary>
-    [GeneratedRegex(@"\s+-\s+[^-]*(remaster|live|version|edit|mix|mono|stereo|acoustic|demo)[^-]*$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\s+-\s+[^-]*\b(remaster\w*|live|version|edit|\w*mix|mono|stereo|acoustic|demo)\b[^-]*$", RegexOptions.IgnoreCase)]
     private static partial Regex VersionSuffix();
     [GeneratedRegex(@"\s+(?:feat\.?|ft\.?|featuring|x|&)\s+|,\s*", RegexOptions.IgnoreCase)]
     private static partial Regex MainArtistSplit();

@@ -127,6 +127,8 @@ public static class MagCapture
         _failed = false;
         _works = -1;
         _lastProblem = "";
+        // The good pictures are counted again, so the new pending file is removed like the first.
+        _goodGrabs = 0;
     }
 
     /// <summary>The size of the last picture the magnifier delivered.</summary>
@@ -295,8 +297,8 @@ public static class MagCapture
             // region.
             if (!_got || _full is null) { Fail("this Windows gives no picture"); return null; }
             _works = 1;
-            // Only the twentieth good picture removes the pending file; later ones never touch it
-            // again, and a failure before that leaves it in place.
+            // Only the twentieth good picture since the start or TryAgain removes the pending file;
+            // later ones never touch it again, and a failure before that leaves it in place.
             if (++_goodGrabs == GoodGrabsToTrust) MarkClean();
             if (buffer is null || buffer.Length != w * h * 4) buffer = new byte[w * h * 4];
             // Each of the result's pixels averages the block of picture pixels it covers.

@@ -304,7 +304,8 @@ public sealed class MediaService
         try
         {
             var t = s.GetTimelineProperties();
-            _position = t.Position;
+            // Counted from StartTime, like the duration and a seek.
+            _position = t.Position - t.StartTime;
             // Duration is the span from StartTime to EndTime, not EndTime alone. With start 5 s
             // and end 185 s it is 180 s.
             _duration = t.EndTime - t.StartTime;

@@ -26,6 +26,7 @@ namespace DynamicIsland.Services
         private static readonly string CacheDir = Path.Combine(RootDir, "cache");
 
         private static Process _serverProc;
+        private static Task<string> _serverErr;
         private static volatile bool _isReady;
         private static volatile bool _starting;
         private static long _lastStartAttemptTick;
@@ -84,6 +85,10 @@ namespace DynamicIsland.Services
                 except Exception:
                     whisper_model = None
                     return None
+
+            def preload_whisper():
+                with whisper_lock:
+                    ensure_whisper_loaded()
 
             def whisper_idle_reaper():
                 global whisper_model
@@ -285,7 +290,7 @@ namespace DynamicIsland.Services
                 except Exception: pass
                 trim_working_set()
                 threading.Thread(target=whisper_idle_reaper, daemon=True).start()
-                threading.Thread(target=ensure_whisper_loaded, daemon=True).start()
+                threading.Thread(target=preload_whisper, daemon=True).start()
                 ThreadingHTTPServer(("127.0.0.1", PORT), Handler).serve_forever()
             """;
 
@@ -423,7 +428,9 @@ namespace DynamicIsland.Services
                 }
                 return bytes;
             }
-            catch (OperationCanceledException) { throw; }
+            // Only the caller's own cancellation goes on as one; the client's timeout is a failure
+            // like any other.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex) { Log.Write("silero tts: " + ex.Message); _isReady = false; return null; }
         }
 
@@ -517,7 +524,15 @@ namespace DynamicIsland.Services
                 // The environment variables must agree with Port and Speaker here, because the
                 // script reads its port and default voice only from them.
                 psi.Environment["SILERO_SPEAKER"] = Speaker;
-                _serverProc = Process.Start(psi);
+                // A server still loading from an earlier start is waited for again, not started a
+                // second time beside it.
+                if (_serverProc is not { HasExited: false })
+                {
+                    _serverProc = Process.Start(psi);
+                    // Stderr is drained from the start, so a server that writes a lot while running
+                    // never stalls on a full pipe.
+                    _serverErr = _serverProc?.StandardError.ReadToEndAsync();
+                }
 
                 // Up to 80 polls of 150 ms plus up to 250 ms per probe, so roughly 12 to 32
                 // seconds for the model to load and warm up before giving up quietly.
@@ -533,9 +548,7 @@ namespace DynamicIsland.Services
                     if (_serverProc != null && _serverProc.HasExited)
                     {
                         string err = "";
-                        // Stderr is redirected but read only after exit; a server that writes more
-                        // than the pipe buffer while running could stall on that write.
-                        try { err = await _serverProc.StandardError.ReadToEndAsync(ct); } catch { }
+                        try { err = await _serverErr; } catch { }
                         Log.Write($"silero server exited ({_serverProc.ExitCode}): {err.Trim()}");
                         return;
                     }

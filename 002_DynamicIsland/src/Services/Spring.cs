@@ -59,8 +59,8 @@ public sealed class SpringEase : EasingFunctionBase
     }
 
     /// <summary>
-    /// Freezable clones need a fresh instance of this type; DampingRatio is a plain property and is
-    /// not copied by this.
+    /// Freezable clones need a fresh instance of this type; DampingRatio is a plain property, which
+    /// the clone copying only dependency properties would lose, so it is handed over here.
     /// </summary>
-    protected override Freezable CreateInstanceCore() => new SpringEase();
+    protected override Freezable CreateInstanceCore() => new SpringEase { DampingRatio = DampingRatio };
 }

@@ -315,10 +315,13 @@ public sealed class WeatherService
 
     /// <summary>
     /// Compares only time of day, so the result does not depend on which date rise, set and t
-    /// carry.
+    /// carry. A place far from the user's zone can set before it rises on the user's clock, and
+    /// its day then runs over midnight; polar night (rise equal to set) has no day at all.
     /// </summary>
     private static bool IsDayAt(DateTime t, DateTime rise, DateTime set) =>
-        t.TimeOfDay >= rise.TimeOfDay && t.TimeOfDay < set.TimeOfDay || rise == set;
+        rise.TimeOfDay <= set.TimeOfDay
+            ? t.TimeOfDay >= rise.TimeOfDay && t.TimeOfDay < set.TimeOfDay
+            : t.TimeOfDay >= rise.TimeOfDay || t.TimeOfDay < set.TimeOfDay;
 
     private static int SymbolToWmo(string symbol)
     {

@@ -263,6 +263,13 @@ public sealed class GooMenu : FrameworkElement
         }
     }
 
+    /// Entering repaints, so the closed toggle shows its hover fill.
+    protected override void OnMouseEnter(MouseEventArgs e)
+    {
+        base.OnMouseEnter(e);
+        Start();
+    }
+
     protected override void OnMouseLeave(MouseEventArgs e)
     {
         base.OnMouseLeave(e);

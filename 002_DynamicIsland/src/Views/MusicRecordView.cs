@@ -76,7 +76,9 @@ public sealed class MusicRecordView : Grid
             _spin.BeginAnimation(RotateTransform.AngleProperty, null);
             _spin.Angle = 0;
             // SetCover(null) shows the note placeholder and the dark gradient, because the mode
-            // flag is already set above.
+            // flag is already set above. The background is cleared first, or SetCover would take
+            // the constructor's accent gradient as nothing changed and skip.
+            _disc.Background = null;
             SetCover(null);
         }
     }
@@ -122,7 +124,7 @@ public sealed class MusicRecordView : Grid
     /// to the theme's <c>Fg</c> at low opacity so the track reads faint
     /// regardless of theme.
     /// </summary>
-    public Brush? TrackBrush { set => _ring.Track = value; }
+    public Brush? TrackBrush { set { _ring.Track = value; _ring.InvalidateVisual(); } }
 
     /// <summary>
     /// Colour of the played portion of the progress arc. The ring
@@ -130,7 +132,7 @@ public sealed class MusicRecordView : Grid
     /// brush; the unplayed rest uses <see cref="TrackBrush"/>. Defaults
     /// to the theme's <c>Accent</c>.
     /// </summary>
-    public Brush? ProgressBrush { set => _ring.Fill = value; }
+    public Brush? ProgressBrush { set { _ring.Fill = value; _ring.InvalidateVisual(); } }
 
     /// <summary>
     /// Whether the round play/pause pad in the middle of the disc is shown.

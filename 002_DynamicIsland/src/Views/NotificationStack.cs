@@ -186,9 +186,9 @@ public sealed class NotificationStack : StackPanel
         Visibility = Visibility.Collapsed;
 
         MouseEnter += (_, _) => { _hovered = true; Relayout(); };
-        // While a card is being dragged, leaving the panel must not collapse the stack under the
-        // pointer.
-        MouseLeave += (_, _) => { if (_drag != null) return; _hovered = false; Relayout(); };
+        // While a card is swiped sideways, leaving the panel must not collapse the stack under the
+        // pointer. A press or vertical move holds no capture, so it ends when the pointer leaves.
+        MouseLeave += (_, _) => { if (_drag is { Axis: 'x' }) return; _drag = null; _hovered = false; Relayout(); };
     }
 
     // MARK: данные
@@ -688,8 +688,9 @@ public sealed class NotificationStack : StackPanel
         // A vertical move, or an end with no button event, is neither a click nor a swipe.
         if (d.Axis == 'y' || e == null) return;
 
-        // Clicking the collapsed stack pins it open instead of running the card's action.
-        if (!Expanded) { _pinned = true; Relayout(); return; }
+        // Clicking the collapsed stack pins it open instead of running the card's action. A single
+        // card is no stack, so its click runs the action.
+        if (!Expanded && Count > 1) { _pinned = true; Relayout(); return; }
         if (_swallowClick) return;
 
         Dismiss(c, 1, 0);

@@ -57,7 +57,9 @@ public sealed class RollingLine : Grid
                 _old.Opacity = 0;
                 _cur.Opacity = 1;
                 _curMove.Y = 0;
+                // The speed goes too, so frames still running from a roll leave the line at rest.
                 _x = 1;
+                _v = 0;
                 return;
             }
 

@@ -67,8 +67,12 @@ public partial class ScreenshotEditor : Window
         }
     }
 
-    /// <summary>Толщина штриха в единицах экрана → пиксели картинки.</summary>
-    private double PixelsPerScreenUnit => _image.PixelWidth / Math.Max(1, CanvasHost.Width);
+    /// <summary>Толщина штриха в единицах экрана → пиксели картинки. The Viewbox shows the picture at
+    /// the largest uniform size within both the host and its own maximum, so a small capture is
+    /// narrower than the host widened for the toolbar.</summary>
+    private double PixelsPerScreenUnit => _image.PixelWidth / Math.Max(1, Math.Min(
+        Math.Min(CanvasHost.Width, Zoom.MaxWidth),
+        Math.Min(CanvasHost.Height, Zoom.MaxHeight) * _image.PixelWidth / _image.PixelHeight));
 
     private void ApplyPen()
     {

@@ -35,10 +35,15 @@ public sealed class SiriWaveView : FrameworkElement
     {
         IsHitTestVisible = false;
         // Rendering is a static event that holds this view through OnFrame, so the handler is
-        // detached on unload while animating.
+        // detached on unload while animating, and attached again when the view is loaded again
+        // (taken off first, so a view made active before its first load holds it once).
         Unloaded += (_, _) =>
         {
             if (_active) CompositionTarget.Rendering -= OnFrame;
+        };
+        Loaded += (_, _) =>
+        {
+            if (_active) { CompositionTarget.Rendering -= OnFrame; CompositionTarget.Rendering += OnFrame; }
         };
     }
 

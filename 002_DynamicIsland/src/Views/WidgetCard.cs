@@ -82,10 +82,11 @@ public sealed class WidgetCard
         _layers.SizeChanged += (_, e) =>
         {
             // The clip is rebuilt on every resize because a RectangleGeometry holds a fixed rect.
-            // It uses CornerRadius, not the constant, so SetCornerRadius survives later resizes.
+            // It and the glass use CornerRadius, not the constant, so SetCornerRadius survives
+            // later resizes.
             _layers.Clip = new RectangleGeometry(new Rect(e.NewSize), CornerRadius, CornerRadius);
             if (_glass != null)
-                _glass.Geometry = new System.Windows.Media.Media3D.Point4D(e.NewSize.Width + Band * 2, e.NewSize.Height + Band * 2, Band, Radius);
+                _glass.Geometry = new System.Windows.Media.Media3D.Point4D(e.NewSize.Width + Band * 2, e.NewSize.Height + Band * 2, Band, CornerRadius);
         };
 
         Card = new Border { Width = width, Height = height, CornerRadius = new CornerRadius(Radius), Child = _layers, Background = Brushes.Transparent };
