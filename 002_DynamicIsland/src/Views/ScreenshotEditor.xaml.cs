@@ -160,7 +160,11 @@ public partial class ScreenshotEditor : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        var path = CaptureService.SavePng(Render(), null);
+        // A refused or full Pictures folder is reported in the editor, which stays open with the
+        // picture, instead of ending the program.
+        string path;
+        try { path = CaptureService.SavePng(Render(), null); }
+        catch (Exception ex) { Log.Write("screenshot save: " + ex.Message); Flash(Loc.T("Не удалось сохранить")); return; }
         Flash(Loc.T("Сохранено"));
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); } catch { }
     }
