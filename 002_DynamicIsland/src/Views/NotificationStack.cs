@@ -189,6 +189,9 @@ public sealed class NotificationStack : StackPanel
         // While a card is swiped sideways, leaving the panel must not collapse the stack under the
         // pointer. A press or vertical move holds no capture, so it ends when the pointer leaves.
         MouseLeave += (_, _) => { if (_drag is { Axis: 'x' }) return; _drag = null; _hovered = false; Relayout(); };
+        // The same goes for a release over another card or a close button: the pressed card's Up
+        // has run by now if it could, and a press left over would make every card ignore presses.
+        AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, _) => { if (_drag is { Axis: not 'x' }) _drag = null; }), true);
     }
 
     // MARK: данные
