@@ -71,6 +71,8 @@ public class CalendarTests
         Assert.Equal(today.AddDays(2).AddHours(9), CalendarService.ParseWhen("послезавтра 9"));
         Assert.Equal(new DateTime(2027, 6, 16, 11, 0, 0), CalendarService.ParseWhen("16.06.2027 11:00"));
         Assert.Equal(new DateTime(2027, 6, 16, 9, 0, 0), CalendarService.ParseWhen("16.06.27"));   // a date alone is at nine
+        var gone = today.AddDays(-1);                                                        // no year, passed: next year's
+        Assert.Equal(gone.AddYears(1).AddHours(10), CalendarService.ParseWhen($"{gone:dd.MM} 10:00"));
 
         Assert.Null(CalendarService.ParseWhen("купить хлеб"));
         Assert.Null(CalendarService.ParseWhen("25:00"));

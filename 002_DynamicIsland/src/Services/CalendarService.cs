@@ -121,6 +121,9 @@ public sealed partial class CalendarService
             if (y < 100) y += 2000;
             try { date = new DateTime(y, mo, d); }
             catch { return null; }
+            // A date without a year that has passed this year is next year's: 05.01 typed in
+            // December.
+            if (!datem.Groups[3].Success && date < now.Date) date = date.AddYears(1);
             // The date is removed so its digits are not read again as the time.
             s = s.Remove(datem.Index, datem.Length);
         }
