@@ -115,8 +115,10 @@ public sealed partial class LyricsService
             // pause ends.
             throw new HttpRequestException($"LRCLIB asks to wait {wait.TotalSeconds:0} s");
         }
+        // A server error throws like the wait above, so an outage is not cached as "no lyrics".
         // Any other failure, such as no matching record, yields null, and the code falls back to
         // searching.
+        if ((int)resp.StatusCode >= 500) throw new HttpRequestException($"LRCLIB answered {(int)resp.StatusCode}");
         if (!resp.IsSuccessStatusCode) return null;
         return JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
     }
