@@ -125,12 +125,13 @@ public static class ControlCenter
         {
             // OEM code page, not UTF-8: rasdial.exe writes in the console output code page,
             // and reading its bytes as UTF-8 would garble non-ASCII profile names before the
-            // caller's Contains check runs.
+            // caller's Contains check runs. .NET itself knows no OEM code page, so it comes from
+            // the code-pages provider; asking Encoding.GetEncoding for one throws.
             var psi = new System.Diagnostics.ProcessStartInfo("rasdial.exe")
             {
                 UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true,
-                StandardOutputEncoding = System.Text.Encoding.GetEncoding(
+                StandardOutputEncoding = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(
                     System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage)
             };
             // ArgumentList quotes each item separately, so a profile name with spaces reaches
