@@ -71,9 +71,11 @@ namespace DynamicIsland.Services
                 _edges = Spectrum.BandEdges(BandCount, 30, 16000, _rate, Size);
 
                 rec.DataAvailable += OnData;
+                // A capture ended by an error, such as unplugged headphones, is stopped here too, so
+                // Running turns false and the island starts a new one instead of keeping still bars.
                 rec.RecordingStopped += (_, e) =>
                 {
-                    if (e.Exception != null) { Log.Write("visualiser stopped: " + e.Exception.Message); FailedAt = DateTime.Now; }
+                    if (e.Exception != null) { Log.Write("visualiser stopped: " + e.Exception.Message); FailedAt = DateTime.Now; if (_rec == rec) Stop(); }
                 };
                 // Resets the loudness clock so SilentFor counts from the moment capture opens, not
                 // from earlier quiet.
