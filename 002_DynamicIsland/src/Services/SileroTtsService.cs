@@ -469,6 +469,8 @@ namespace DynamicIsland.Services
                     return string.IsNullOrWhiteSpace(s) ? null : s;
                 }
             }
+            // A server that no longer answers is no longer ready, so the next press starts it again.
+            catch (HttpRequestException) { _isReady = false; }
             catch { }
             return null;
         }
