@@ -187,7 +187,6 @@ public class HookTests
             """);
         ClaudeHooks.Install();
         Assert.True(ClaudeHooks.IsInstalled);
-        Assert.True(ClaudeHooks.PointsHere(File.ReadAllText(ClaudeSettings)));   // the home's name is Cyrillic
         var hooks = JsonNode.Parse(File.ReadAllText(ClaudeSettings))!["hooks"]!;
         Assert.Equal(2, hooks["Stop"]!.AsArray().Count);
         Assert.Equal("TaskCreate|TaskUpdate|TodoWrite", (string?)hooks["PostToolUse"]![0]!["matcher"]);

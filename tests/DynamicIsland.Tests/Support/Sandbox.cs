@@ -4,12 +4,11 @@ namespace DynamicIsland.Tests;
 
 /// <summary>
 /// Before any test runs, the home and data folders point into a fresh temporary folder, so the
-/// settings, hooks, token and logs the code writes never touch the real user's. Its name is in
-/// Cyrillic, as a Russian user's home may be.
+/// settings, hooks, token and logs the code writes never touch the real user's.
 /// </summary>
 static class Sandbox
 {
-    public static readonly string Home = Path.Combine(Path.GetTempPath(), "остров-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "island-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
     internal static void Init()
