@@ -127,12 +127,6 @@ public static class Loc
                     if (tb.Inlines.Count <= 1 && tb.Inlines.FirstInline is Run && HasCyrillic(tb.Text))
                         tb.Text = T(tb.Text);
                     break;
-                // the runs inside a hyperlink, bold or other span
-                case Span span:
-                    foreach (var run in span.Inlines.OfType<Run>())
-                        if (HasCyrillic(run.Text))
-                            run.Text = T(run.Text);
-                    break;
                 case ContentControl cc when cc.Content is string cs && HasCyrillic(cs):
                     cc.Content = T(cs);
                     break;
@@ -161,7 +155,10 @@ public static class Loc
                 }
             }
 
-            if (d is TextBlock tlb && tlb.Inlines is { } ils && ils.Count > 1)
+            // The runs of a TextBlock with several inlines, and those inside a hyperlink, bold or
+            // other span, which the walk reaches as a child.
+            var ils = d switch { TextBlock { Inlines.Count: > 1 } tlb => tlb.Inlines, Span span => span.Inlines, _ => null };
+            if (ils != null)
                 foreach (var run in ils.OfType<Run>())
                     if (HasCyrillic(run.Text))
                         run.Text = T(run.Text);
