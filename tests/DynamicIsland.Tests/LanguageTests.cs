@@ -20,7 +20,7 @@ public class LanguageTests
     static HashSet<string> SourceStrings(string root)
     {
         var found = new HashSet<string>();
-        foreach (var dir in new[] { "001_SolbeZa", "002_DynamicIsland" })
+        foreach (var dir in new[] { "SolbeZa", "Services", "Views" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*.*", SearchOption.AllDirectories))
             {
                 if (file.EndsWith(".cs"))
@@ -45,14 +45,14 @@ public class LanguageTests
     public void Every_language_but_Russian_has_a_table_that_parses_and_holds_only_the_codes_strings()
     {
         var root = Root;
-        var loc = File.ReadAllText(Path.Combine(root, "002_DynamicIsland", "src", "Services", "Loc.cs"));
+        var loc = File.ReadAllText(Path.Combine(root, "Services", "Loc.cs"));
         var list = loc[loc.IndexOf("Languages", StringComparison.Ordinal)..loc.IndexOf("};", StringComparison.Ordinal)];
         var codes = Regex.Matches(list, @"\(""([\w-]+)"",").Select(m => m.Groups[1].Value).Where(c => c != "ru").ToList();
         Assert.NotEmpty(codes);
         var strings = SourceStrings(root);
         foreach (var code in codes)
         {
-            var path = Path.Combine(root, "002_DynamicIsland", "Assets", "lang", code + ".json");
+            var path = Path.Combine(root, "Assets", "lang", code + ".json");
             var table = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))!;
             Assert.NotEmpty(table);
             Assert.All(table, p =>
