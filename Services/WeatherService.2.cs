@@ -23,7 +23,7 @@ public sealed class WeatherService
     public bool TestFallback { get; set; }
     private string _placeFor;
     private Place _place;
-    private DateTime _openMeteoDownUntil;   // после сбоя — час без ретраев (#11)
+    private DateTime _openMeteoDownUntil;   // после сбоя — час без ретраев
 
     public async Task<Place> ResolveAsync(string city)
     {
@@ -125,7 +125,7 @@ public sealed class WeatherService
         return w;
     }
 
-    // #221 Отдельный запрос качества — будет недоступен при сбое, погода не пострадает.
+    // Отдельный запрос качества — будет недоступен при сбое, погода не пострадает.
     public static (double? Aqi, double? Pm25) ParseAirQuality(string json)
     {
         // Non-numeric values, including JSON null, come back as null rather than 0.
@@ -165,7 +165,7 @@ public sealed class WeatherService
                 Num(hourly, "uv_index", i), (int)Num(hourly, "weather_code", i),
                 Num(hourly, "is_day", i) == 1));
 
-        // #176 Прогноз осадков с шагом 15 минут.
+        // Прогноз осадков с шагом 15 минут.
         var quarters = new List<WeatherQuarter>();
         // The quarter-hourly block is optional, and without it Minutely stays empty.
         if (root.TryGetProperty("minutely_15", out var minutely)
@@ -205,7 +205,7 @@ public sealed class WeatherService
         { Hourly = hourlyList, Minutely = quarters, Days = days, UtcOffset = offset };
     }
 
-    // #131 Последняя удачная загрузка — чтобы панель могла показать данные
+    // Последняя удачная загрузка — чтобы панель могла показать данные
     // до геокодинга и при его сбое.
     public static void Save(WeatherData w)
     {
@@ -272,7 +272,7 @@ public sealed class WeatherService
             }
             else if (data.TryGetProperty("next_6_hours", out var n6))
                 code = SymbolToWmo(n6.GetProperty("summary").GetProperty("symbol_code").GetString());
-            // #133 Иконка и код «сейчас» берутся из первого интервала сервиса
+            // Иконка и код «сейчас» берутся из первого интервала сервиса
             // (чаще всего — текущий час).
             if (s.GetProperty("time").GetString() == series[0].GetProperty("time").GetString()) curWmo = code;
 
@@ -284,7 +284,7 @@ public sealed class WeatherService
             }
             if (time > now && hourly.Count < 6)
                 hourly.Add(new HourForecast(time, ti, code, IsDayAt(time, rise, set)));
-            // #176 Почасовой ряд для панели: температура, осадки, ветер и код погоды из ответа.
+            // Почасовой ряд для панели: температура, осадки, ветер и код погоды из ответа.
             if (data.TryGetProperty("next_1_hours", out _))
                 hourlyFull.Add(new WeatherHour(time, ti, precip, 0, Num(data.GetProperty("instant").GetProperty("details"), "wind_speed"), 0, code, IsDayAt(time, rise, set)));
 
@@ -346,7 +346,7 @@ public sealed class WeatherService
         };
     }
 
-    // #95 Охлаждение ветром учитывается только при t ≤ 10 °C и ветре от 4,8 км/ч.
+    // Охлаждение ветром учитывается только при t ≤ 10 °C и ветре от 4,8 км/ч.
     private static double FeelsLike(double t, double windMs)
     {
         var kmh = windMs * 3.6;
@@ -370,7 +370,7 @@ public sealed class WeatherService
         double eq = 229.18 * (0.000075 + 0.001868 * Math.Cos(g) - 0.032077 * Math.Sin(g)
                               - 0.014615 * Math.Cos(2 * g) - 0.040849 * Math.Sin(2 * g));
         double latR = lat * Math.PI / 180;
-        // #178 Зенит NOAA 90.833° учитывает радиус Солнца и атмосферную рефракцию.
+        // Зенит NOAA 90.833° учитывает радиус Солнца и атмосферную рефракцию.
         // Для широт без восхода/заката возвращаются фиксированные границы.
         double cosH = Math.Cos(90.833 * Math.PI / 180) / (Math.Cos(latR) * Math.Cos(decl)) - Math.Tan(latR) * Math.Tan(decl);
         // A cosH outside [-1, 1] means the sun never crosses the horizon that day, so Acos below
