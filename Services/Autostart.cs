@@ -12,7 +12,7 @@ namespace DynamicIsland.Services
         /// The async call runs on the thread pool, so blocking on it does not need the caller's
         /// synchronization context.
         /// </summary>
-        static StartupTask? Task_() =>
+        static StartupTask? GetStartupTask() =>
             Task.Run(() => StartupTask.GetAsync(TaskId).AsTask()).GetAwaiter().GetResult();
 
         // --- registry path, unpackaged builds only ---
@@ -33,7 +33,7 @@ namespace DynamicIsland.Services
                 {
                     try
                     {
-                        var state = Task_()?.State;
+                        var state = GetStartupTask()?.State;
                         // Any other state, a missing task or an exception all read as disabled.
                         return state == StartupTaskState.Enabled || state == StartupTaskState.EnabledByPolicy;
                     }
@@ -52,7 +52,7 @@ namespace DynamicIsland.Services
             if (AppPackage.IsPackaged)
             {
                 // Windows owns the toggle and may refuse the enable request.
-                var task = Task_();
+                var task = GetStartupTask();
                 // Without a matching startup task, the request is silently ignored.
                 if (task == null) return;
                 if (enabled)

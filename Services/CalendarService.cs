@@ -103,14 +103,14 @@ public sealed partial class CalendarService
             return u.StartsWith('м') || u.StartsWith('m') || u == "хв" || u == "分钟" ? now.AddMinutes(n) : now.AddHours(n);
         }
 
-        var days = new[] { "завтра", "tomorrow", "mañana", "morgen", "amanhã", "明天" };
+        var tomorrow = new[] { "завтра", "tomorrow", "mañana", "morgen", "amanhã", "明天" };
         var dayAfter = new[] { "послезавтра", "післязавтра", "day after tomorrow", "pasado mañana", "übermorgen", "depois de amanhã", "后天" };
         var date = now.Date;
-        bool im = false;
+        bool isTomorrow = false;
         // "Day after tomorrow" words contain "tomorrow" words ("übermorgen" contains "morgen"), so
         // they must be checked first.
         if (dayAfter.Any(s.Contains)) date = date.AddDays(2);
-        else if (days.Any(s.Contains)) { date = date.AddDays(1); im = true; }
+        else if (tomorrow.Any(s.Contains)) { date = date.AddDays(1); isTomorrow = true; }
 
         // дата «16.06» или «16.06.2025»
         var datem = Regex.Match(s, @"(\d{1,2})\.(\d{1,2})(?:\.(\d{2,4}))?");
@@ -139,7 +139,7 @@ public sealed partial class CalendarService
         if (h > 23 || mi > 59) return null;
         var when = date.AddHours(h).AddMinutes(mi);
         // A time of day already past, with no day given, moves to tomorrow.
-        if (!datem.Success && !im && when < now) when = when.AddDays(1);
+        if (!datem.Success && !isTomorrow && when < now) when = when.AddDays(1);
         return when;
     }
 

@@ -109,14 +109,14 @@ public static class CaptureService
             finally { ReleaseDC(IntPtr.Zero, src); g.ReleaseHdc(dc); }
         }
         if (buffer is null || buffer.Length != w * h * 4) buffer = new byte[w * h * 4];
-        var data2 = _small.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly,
+        var data = _small.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly,
             PixelFormat.Format32bppRgb);
         try
         {
             for (int y = 0; y < h; y++)
-                Marshal.Copy(data2.Scan0 + y * data2.Stride, buffer, y * w * 4, w * 4);
+                Marshal.Copy(data.Scan0 + y * data.Stride, buffer, y * w * 4, w * 4);
         }
-        finally { _small.UnlockBits(data2); }
+        finally { _small.UnlockBits(data); }
         return buffer;
     }
 
@@ -272,16 +272,16 @@ public static class CaptureService
         // The image is prepared and converted once, and the same SoftwareBitmap is handed to each
         // language engine in turn.
         byte[] px = ToBgra(PrepareForOcr(bmp), out int w, out int h);
-        using var sb = new Windows.Graphics.Imaging.SoftwareBitmap(
+        using var bitmap = new Windows.Graphics.Imaging.SoftwareBitmap(
             Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, w, h,
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
-        sb.CopyFromBuffer(px.AsBuffer());
+        bitmap.CopyFromBuffer(px.AsBuffer());
 
         string best = "";
         double bestScore = double.NegativeInfinity;
         foreach (var (_, engine) in engines)
         {
-            var result = await engine.RecognizeAsync(sb);
+            var result = await engine.RecognizeAsync(bitmap);
             string text = string.Join(Environment.NewLine, result.Lines.Select(l => l.Text)).Trim();
             double score = ScoreOcrText(text);
             if (score > bestScore)
@@ -349,16 +349,16 @@ public static class CaptureService
         }
         byte[] px = ToBgra(workImage, out int w, out int h);
 
-        using var sb = new Windows.Graphics.Imaging.SoftwareBitmap(
+        using var bitmap = new Windows.Graphics.Imaging.SoftwareBitmap(
             Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, w, h,
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
-        sb.CopyFromBuffer(px.AsBuffer());
+        bitmap.CopyFromBuffer(px.AsBuffer());
 
         OcrMatch? best = null;
         double bestScore = double.NegativeInfinity;
         foreach (var engine in engines)
         {
-        var result = await engine.RecognizeAsync(sb);
+        var result = await engine.RecognizeAsync(bitmap);
         foreach (var line in result.Lines)
         {
             var words = line.Words;

@@ -18,9 +18,9 @@ public sealed partial class LyricsService
     // The app identifies itself by name and version.
     private static HttpClient CreateClient()
     {
-        var ua = typeof(LyricsService).Assembly.GetName().Version?.ToString(3) ?? "1";
+        var version = typeof(LyricsService).Assembly.GetName().Version?.ToString(3) ?? "1";
         var c = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
-        c.DefaultRequestHeaders.UserAgent.ParseAdd("TeldeliaIsland/" + ua);
+        c.DefaultRequestHeaders.UserAgent.ParseAdd("TeldeliaIsland/" + version);
         return c;
     }
 

@@ -59,7 +59,7 @@ public sealed class ScreenRecording
         // The frame rate is clamped to 15–120, so 240 becomes 120 and 0 becomes 15.
         fps = Math.Clamp(fps, 15, 120);
         // Качество → уровень Quality кодировщика.
-        var bitrate = quality switch
+        var encoderQuality = quality switch
         {
             "720p" => 70,
             "1080p" => 82,
@@ -125,7 +125,7 @@ public sealed class ScreenRecording
                 Framerate = fps,
                 IsFixedFramerate = false,
                 IsHardwareEncodingEnabled = true,
-                Quality = bitrate,
+                Quality = encoderQuality,
                 Encoder = new H264VideoEncoder
                 {
                     BitrateMode = H264BitrateControlMode.Quality, EncoderProfile = H264Profile.High

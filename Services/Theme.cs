@@ -89,7 +89,7 @@ public static class Theme
                 : WithAlpha(Mix(Mix(island, acc, 0.18), System.Windows.Media.Colors.White, 0.23), 236);
             // Stroke tint: neutral white on the near-black container, a touch of
             // the accent on a coloured one.
-            var hoverTint = darkerContainer ? System.Windows.Media.Colors.White
+            var strokeTint = darkerContainer ? System.Windows.Media.Colors.White
                 : Mix(System.Windows.Media.Colors.White, acc, 0.28);
 
             // Only IslandBg takes the glass alpha; every other surface keeps its own fixed alpha,
@@ -100,9 +100,9 @@ public static class Theme
             r["WellBg"]       = Solid(well);
             r["SurfaceBg"]    = Gradient(card, cardBottom);
             r["SurfaceBgHover"] = Solid(cardHover);
-            r["SurfaceStroke"]  = Solid(WithAlpha(hoverTint, 36));
+            r["SurfaceStroke"]  = Solid(WithAlpha(strokeTint, 36));
             r["ButtonBg"]     = Gradient(button, buttonBottom);
-            r["ButtonStroke"] = Solid(WithAlpha(hoverTint, 48));
+            r["ButtonStroke"] = Solid(WithAlpha(strokeTint, 48));
             r["SegActiveBg"]  = Gradient(seg, segBottom);
             // RubberPillColor is stored as a Color, not a brush, unlike every other key, so
             // consumers must read it as a Color.

@@ -175,10 +175,10 @@ public sealed class WeatherService
                     DateTime.Parse(qt[i].GetString(), Inv), Num(minutely, "precipitation", i)));
 
         var days = new List<WeatherDay>();
-        var dt2 = daily.GetProperty("time");
-        for (var i = 0; i < dt2.GetArrayLength(); i++)
+        var dayTimes = daily.GetProperty("time");
+        for (var i = 0; i < dayTimes.GetArrayLength(); i++)
             days.Add(new WeatherDay(
-                DateTime.Parse(dt2[i].GetString(), Inv),
+                DateTime.Parse(dayTimes[i].GetString(), Inv),
                 Num(daily, "temperature_2m_min", i), Num(daily, "temperature_2m_max", i),
                 (int)Num(daily, "weather_code", i), Num(daily, "precipitation_probability_max", i)));
 
@@ -379,12 +379,12 @@ public sealed class WeatherService
         // Sunset is the last tick of the day, so every time of day counts as daylight.
         if (cosH <= -1) return (date, date.AddDays(1).AddTicks(-1)); // полярный день
         double hourAngle = Math.Acos(cosH) * 180 / Math.PI;
-        var noon = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
+        var utcMidnight = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
         // Minutes are counted from UTC midnight of the date, and each degree of longitude shifts
         // the time by 4 minutes. For example, with lon 30 and hourAngle 90: 720 - 4·120 = 240 min,
         // so about 04:00 UTC before eq is applied, then converted to local time.
-        var rise = noon.AddMinutes(720 - 4 * (lon + hourAngle) - eq).ToLocalTime();
-        var set = noon.AddMinutes(720 - 4 * (lon - hourAngle) - eq).ToLocalTime();
+        var rise = utcMidnight.AddMinutes(720 - 4 * (lon + hourAngle) - eq).ToLocalTime();
+        var set = utcMidnight.AddMinutes(720 - 4 * (lon - hourAngle) - eq).ToLocalTime();
         return (rise, set);
     }
 

@@ -91,7 +91,7 @@ public sealed class GhostPetView : System.Windows.FrameworkElement
         double squash = bounce < 0 && Mood != GhostMood.Sad && Mood != GhostMood.Scared ? Math.Abs(bounce) * 0.09 : 0;
         // Stretch caps at 0.08, reached near a lift of 11.4.
         double stretch = hopLift > 3 ? Math.Min(0.08, hopLift * 0.007) : 0;
-        double dx = 1 + squash - stretch * 0.6, dy = 1 - squash + stretch;
+        double scaleX = 1 + squash - stretch * 0.6, scaleY = 1 - squash + stretch;
 
         // The shadow shrinks as the ghost rises, bottoming out at 0.55 from a lift of about 11.7.
         double size = Math.Clamp(1 - hopLift / 26, 0.55, 1);
@@ -106,7 +106,7 @@ public sealed class GhostPetView : System.Windows.FrameworkElement
         // Translate first, then scale, so squash and stretch pivot on the ghost's base. The two
         // pops at the end must match these two pushes.
         dc.PushTransform(new System.Windows.Media.TranslateTransform(cx + shakeX, h - 6 - hopLift));
-        dc.PushTransform(new System.Windows.Media.ScaleTransform(dx, dy));
+        dc.PushTransform(new System.Windows.Media.ScaleTransform(scaleX, scaleY));
 
         // Drawing coordinates are relative to that base point. The dome's centre sits at -14.5.
         double r = 13.5, top = -28, baseY = -2;

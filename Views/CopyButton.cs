@@ -24,11 +24,11 @@ public sealed class CopyButton : Button
     /// Damped spring: X moves towards target T with stiffness K and damping C. Reduced motion
     /// forces critical damping (C = 2√K), so there is no overshoot.
     /// </summary>
-    sealed class S
+    sealed class Spring
     {
         public double X, V, T;
         public readonly double K, C;
-        public S(double x, double k, double c) { X = T = x; K = k; C = Services.Motion.Reduced ? 2 * Math.Sqrt(k) : c; }
+        public Spring(double x, double k, double c) { X = T = x; K = k; C = Services.Motion.Reduced ? 2 * Math.Sqrt(k) : c; }
         public void Step(double dt)
         {
             double a = -K * (X - T) - C * V;
@@ -43,7 +43,7 @@ public sealed class CopyButton : Button
     /// <summary>
     /// Roll and icon run from 0 (idle) to 1 (copied); width is in pixels.
     /// </summary>
-    readonly S _roll = new(0, 260, 20), _icon = new(0, 420, 18), _width = new(0, 300, 24);
+    readonly Spring _roll = new(0, 260, 20), _icon = new(0, 420, 18), _width = new(0, 300, 24);
 
     /// <summary>Supplies the text to copy on click.</summary>
     public Func<string>? Text { get; set; }
@@ -132,10 +132,10 @@ public sealed class CopyButton : Button
         {
             _word.Text = value ?? "";
             // Assumes Content is still the row built in the constructor.
-            var stack = (StackPanel)Content;
-            bool shown = stack.Children.Contains(_rollBox);
-            if (!string.IsNullOrEmpty(value) && !shown) stack.Children.Add(_rollBox);
-            if (string.IsNullOrEmpty(value) && shown) stack.Children.Remove(_rollBox);
+            var row = (StackPanel)Content;
+            bool shown = row.Children.Contains(_rollBox);
+            if (!string.IsNullOrEmpty(value) && !shown) row.Children.Add(_rollBox);
+            if (string.IsNullOrEmpty(value) && shown) row.Children.Remove(_rollBox);
             if (IsLoaded) Fit(snap: true);
         }
     }

@@ -13,7 +13,7 @@ namespace DynamicIsland.Views;
 public sealed class DropCore : FrameworkElement
 {
     // One spring channel: position, velocity, target.
-    private sealed class S
+    private sealed class Spring
     {
         /// <summary>
         /// X is the drawn value, V its velocity and T the rest point; callers move only T (or kick
@@ -22,7 +22,7 @@ public sealed class DropCore : FrameworkElement
         public double X, V, T;
         public readonly double K, C;
 
-        public S(double x, double k, double c)
+        public Spring(double x, double k, double c)
         {
             X = x;
             T = x;
@@ -48,17 +48,17 @@ public sealed class DropCore : FrameworkElement
         public bool Still => Math.Abs(X - T) < .002 && Math.Abs(V) < .02;
     }
 
-    readonly S _near = new(0, 300, 26); // how close the pointer is (lifts the chip)
+    readonly Spring _near = new(0, 300, 26); // how close the pointer is (lifts the chip)
     /// <summary>
     /// Low damping against high stiffness makes the scale overshoot, so a kick to 1.2 or 0.84
     /// bounces back to 1.
     /// </summary>
-    readonly S _scale = new(1, 420, 14);
-    readonly S _arrow = new(1, 420, 30);
-    readonly S _pct = new(0, 420, 30);
-    readonly S _ring = new(0, 300, 30);
-    readonly S _green = new(0, 260, 21);
-    readonly S _check = new(0, 200, 26);
+    readonly Spring _scale = new(1, 420, 14);
+    readonly Spring _arrow = new(1, 420, 30);
+    readonly Spring _pct = new(0, 420, 30);
+    readonly Spring _ring = new(0, 300, 30);
+    readonly Spring _green = new(0, 260, 21);
+    readonly Spring _check = new(0, 200, 26);
 
     double _progress, _shown, _clock;
     bool _working, _finishing, _ticking;

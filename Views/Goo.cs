@@ -11,7 +11,7 @@ namespace DynamicIsland.Views
         ///        that's what lets the drop break away and become free liquid.</summary>
         public static Geometry? Neck(Point c1, double r1, Point c2, double r2)
         {
-            Point At(Point u, double v, double w) => new(u.X + v * Math.Cos(w), u.Y + v * Math.Sin(w));
+            Point At(Point from, double length, double angle) => new(from.X + length * Math.Cos(angle), from.Y + length * Math.Sin(angle));
             double d = (c2 - c1).Length;
             // past this distance the drop has let go
             double reach = (r1 + r2) * 1.85;
@@ -21,16 +21,16 @@ namespace DynamicIsland.Views
 
             // While the circles overlap, this is the angle from the centre line to where the two
             // circles cross, by the law of cosines; once they stop overlapping it is 0.
-            double cos1 = d < r1 + r2 ? Math.Acos(Math.Clamp((r1 * r1 + d * d - r2 * r2) / (2 * r1 * d), -1, 1)) : 0;
-            double cos2 = d < r1 + r2 ? Math.Acos(Math.Clamp((r2 * r2 + d * d - r1 * r1) / (2 * r2 * d), -1, 1)) : 0;
-            double tang = Math.Atan2(c2.Y - c1.Y, c2.X - c1.X);
+            double cross1 = d < r1 + r2 ? Math.Acos(Math.Clamp((r1 * r1 + d * d - r2 * r2) / (2 * r1 * d), -1, 1)) : 0;
+            double cross2 = d < r1 + r2 ? Math.Acos(Math.Clamp((r2 * r2 + d * d - r1 * r1) / (2 * r2 * d), -1, 1)) : 0;
+            double axis = Math.Atan2(c2.Y - c1.Y, c2.X - c1.X);
             // Angle of the outer common tangent from the centre line; for equal radii (r1-r2)/d is
             // 0, so it is pi/2.
-            double half = Math.Acos(Math.Clamp((r1 - r2) / d, -1, 1));
+            double tangent = Math.Acos(Math.Clamp((r1 - r2) / d, -1, 1));
 
             // the four points the neck is drawn between - top and bottom on each circle
-            double a1 = tang + cos1 + (half - cos1) * 0.5, a2 = tang - cos1 - (half - cos1) * 0.5;
-            double b1 = tang + Math.PI - cos2 - (Math.PI - cos2 - half) * 0.5, b2 = tang - Math.PI + cos2 + (Math.PI - cos2 - half) * 0.5;
+            double a1 = axis + cross1 + (tangent - cross1) * 0.5, a2 = axis - cross1 - (tangent - cross1) * 0.5;
+            double b1 = axis + Math.PI - cross2 - (Math.PI - cross2 - tangent) * 0.5, b2 = axis - Math.PI + cross2 + (Math.PI - cross2 - tangent) * 0.5;
             Point p1 = At(c1, r1, a1), p2 = At(c1, r1, a2), q1 = At(c2, r2, b1), q2 = At(c2, r2, b2);
 
             // Handle length grows with how far apart the anchors are, capped at 1.2, and shrinks

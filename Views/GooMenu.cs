@@ -34,7 +34,7 @@ public sealed class GooMenu : FrameworkElement
     private readonly double _radius;
     private readonly Bubble[] _bubbles;
     /// The pill's width. It sits at one diameter and springs out to hold a message.
-    private readonly S _width;
+    private readonly Spring _width;
 
     private bool _open, _ticking;
     /// The message the pill shows while <see cref="_toastLeft"/> is running.
@@ -46,7 +46,7 @@ public sealed class GooMenu : FrameworkElement
     public event Action<int>? Picked;
 
     /// The toggle's press spring and its turn.
-    private readonly S _scale = new(1, 520, 16),
+    private readonly Spring _scale = new(1, 520, 16),
                        _turn = new(0, 320, 20);
     public GooMenu(double size, IReadOnlyList<(string Glyph, string Name)> actions)
     {
@@ -403,7 +403,7 @@ public sealed class GooMenu : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        var base_ = Solid(IsMouseOver && !_open && _toastLeft <= 0 ? "TileBgHover" : "ChipBg");
+        var fill = Solid(IsMouseOver && !_open && _toastLeft <= 0 ? "TileBgHover" : "ChipBg");
         var fg = Res("Fg", Brushes.White);
         var c = Center;
         double scale = _scale.X;
@@ -411,7 +411,7 @@ public sealed class GooMenu : FrameworkElement
         var icon = new Typeface(new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
                                 FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        static FormattedText B(string g, double size, Brush fg, Typeface icon, double dpi)
+        static FormattedText GlyphText(string g, double size, Brush fg, Typeface icon, double dpi)
             => new FormattedText(g, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, icon, size, fg, dpi);
 
         // The bubbles: each joined to the toggle by a goo neck while close, and
@@ -424,18 +424,18 @@ public sealed class GooMenu : FrameworkElement
             if (r < 1) continue;
             if (d < 1 && bb.Scale.X <= 0.51) continue;  // put away inside the toggle
             var goo = Goo.Neck(c, rBase * scale, p, r);
-            if (goo is not null) dc.DrawGeometry(base_, null, goo);
+            if (goo is not null) dc.DrawGeometry(fill, null, goo);
             double v = Math.Sqrt(bb.X.V * bb.X.V + bb.Y.V * bb.Y.V);
             double sq = 1 + Math.Min(v / 2600, 0.32);   // faster flight, more elongated
             double ang = Math.Atan2(bb.Y.V, bb.X.V) * 180 / Math.PI;
             dc.PushTransform(new RotateTransform(ang, p.X, p.Y));
-            dc.DrawEllipse(base_, null, p, r * sq, r / sq);
+            dc.DrawEllipse(fill, null, p, r * sq, r / sq);
             dc.Pop();
             // The glyph (and the hover label) fade in with distance from the toggle.
             double seam = Math.Clamp((d - 18) / 40, 0, 1);
             if (seam <= 0.01) continue;
             dc.PushOpacity(seam);
-            var go = B(bb.Glyph, 15 * bb.Scale.X, fg, icon, dpi);
+            var go = GlyphText(bb.Glyph, 15 * bb.Scale.X, fg, icon, dpi);
             dc.DrawText(go, new(p.X - go.Width / 2, p.Y - go.Height / 2));
             if (bb.Hover && !bb.Dragging)
                 Tip(dc, bb.Name, new(p.X, p.Y - r - 8), fg);
@@ -446,7 +446,7 @@ public sealed class GooMenu : FrameworkElement
         double w = Math.Max(_size, _width.X), h = _size;
         var pill = new Rect(c.X - _size / 2, c.Y - _size / 2, w, h);
         dc.PushTransform(new ScaleTransform(scale, scale, c.X, c.Y));
-        dc.DrawRoundedRectangle(base_, null, pill, _size / 2, _size / 2);
+        dc.DrawRoundedRectangle(fill, null, pill, _size / 2, _size / 2);
 
         // The toggle's glyph fades out as the pill grows, and the message fades in.
         double reveal = Math.Clamp((_width.X - _size) / 24, 0, 1);
@@ -454,7 +454,7 @@ public sealed class GooMenu : FrameworkElement
         {
             dc.PushOpacity(1 - reveal);
             dc.PushTransform(new RotateTransform(_turn.X, c.X, c.Y));
-            var go = B("\uE710", 15, Res("Fg2", fg), icon, dpi);
+            var go = GlyphText("\uE710", 15, Res("Fg2", fg), icon, dpi);
             dc.DrawText(go, new(c.X - go.Width / 2, c.Y - go.Height / 2));
             dc.Pop();
             dc.Pop();
@@ -462,7 +462,7 @@ public sealed class GooMenu : FrameworkElement
         if (reveal > 0.01 && _toastText is not null)
         {
             dc.PushOpacity(reveal);
-            var go = B(_toastGlyph, 14, fg, icon, dpi);
+            var go = GlyphText(_toastGlyph, 14, fg, icon, dpi);
             dc.DrawText(go, new(pill.X + 14, c.Y - go.Height / 2));
             _toastText.SetForegroundBrush(fg);          // per-render: theme change, accent
             dc.PushClip(new RectangleGeometry(new(pill.X + 14 + go.Width + 8, pill.Y,
@@ -488,10 +488,10 @@ public sealed class GooMenu : FrameworkElement
 
     /// A unit-mass spring with stiffness K and damping C; with reduced motion
     /// it is tuned critically damped.
-    private sealed class S
+    private sealed class Spring
     {
         public double X, V, T, K, C;
-        public S(double x, double k = 400, double c = 30)
+        public Spring(double x, double k = 400, double c = 30)
         { X = x; T = x; K = k; C = c; }
         public void Tune(double k, double c) { K = k; C = DynamicIsland.Services.Motion.Reduced ? 2 * Math.Sqrt(k) : c; }
         public void Step(double dt)
@@ -506,7 +506,7 @@ public sealed class GooMenu : FrameworkElement
     {
         public readonly string Glyph;
         public readonly string Name;
-        public readonly S X, Y, Scale;
+        public readonly Spring X, Y, Scale;
         public double Wait = -1;
         public Point Goal;
         public (double K, double C) Spring;

@@ -21,7 +21,7 @@ public sealed class JellySlider : Slider
     /// Five springs: _x is the thumb centre, _dx the bubble's x, which trails _x, _dy the bubble's
     /// y, _ds the bubble's scale and _ps the thumb's press scale.
     /// </summary>
-    private readonly S _x, _dx, _dy, _ds, _ps;
+    private readonly Spring _x, _dx, _dy, _ds, _ps;
     /// <summary>
     /// _setting marks a Value write made by the control itself, so OnValueChanged does not treat it
     /// as an external change and re-place the thumb.
@@ -176,7 +176,7 @@ public sealed class JellySlider : Slider
         Sync();
     }
     private void Drag(double x) { _x.T = Rubber(x, R, W - R); SetFromX(_x.T); Start(); }
-    private void Let()
+    private void Release()
     {
         if (!_dragging) return;
         _dragging = false;
@@ -192,7 +192,7 @@ public sealed class JellySlider : Slider
     /// <summary>Exercises the real state machine before the input device boundary without synthesizing device input in tests.</summary>
     internal void TestPress(double x) => Press(x);
     internal void TestDrag(double x) => Drag(x);
-    internal void TestRelease() => Let();
+    internal void TestRelease() => Release();
     /// <summary>
     /// Mirrors the values OnRender derives, so tests can check them without rendering.
     /// </summary>
@@ -205,15 +205,15 @@ public sealed class JellySlider : Slider
         if (!_dragging) return;
         e.Handled = true;
         // While the mouse is captured, releasing capture raises OnLostMouseCapture, which calls
-        // Let; calling Let directly as well would be redundant, so only the uncaptured case calls
-        // it.
-        if (IsMouseCaptured) ReleaseMouseCapture(); else Let();
+        // Release; calling Release directly as well would be redundant, so only the uncaptured
+        // case calls it.
+        if (IsMouseCaptured) ReleaseMouseCapture(); else Release();
     }
     /// <summary>
     /// Capture lost for any reason, such as another window taking it, ends the drag the same way a
     /// button release does.
     /// </summary>
-    protected override void OnLostMouseCapture(MouseEventArgs e) { base.OnLostMouseCapture(e); Let(); }
+    protected override void OnLostMouseCapture(MouseEventArgs e) { base.OnLostMouseCapture(e); Release(); }
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
@@ -387,11 +387,11 @@ public sealed class JellySlider : Slider
             VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
     /// <summary>A damped spring: position X, velocity V, target T, stiffness K and damping C.</summary>
-    private sealed class S
+    private sealed class Spring
     {
         public double X, V, T, K, C;
 
-        public S(double x, double k, double c)
+        public Spring(double x, double k, double c)
         {
             X = x;
             T = x;

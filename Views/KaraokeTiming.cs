@@ -23,14 +23,14 @@ public static class KaraokeTiming
             char c = text[i];
             // Em/en dashes and the ellipsis everywhere; a spaced hyphen is a clause break,
             // a joined one is a syllable.
-            bool space = i > 0 && char.IsWhiteSpace(text[i - 1]);
+            bool spaceBefore = i > 0 && char.IsWhiteSpace(text[i - 1]);
             // A hyphen with a space on either side, or at the start, counts as a dash; a hyphen
             // between letters weighs like a letter.
-            bool end = i + 1 < text.Length && char.IsWhiteSpace(text[i + 1]);
+            bool spaceAfter = i + 1 < text.Length && char.IsWhiteSpace(text[i + 1]);
             w[i] = c switch
             {
                 '–' or '—' => 6,
-                '-' when space || end || i == 0 => 6,
+                '-' when spaceBefore || spaceAfter || i == 0 => 6,
                 '…' => 5,
                 '.' when i + 1 < text.Length && text[i + 1] == '.' => 2.5, // a dot followed by another dot
                 ',' or ':' or ';' => 3,

@@ -22,7 +22,7 @@ public sealed partial class MainWindow
     private readonly TextBlock _micDot = PillDot("\uE720", Color.FromRgb(0xFF, 0x9F, 0x0A));
     private readonly TextBlock _camDot = PillDot("\uE714", Color.FromRgb(0x34, 0xC7, 0x59));
     private readonly ActivityRingView _progressRing = new() { Width = 16, Height = 16, RingThickness = 2.5 };
-    private readonly TextBlock _fpsText = PillDot("", null), _headset = PillDot("", null), _batteryText = PillDot("", null);
+    private readonly TextBlock _fpsText = PillDot("", null), _headsetText = PillDot("", null), _batteryText = PillDot("", null);
     private int _toolsTicks;
     private bool _privacyBusy, _headsetBusy, _fpsBusy;
 
@@ -38,7 +38,7 @@ public sealed partial class MainWindow
         _progressRing.Margin = new Thickness(6, 0, 0, 0);
         _progressRing.VerticalAlignment = VerticalAlignment.Center;
         _progressRing.Visibility = Visibility.Collapsed;
-        foreach (var e in new FrameworkElement[] { _micDot, _camDot, _progressRing, _fpsText, _headset, _batteryText }) _pillRight.Children.Add(e);
+        foreach (var e in new FrameworkElement[] { _micDot, _camDot, _progressRing, _fpsText, _headsetText, _batteryText }) _pillRight.Children.Add(e);
 
         _progressWatch.Finished += app => ShowToast("\uE73E", Loc.F("{0}: готово", ProgressWatcher.Friendly(app)));
         _toolsTick.Tick += (_, _) => ToolsTick();
@@ -135,10 +135,10 @@ public sealed partial class MainWindow
         // The direct HID probe waits on the headset; G HUB answers when it runs.
         var r = await Task.Run(async () => HeadsetBattery.Read() ?? (await HeadsetBattery.ReadFromGHubAsync()).FirstOrDefault());
         _headsetBusy = false;
-        _headset.Visibility = r is null ? Visibility.Collapsed : Visibility.Visible;
+        _headsetText.Visibility = r is null ? Visibility.Collapsed : Visibility.Visible;
         if (r is null) return;
-        SetIconText(_headset, "\uE7F6", r.Percent + "%");
-        _headset.ToolTip = r.Charging ? Loc.F("{0}: заряжается", r.Device) : r.Device;
+        SetIconText(_headsetText, "\uE7F6", r.Percent + "%");
+        _headsetText.ToolTip = r.Charging ? Loc.F("{0}: заряжается", r.Device) : r.Device;
     }
 
     private static void SetIconText(TextBlock t, string glyph, string text)

@@ -63,16 +63,16 @@ public static class MenuMorph
 
         // Springs for width, height, and a 0 to 1 factor that shrinks the extra corner radius.
         // Each starts at pill size, or at the menu size if that is smaller.
-        var Sw = new S(Math.Min(PillW, fw), 320, 26);
-        var Sh = new S(Math.Min(PillH, fh), 240, 22);
-        var Sr = new S(0, 380, 24);
+        var Sw = new Spring(Math.Min(PillW, fw), 320, 26);
+        var Sh = new Spring(Math.Min(PillH, fh), 240, 22);
+        var Sr = new Spring(0, 380, 24);
 
         Sw.T = fw; Sh.T = fh; Sr.T = 1;
         // Shapes the pill right away so the full window is never shown before the first frame.
         Credit();
         if (glass) LiveGlass.Blur(src.Handle, true);
 
-        var items = new List<(FrameworkElement visual, TranslateTransform shift, S state, double delay)>();
+        var items = new List<(FrameworkElement visual, TranslateTransform shift, Spring state, double delay)>();
         for (int x = 0; x < menu.Items.Count; x++)
         {
             if (menu.ItemContainerGenerator.ContainerFromIndex(x) is not FrameworkElement container) continue;
@@ -82,7 +82,7 @@ public static class MenuMorph
             container.Opacity = 0;
             // Each visible item waits 80 ms, plus 50 ms for each item before it. Example: the
             // third waits 0.18 s.
-            items.Add((container, shift, new S(0, 260, 22), 0.08 + items.Count * 0.05));
+            items.Add((container, shift, new Spring(0, 260, 22), 0.08 + items.Count * 0.05));
         }
 
         TimeSpan last = TimeSpan.Zero;
@@ -155,7 +155,7 @@ public static class MenuMorph
     }
 
     /// <summary>A damped spring, stepped by hand on each frame.</summary>
-    private sealed class S(double start, double stiffness, double damping)
+    private sealed class Spring(double start, double stiffness, double damping)
     {
         public double X = start, V, T = start;
         public readonly double K = stiffness;

@@ -9,8 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using DynamicIsland.Services;
-using Loc = DynamicIsland.Services.Loc;
-using Motion = DynamicIsland.Services.Motion;
 
 namespace DynamicIsland.Views;
 
@@ -321,7 +319,7 @@ public sealed class NotificationStack : StackPanel
             BorderBrush = new SolidColorBrush(Color.FromArgb(0x20, 255, 255, 255)),
             Child = row
         };
-        var therein  = new Border { CornerRadius = new CornerRadius(16), Child = face };
+        var frame = new Border { CornerRadius = new CornerRadius(16), Child = face };
         var iconGlyph = new TextBlock
         {
             Text = "\uE711",
@@ -352,14 +350,14 @@ public sealed class NotificationStack : StackPanel
         {
             VerticalAlignment = VerticalAlignment.Top,
             RenderTransformOrigin = new Point(0.5, 0),
-            Children = { therein, close }
+            Children = { frame, close }
         };
 
         var card = new Card
         {
             Item = item,
             Root = root,
-            Face = therein,
+            Face = frame,
             Content = row,
             Close = close,
             Time = time
@@ -490,7 +488,7 @@ public sealed class NotificationStack : StackPanel
 
         _count.Text = live.Count.ToString();
         _toggle.Visibility = live.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
-        ((Button)_toggle).Content = expanded ? Loc.T("Свернуть") : Loc.T("Показать все");
+        _toggle.Content = expanded ? Loc.T("Свернуть") : Loc.T("Показать все");
         _clearAll.Visibility = live.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         _clearAll.Margin = live.Count > 1 ? new Thickness(6, 0, 0, 0) : new Thickness(0);
 

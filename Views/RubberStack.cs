@@ -41,10 +41,10 @@ public sealed class RubberStack : StackPanel
     private TimeSpan _lastFrame;
     private readonly Pen _rimPen;
 
-    private sealed class S
+    private sealed class Spring
     {
         public double X, V, T, K, C;
-        public S(double x, double k, double c) { X = x; T = x; K = k; C = c; }
+        public Spring(double x, double k, double c) { X = x; T = x; K = k; C = c; }
         public void Tune((double k, double c) s) { K = s.k; C = s.c; }
         public void Step(double dt)
         {
@@ -61,8 +61,8 @@ public sealed class RubberStack : StackPanel
         public bool Still => Math.Abs(X - T) < 0.05 && Math.Abs(V) < 0.5;
     }
 
-    private readonly S _a = new(0, Lead.k, Lead.c), _b = new(0, Lead.k, Lead.c);
-    private readonly Dictionary<ToggleButton, (S s, ScaleTransform t)> _pops = new();
+    private readonly Spring _start = new(0, Lead.k, Lead.c), _end = new(0, Lead.k, Lead.c);
+    private readonly Dictionary<ToggleButton, (Spring s, ScaleTransform t)> _pops = new();
     private readonly SolidColorBrush _fill = new();
     private readonly LinearGradientBrush _rim = new()
     {
@@ -154,7 +154,7 @@ public sealed class RubberStack : StackPanel
             var s = new ScaleTransform(1, 1);
             icon.RenderTransformOrigin = new Point(.5, .5);
             icon.RenderTransform = s;
-            _pops[t] = (new S(1, Pop.k, Pop.c), s);
+            _pops[t] = (new Spring(1, Pop.k, Pop.c), s);
         }
     }
 
@@ -222,33 +222,33 @@ public sealed class RubberStack : StackPanel
         double from = Horizontal ? r.X : r.Y, to = from + Length(r);
         // Movement under half a pixel counts as no move, so layout jitter does not restart the
         // ride.
-        bool moved = Math.Abs(_a.T - from) > 0.5 || Math.Abs(_b.T - to) > 0.5 || _target != r;
+        bool moved = Math.Abs(_start.T - from) > 0.5 || Math.Abs(_end.T - to) > 0.5 || _target != r;
         _target = r;
         if (snap || !_placed)
         {
-            _a.X = _a.T = from; _b.X = _b.T = to; _a.V = _b.V = 0;
+            _start.X = _start.T = from; _end.X = _end.T = to; _start.V = _end.V = 0;
             _placed = true;
             InvalidateVisual();
         }
         else if (moved)
-            MoveTo(from, to, Math.Sign((from + to) / 2 - (_a.X + _b.X) / 2));
+            MoveTo(from, to, Math.Sign((from + to) / 2 - (_start.X + _end.X) / 2));
     }
 
     /// <summary>The edge leading the move takes the quick spring, the other the slow one.</summary>
     private void MoveTo(double from, double to, double dir)
     {
-        // A positive dir means the pill heads toward higher coordinates. The far edge (_b) then
-        // takes the stiff Lead spring and the near edge (_a) lags on Trail, which stretches the
+        // A positive dir means the pill heads toward higher coordinates. The far edge (_end) then
+        // takes the stiff Lead spring and the near edge (_start) lags on Trail, which stretches the
         // pill. Dir 0 keeps both edges on one spring, so the pill keeps its shape.
-        if (dir == 0) { _a.Tune(Even); _b.Tune(Even); }
-        else if (dir > 0) { _a.Tune(Trail); _b.Tune(Lead); }
-        else { _a.Tune(Lead); _b.Tune(Trail); }
-        _a.T = from;
-        _b.T = to;
+        if (dir == 0) { _start.Tune(Even); _end.Tune(Even); }
+        else if (dir > 0) { _start.Tune(Trail); _end.Tune(Lead); }
+        else { _start.Tune(Lead); _end.Tune(Trail); }
+        _start.T = from;
+        _end.T = to;
         Start();
     }
 
-    internal (double, double, double, double, bool) TestState => (_a.X, _b.X, _a.V, _b.V, _ticking);
+    internal (double, double, double, double, bool) TestState => (_start.X, _end.X, _start.V, _end.V, _ticking);
 
     private void Start()
     {
@@ -276,15 +276,15 @@ public sealed class RubberStack : StackPanel
             : Math.Min((now - _lastFrame).TotalSeconds, 1.0 / 30.0);
         _lastFrame = now;
         const int substeps = 4;
-        for (int i = 0; i < substeps; i++) { _a.Step(dt / substeps); _b.Step(dt / substeps); foreach (var (s, _) in _pops.Values) s.Step(dt / substeps); }
+        for (int i = 0; i < substeps; i++) { _start.Step(dt / substeps); _end.Step(dt / substeps); foreach (var (s, _) in _pops.Values) s.Step(dt / substeps); }
         foreach (var (s, t) in _pops.Values) { t.ScaleX = t.ScaleY = s.X; }
         InvalidateVisual();
         // The ride stops only when both edges and every icon have settled. The values then snap
         // exactly to rest, so no residual drift stays on screen.
-        if (_a.Still && _b.Still)
+        if (_start.Still && _end.Still)
         {
             if (_pops.Values.All(p => Math.Abs(p.s.X - 1) < 0.002 && Math.Abs(p.s.V) < 0.02))
-            { _a.X = _a.T; _b.X = _b.T; _a.V = _b.V = 0;
+            { _start.X = _start.T; _end.X = _end.T; _start.V = _end.V = 0;
               foreach (var (s, t) in _pops.Values) { s.X = 1; s.V = 0; t.ScaleX = t.ScaleY = 1; }
               Stop(); }
         }
@@ -297,7 +297,7 @@ public sealed class RubberStack : StackPanel
         // the tile is nearly transparent.
         if (!IsHitTestVisible || _chosen is not { IsChecked: true } || _target.IsEmpty || _chosen.Opacity < .05) return;
         // The span is at least 24, so a crossing edge pair never collapses the pill to nothing.
-        double lo = Math.Min(_a.X, _b.X), span = Math.Max(Math.Max(_a.X, _b.X) - lo, 24);
+        double lo = Math.Min(_start.X, _end.X), span = Math.Max(Math.Max(_start.X, _end.X) - lo, 24);
         double len = Length(_target);
         // The pill thins as it stretches past the chosen tile's length.
         double thick = (Horizontal ? _target.Height : _target.Width) * Math.Clamp(1 / Math.Sqrt(span / Math.Max(1, len)), Horizontal ? .78 : .94, 1),

@@ -33,9 +33,9 @@ public partial class ScreenshotEditor : Window
         SizeBadge.Text = $"{image.PixelWidth} × {image.PixelHeight}";
 
         var area = SystemParameters.WorkArea;
-        double scaleUnits = VisualTreeHelper.GetDpi(System.Windows.Application.Current.MainWindow!).DpiScaleX;
-        double imageWidth = image.PixelWidth / scaleUnits;
-        double imageHeight = image.PixelHeight / scaleUnits;
+        double dpiScale = VisualTreeHelper.GetDpi(System.Windows.Application.Current.MainWindow!).DpiScaleX;
+        double imageWidth = image.PixelWidth / dpiScale;
+        double imageHeight = image.PixelHeight / dpiScale;
         // The fit factor never exceeds 1, so small shots are not enlarged; 80% of the work area is
         // allowed, with 130 units kept for the toolbar and result panel. Image size is first
         // converted from pixels to device-independent units using the main window's DPI scale.

@@ -82,7 +82,7 @@ public sealed class TrayMenuWindow : Window
 
         // Карточки-действия
         var blueHover = new SolidColorBrush(Color.FromRgb(0x0A, 0x84, 0xFF));
-        var blueHoverFg = Brushes.White;
+        var hoverFg = Brushes.White;
         var redHover = new SolidColorBrush(Color.FromRgb(0xE0, 0x3E, 0x36));
         var redFg = new SolidColorBrush(Color.FromRgb(0xFF, 0x5B, 0x52));
         var normalFg = Application.Current.TryFindResource("Fg") as Brush
@@ -143,7 +143,7 @@ public sealed class TrayMenuWindow : Window
             itemBorder.MouseEnter += (_, _) =>
             {
                 itemBorder.Background = entry.Destructive ? redHover : blueHover;
-                glyphTb.Foreground = blueHoverFg; titleTb.Foreground = blueHoverFg;
+                glyphTb.Foreground = hoverFg; titleTb.Foreground = hoverFg;
                 if (shortcutTb != null) shortcutTb.Foreground = shortcutHoverFg;
             };
             itemBorder.MouseLeave += (_, _) =>
@@ -218,8 +218,8 @@ public sealed class TrayMenuWindow : Window
         double dpix = dpi.DpiScaleX > 0 ? dpi.DpiScaleX : 1.0;
         double dpiy = dpi.DpiScaleY > 0 ? dpi.DpiScaleY : 1.0;
 
-        double cw = cursor.X / dpix;
-        double ch = cursor.Y / dpiy;
+        double cursorX = cursor.X / dpix;
+        double cursorY = cursor.Y / dpiy;
         double aleft = area.Left / dpix;
         double atop = area.Top / dpiy;
         double aright = area.Right / dpix;
@@ -227,10 +227,10 @@ public sealed class TrayMenuWindow : Window
         double w = ActualWidth, h = ActualHeight;
 
         // Прижимаем окно к низу экрана над курсором.
-        double x = cw - w / 2;
+        double x = cursorX - w / 2;
         // The bottom edge sits 6px below the cursor, so the visible shell, inset by its 14px
         // margin, ends just above the cursor.
-        double y = ch - h + 6;
+        double y = cursorY - h + 6;
         if (x + w > aright + 8) x = aright - w + 8;
         if (x < aleft - 8) x = aleft - 8;
         // Only if there is no room above is the menu flipped below the cursor, and the scale
@@ -238,7 +238,7 @@ public sealed class TrayMenuWindow : Window
         if (y < atop - 8)
         {
             // Курсор ближе к верху, чем к низу — сдвигаем ниже курсора.
-            y = ch - 6;
+            y = cursorY - 6;
             _shell.RenderTransformOrigin = new Point(0.5, 0); // открывается вниз
         }
         // Applied after the flip, so a menu taller than the space below the cursor is pushed back

@@ -53,10 +53,10 @@ public sealed class VisualizerView : FrameworkElement
             case VizStyle.Bars:
             {
                 int n = _bands.Length;
-                double gap = w / n;
+                double slot = w / n;
                 // Each bar takes 58% of its slot, but never less than 1.5px; for example 300px
                 // across 50 bands gives a 6px slot and a 3.48px bar.
-                double barW = Math.Max(1.5, gap * 0.58);
+                double barW = Math.Max(1.5, slot * 0.58);
                 // столбики поднимаются от нижнего края
                 var brush = new LinearGradientBrush(Color.FromArgb(240, Color.R, Color.G, Color.B),
                                                     Color.FromArgb(112, Color.R, Color.G, Color.B), 90);
@@ -66,7 +66,7 @@ public sealed class VisualizerView : FrameworkElement
                     // A 2px minimum keeps silent bands visible.
                     double bh = Math.Max(2.0, _bands[i] * h);
                     dc.DrawRoundedRectangle(brush, null,
-                        new Rect(i * gap + (gap - barW) / 2, h - bh, barW, bh), barW / 2, barW / 2);
+                        new Rect(i * slot + (slot - barW) / 2, h - bh, barW, bh), barW / 2, barW / 2);
                 }
             }
             break;

@@ -60,9 +60,9 @@ public static class WidgetThemes
                 // still flips the type to whatever reads on the colour.
                 return new WidgetTheme(id, Loc.T("Свой цвет"),
                     Color.FromArgb(166, c.R, c.G, c.B),
-                    Color.FromArgb(150, D(c.R, 0.62), D(c.G, 0.62), D(c.B, 0.62)),
+                    Color.FromArgb(150, Darken(c.R, 0.62), Darken(c.G, 0.62), Darken(c.B, 0.62)),
                     LightText: lum < 0.72,
-                    Fallback: Color.FromArgb(242, D(c.R, 0.85), D(c.G, 0.85), D(c.B, 0.85)));
+                    Fallback: Color.FromArgb(242, Darken(c.R, 0.85), Darken(c.G, 0.85), Darken(c.B, 0.85)));
             }
             catch { }
         }
@@ -71,7 +71,7 @@ public static class WidgetThemes
 
         // Scales a channel down to darken the second stop, e.g. 200 at 0.62 becomes 124; the cast
         // truncates.
-        static byte D(byte v, double f) => (byte)(v * f);
+        static byte Darken(byte v, double f) => (byte)(v * f);
     }
 
     public static readonly WidgetTheme[] All =
