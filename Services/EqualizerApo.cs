@@ -78,9 +78,9 @@ public sealed class EqualizerApo
 
 		// The cut that keeps the added energy from meeting the output wall.
 		var preamp = -Math.Max(0, g.Max());
-		sb.Append("Preamp: ").Append(F(preamp)).Append(" dB\r\n");
+		sb.Append("Preamp: ").Append(Format(preamp)).Append(" dB\r\n");
 		sb.Append("GraphicEQ: ")
-			.Append(string.Join("; ", Bands.Select((b, i) => $"{b} {F(g[i])}")))
+			.Append(string.Join("; ", Bands.Select((b, i) => $"{b} {Format(g[i])}")))
 			.Append("\r\n");
 		return sb.ToString();
 	}
@@ -209,5 +209,5 @@ public sealed class EqualizerApo
 	/// The invariant culture keeps '.' as the decimal mark on any locale. At most one decimal is
 	/// written, so 3.0 becomes "3".
 	/// </summary>
-	private static string F(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
+	private static string Format(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
 }

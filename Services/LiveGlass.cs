@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 
 namespace DynamicIsland.Services;
 
-// Acrylic BLUR BEHIND straight from the compositor through
-// SetWindowCompositionAttribute (ACCENT_ENABLE_ACRYLICBLURBEHIND) instead of
+// Blur behind straight from the compositor through
+// SetWindowCompositionAttribute (ACCENT_ENABLE_BLURBEHIND) instead of
 // a system backdrop material.
 public static class LiveGlass
 {
@@ -67,20 +67,20 @@ public static class LiveGlass
         try { DwmExtendFrameIntoClientArea(h, ref m); } catch { }
 
         var corners = roundCorners ? 2 : 1; // rounded / do-not-round
-        var backdrop = -2;                  // no border colour
+        var borderColor = -2;               // no border colour
         try
         {
             // Attribute 33 takes the corner preference and 34 the border colour, each a 4-byte int
             // passed by reference.
             DwmSetWindowAttribute(h, 33, ref corners, 4);
-            DwmSetWindowAttribute(h, 34, ref backdrop, 4);
+            DwmSetWindowAttribute(h, 34, ref borderColor, 4);
         }
         catch { }
     }
 
     public static void Blur(nint h, bool on)
     {
-        var ap = new AccentPolicy { State = on ? 3 : 0 }; // 3 = ACRYLIC_BLURBEHIND
+        var ap = new AccentPolicy { State = on ? 3 : 0 }; // 3 = ACCENT_ENABLE_BLURBEHIND
         int size = Marshal.SizeOf(ap);
         // The accent policy is marshalled into unmanaged memory because the composition data
         // carries only a pointer and a byte size; the finally block frees it on every path.

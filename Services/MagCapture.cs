@@ -195,14 +195,14 @@ public static class MagCapture
         if (why != _lastProblem) { _lastProblem = why; Log.Write("glass (magnifier): " + why); }
     }
 
-    private static bool OnImage(nint hwnd, nint src, MAGIMAGEHEADER h, nint dst,
-        MAGIMAGEHEADER dh, RECT unclipped, RECT clipped, nint dirty)
+    private static bool OnImage(nint hwnd, nint src, MAGIMAGEHEADER srcHeader, nint dst,
+        MAGIMAGEHEADER dstHeader, RECT unclipped, RECT clipped, nint dirty)
     {
         try
         {
             // Clamped to the requested region because the magnifier window is sized with spare
             // room and can hand over a larger frame.
-            int w = Math.Min((int)h.Width, _wantW), ht = Math.Min((int)h.Height, _wantH);
+            int w = Math.Min((int)srcHeader.Width, _wantW), ht = Math.Min((int)srcHeader.Height, _wantH);
             int rowBytes = w * 4;
             if (w < 1 || ht < 1) return true;
             // The buffer is reused and only grows, so a smaller region keeps the older, larger
@@ -211,7 +211,7 @@ public static class MagCapture
             // Only the Width/Height asked for is copied, row by row along the header's
             // STRIDE — the magnifier window may be larger than the region.
             for (int y = 0; y < ht; y++)
-                Marshal.Copy(src + (int)h.Offset + y * (int)h.Stride, _full, y * rowBytes, rowBytes);
+                Marshal.Copy(src + (int)srcHeader.Offset + y * (int)srcHeader.Stride, _full, y * rowBytes, rowBytes);
             _fullW = w;
             _fullH = ht;
             _fullStride = rowBytes;

@@ -534,12 +534,12 @@ public static class ShellIcons
         {
             // The first attempt uses 64px for requests of 64 or more and 48px otherwise. A request
             // for 96 tries 64 first.
-            int ex = size >= 64 ? 64 : 48;
+            int firstSize = size >= 64 ? 64 : 48;
             nint[] one = new nint[1];
             uint[] ids = new uint[1];
             // Takes icon index 0 only, with one slot in each array. The return value is the number
             // of icons extracted.
-            uint got = PrivateExtractIcons(exePath, 0, ex, ex, one, ids, 1, 0);
+            uint got = PrivateExtractIcons(exePath, 0, firstSize, firstSize, one, ids, 1, 0);
             // If the 64px attempt yields nothing, it retries at 48px. For a 48px request this
             // repeats the same call.
             if (got == 0 || one[0] == nint.Zero)

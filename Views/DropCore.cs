@@ -350,7 +350,7 @@ public sealed class DropCore : FrameworkElement
             var total = first + (e - b).Length;
             // The stroke draws in by length: ck sets how much of the combined path of both legs is
             // visible.
-            var topen = total * ck;
+            var drawn = total * ck;
             var pen = new Pen(new SolidColorBrush(Color.FromRgb(0x0B, 0x0B, 0x0C)), 2.4 * k)
             {
                 StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round
@@ -359,8 +359,8 @@ public sealed class DropCore : FrameworkElement
             dc.PushOpacity(Math.Clamp(ck * 4, 0, 1));
             // While within the first leg only a partial line is drawn; past it, the whole first
             // leg plus part of the second.
-            if (topen <= first)
-                dc.DrawLine(pen, a, a + (b - a) * (topen / first));
+            if (drawn <= first)
+                dc.DrawLine(pen, a, a + (b - a) * (drawn / first));
             else
             {
                 var g = new StreamGeometry();
@@ -368,7 +368,7 @@ public sealed class DropCore : FrameworkElement
                 {
                     ctx.BeginFigure(a, false, false);
                     ctx.LineTo(b, true, true);
-                    ctx.LineTo(b + (e - b) * ((topen - first) / (total - first)), true, true);
+                    ctx.LineTo(b + (e - b) * ((drawn - first) / (total - first)), true, true);
                 }
 
                 dc.DrawGeometry(null, pen, g);

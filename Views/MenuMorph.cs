@@ -16,7 +16,7 @@ public static class MenuMorph
 {
     /// <summary>
     /// The last region that was shaped, with the final size, the first item's opacity and the
-    /// growth corner. Credit keeps the previous Op value.
+    /// growth corner. Shape keeps the previous Op value.
     /// </summary>
     internal static (double W, double H, double R, double FW, double FH, double Op, bool Right, bool Bottom) Last;
 
@@ -69,7 +69,7 @@ public static class MenuMorph
 
         Sw.T = fw; Sh.T = fh; Sr.T = 1;
         // Shapes the pill right away so the full window is never shown before the first frame.
-        Credit();
+        Shape();
         if (glass) LiveGlass.Blur(src.Handle, true);
 
         var items = new List<(FrameworkElement visual, TranslateTransform shift, Spring state, double delay)>();
@@ -90,7 +90,7 @@ public static class MenuMorph
         EventHandler? frame = null;
         RoutedEventHandler? closed = null;
 
-        void Credit()
+        void Shape()
         {
             // The clamps let the width and height overshoot by up to 40 past the final size but
             // never fall below 1. The radius starts at 22 (12 + 10) and eases to 12, and is never
@@ -127,7 +127,7 @@ public static class MenuMorph
 
             const int Sub = 4;   // Substeps keep the stiff springs stable at low frame rates.
             for (int i = 0; i < Sub; i++) { Sw.Step(dt / Sub); Sh.Step(dt / Sub); Sr.Step(dt / Sub); }
-            Credit();
+            Shape();
 
             foreach (var (visual, shift, state, delay) in items)
             {

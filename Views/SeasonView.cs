@@ -734,7 +734,7 @@ public sealed class SeasonView : FrameworkElement
                     // 65 % of the meteors streak to the right and the rest to the left. They
                     // travel 95 to 160 px sideways and 22 to 52 px down. The start point lies
                     // within 0.18 to 0.73 of the width and 0.08 to 0.33 of the height.
-                    if (_meteorT < 0 && _t > _meteorAt) { _meteorT = 0; _meteorX0 = 0.18 + _rnd.NextDouble()*0.55; _meteorY0 = 0.08 + _rnd.NextDouble()*0.25; var diag = _rnd.NextDouble() > 0.35; _meteorDx = (diag ? 1 : -1)*(95 + _rnd.NextDouble()*65); _meteorDy = 22 + _rnd.NextDouble()*30; }
+                    if (_meteorT < 0 && _t > _meteorAt) { _meteorT = 0; _meteorX0 = 0.18 + _rnd.NextDouble()*0.55; _meteorY0 = 0.08 + _rnd.NextDouble()*0.25; var rightward = _rnd.NextDouble() > 0.35; _meteorDx = (rightward ? 1 : -1)*(95 + _rnd.NextDouble()*65); _meteorDy = 22 + _rnd.NextDouble()*30; }
                     // After a meteor, the next one comes 4.5 to 9.5 s later.
                     if (_meteorT >= 0) { _meteorT += dt; if (_meteorT > 0.78) { _meteorT = -1; _meteorAt = _t + 4.5 + _rnd.NextDouble()*5; } }
                 } break;
@@ -1011,16 +1011,16 @@ public sealed class SeasonView : FrameworkElement
         if (!Compact)
         {
             // The sun radius is at most 22 px and at most 14 % of the height.
-            double skyR = Math.Min(22, h * 0.14);
-            double sunCx = w * 0.5, sunCy = hor - skyR * 0.35;
+            double sunR = Math.Min(22, h * 0.14);
+            double sunCx = w * 0.5, sunCy = hor - sunR * 0.35;
             dc.PushOpacity(0.75);
-            dc.DrawEllipse(SynthSun, null, new Point(sunCx, sunCy), skyR, skyR);
+            dc.DrawEllipse(SynthSun, null, new Point(sunCx, sunCy), sunR, sunR);
             for (int s = 0; s < 4; s++)                    // the sun's horizontal slices
             {
                 // The slices get thicker lower down (1.2 to 2.7 px), which gives the banded retro
                 // sun.
-                double sliceY = sunCy + skyR * (0.12 + s * 0.22);
-                dc.DrawRectangle(SynthCut, null, new Rect(sunCx - skyR - 1, sliceY, skyR * 2 + 2, 1.2 + s * 0.5));
+                double sliceY = sunCy + sunR * (0.12 + s * 0.22);
+                dc.DrawRectangle(SynthCut, null, new Rect(sunCx - sunR - 1, sliceY, sunR * 2 + 2, 1.2 + s * 0.5));
             }
             dc.Pop();
         }
@@ -1039,14 +1039,14 @@ public sealed class SeasonView : FrameworkElement
                 dc.DrawLine(SynthGridPink, new Point(w * 0.5 + dir * w * 0.28, hor),
                             new Point(w * 0.5 + dir * w * 0.72, h + 4));
             }
-            int hz = Compact ? 3 : 5;
+            int rows = Compact ? 3 : 5;
             // The horizontal lines scroll towards the viewer once every 1.33 s.
             double fall = (_t * 0.75) % 1.0;
-            for (int k = 0; k < hz; k++)
+            for (int k = 0; k < rows; k++)
             {
-                double raw = (k + fall) / hz;
+                double raw = (k + fall) / rows;
                 // Squaring the position packs the lines near the horizon for perspective. For
-                // example hz = 5 and fall = 0.5 give raw 0.1 for k = 0, which is 1 % of the ground
+                // example rows = 5 and fall = 0.5 give raw 0.1 for k = 0, which is 1 % of the ground
                 // height.
                 double yH = hor + raw * raw * groundH;
                 dc.DrawLine(SynthGridCyan, new Point(0, yH), new Point(w, yH));
