@@ -42,8 +42,7 @@ public static class CodexHooks
         Directory.CreateDirectory(Path.GetDirectoryName(ClaudeHooks.ScriptPath)!);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", Marker), ClaudeHooks.ScriptPath, overwrite: true);
         var lines = Load();
-        var at = Notify(lines);
-        if (at is { } found)
+        if (Notify(lines) is { } found)
         {
             // Codex takes one notify command; somebody else's is not ours to replace.
             if (!Ours(lines, found))

@@ -318,8 +318,7 @@ public sealed class FpsMeter : IDisposable
         var r = new Dictionary<int, int>();
         foreach (var pid in pids)
         {
-            var f = FpsOf(pid);
-            if (f is int v) r[pid] = v;
+            if (FpsOf(pid) is int v) r[pid] = v;
         }
         return r;
     }

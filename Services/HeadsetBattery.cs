@@ -149,7 +149,7 @@ public static class HeadsetBattery
                 } while (!r.EndOfMessage);
                 using var doc = JsonDocument.Parse(ms.ToArray());
                 if (doc.RootElement.TryGetProperty("path", out var p) && p.GetString() == path)
-                    return doc.RootElement.TryGetProperty("payload", out var payload) ? payload.Clone() : (JsonElement?)null;
+                    return doc.RootElement.TryGetProperty("payload", out var payload) ? payload.Clone() : null;
             }
             return null;
         }

@@ -153,8 +153,7 @@ public static class Theme
 
             // Light mode follows the same rule as dark: the glass alpha applies to the island
             // plate only.
-            r["IslandBg"]     = Solid(System.Windows.Media.Color.FromArgb(a,
-                                        plate.R, plate.G, plate.B));
+            r["IslandBg"]     = Solid(plate);
             r["WindowBg"]     = Solid(window);
             r["MenuBg"]       = Solid(window);
             r["WellBg"]       = Solid(well);

@@ -92,10 +92,9 @@ public static class Uninstaller
         // with & so one failure does not skip the rest.
         string chain = "timeout /t 3 /nobreak >nul & "
               + string.Join(" & ", targets.Select(t => "rmdir /s /q \"" + t + "\""));
-        string cmd = "/c " + chain;
         // The working directory is Temp so cmd does not hold the app folder open while deleting
         // it.
-        Process.Start(new ProcessStartInfo("cmd.exe", cmd)
+        Process.Start(new ProcessStartInfo("cmd.exe", "/c " + chain)
         { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
     }
 }

@@ -89,7 +89,7 @@ public sealed class DesktopWidgetWindow : Window
 			HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
 		};
 		// An opaque light-grey badge, so it reads over any desktop.
-		var rmBack = new Border
+		_remove = new Border
 		{
 			Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Child = bar,
 			Cursor = Cursors.Hand, Visibility = Visibility.Collapsed,
@@ -97,7 +97,6 @@ public sealed class DesktopWidgetWindow : Window
 			HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
 			Margin = new Thickness(7),
 		};
-		_remove = rmBack;
 		_remove.MouseLeftButtonUp += (_, e) => { e.Handled = true; RemoveClicked?.Invoke(this); };
 		// The resize grip: a white quarter arc with a soft shadow.
 		var mark = new System.Windows.Shapes.Path
@@ -109,14 +108,13 @@ public sealed class DesktopWidgetWindow : Window
 			Effect = new DropShadowEffect { BlurRadius = 6, ShadowDepth = 0, Opacity = .6 },
 		};
 		// A touch big so that a near miss still lands on it (the corner sits along the edge).
-		var grip = new Border
+		_corner = new Border
 		{
 			Width = 30, Height = 30, Background = Brushes.Transparent, Child = mark,
 			Cursor = Cursors.SizeNWSE, Visibility = Visibility.Collapsed,
 			HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
 			Margin = new Thickness(0, 0, Pad + 4, Pad + 4), ToolTip = Loc.T("Потяните, чтобы сменить размер"),
 		};
-		_corner = grip;
 		// The grip captures the mouse while pressed; its moves report the cursor and the
 		// release ends the resize.
 		_corner.MouseLeftButtonDown   += (_, e) => { e.Handled = true; _corner.CaptureMouse(); };
@@ -220,8 +218,7 @@ public sealed class DesktopWidgetWindow : Window
 			if (Kind == GlassKind.Live) { LiveGlass.Prepare(this, true); LiveGlass.Blur(_hwnd, true); }
 			// Keep it on the desktop: owned by the desktop and sent to the bottom.
 			_owned = LiveGlass.OwnByDesktop(_hwnd);
-			((System.Windows.Interop.HwndSource)System.Windows.Interop.HwndSource.FromHwnd(_hwnd))
-				.AddHook(WndProc);
+			System.Windows.Interop.HwndSource.FromHwnd(_hwnd).AddHook(WndProc);
 			// Sending it to the bottom happens after the hook is added, so later position changes
 			// are also held at the bottom.
 			SendToBottom();

@@ -28,8 +28,7 @@ public static class MenuMorph
     /// no bigger than the pill, it only shapes the final region and adds the blur if asked.</summary>
     public static void Open(ContextMenu menu, bool glass)
     {
-        PresentationSource? p;
-        if ((p = PresentationSource.FromVisual(menu)) is not HwndSource src
+        if (PresentationSource.FromVisual(menu) is not HwndSource src
             || src.RootVisual is not FrameworkElement root)
             return;
 

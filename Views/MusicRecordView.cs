@@ -266,7 +266,7 @@ public sealed class MusicRecordView : Grid
 
         // ---- Apple Note artwork ----------------------------------------
 
-        var appleNotePlaceholder = new Viewbox
+        _appleNotePlaceholder = new Viewbox
         {
             Width = 34, Height = 34,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -281,7 +281,6 @@ public sealed class MusicRecordView : Grid
                 }
             }},
         };
-        _appleNotePlaceholder = appleNotePlaceholder;
         _coverBack = new Image { Stretch = Stretch.UniformToFill };
         _coverFront = new Image
         {

@@ -215,7 +215,10 @@ public sealed class TaskListView : StackPanel
         if (Services.Motion.Reduced)
         {
             foreach (var r in _list)
-                r.O = (r.Y = r.V = r.OV = 0, r.State == State.Done ? DoneOpacity : 1).Item2;
+            {
+                r.Y = r.V = r.OV = 0;
+                r.O = r.State == State.Done ? DoneOpacity : 1;
+            }
             foreach (var r in _list)
                 r.Box.Finish();
             Apply();

@@ -106,7 +106,7 @@ namespace DynamicIsland.Views
                         double x = ((p.X + t * p.Speed / 120) % 1.4 - 0.2) * w;
                         double y = (0.25 + p.Y * 0.6) * h;
                         var bg = new RadialGradientBrush(
-                            Color.FromArgb((byte)48, 255, 255, 255), Color.FromArgb(0, 255, 255, 255));
+                            Color.FromArgb(48, 255, 255, 255), Color.FromArgb(0, 255, 255, 255));
                         dc.DrawEllipse(bg, null, new Point(x, y), w * 0.45 * p.Size, h * 0.22 * p.Size);
                     }
                     break;

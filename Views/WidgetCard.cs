@@ -126,9 +126,8 @@ public sealed class WidgetCard
         if (on != _hovering)
         {
             _hovering = on;
-            var ms = Motion.Reduced ? 1 : 200;
             _hover.BeginAnimation(UIElement.OpacityProperty,
-                new DoubleAnimation(on ? 0.05 : 0, TimeSpan.FromMilliseconds(ms)));
+                new DoubleAnimation(on ? 0.05 : 0, TimeSpan.FromMilliseconds(Motion.Reduced ? 1 : 200)));
             _lightHost.BeginAnimation(UIElement.OpacityProperty,
                 new DoubleAnimation(on ? 1.0 : 0, TimeSpan.FromMilliseconds(Motion.Reduced ? 1 : (on ? 220 : 420))));
             Hovered?.Invoke(on);
