@@ -142,7 +142,7 @@ public sealed class DesktopWidgetWindow : Window
 		// without depending on compositing any of the card's content.
 		_shadowShape = new Border
 		{
-			CornerRadius = new CornerRadius(26), Margin = new Thickness(Pad + 3), Background = Brushes.Black,
+			CornerRadius = new CornerRadius(WidgetCard.Radius), Margin = new Thickness(Pad + 3), Background = Brushes.Black,
 			IsHitTestVisible = false,
 		};
 		if (kind != GlassKind.Live)

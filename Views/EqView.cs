@@ -55,7 +55,7 @@ public sealed class EqView : FrameworkElement
     public void SetGains(IReadOnlyList<double> g)
     {
         for (var i = 0; i < _gains.Length; i++)
-            _gains[i] = i < g.Count ? Math.Clamp(g[i], -12, 12) : 0;
+            _gains[i] = i < g.Count ? Math.Clamp(g[i], -EqualizerApo.MaxGain, EqualizerApo.MaxGain) : 0;
         InvalidateVisual();
     }
 
@@ -81,7 +81,7 @@ public sealed class EqView : FrameworkElement
         // Inverse of Y; the Max(1, …) guards against division by zero when the view is too short.
         var db = (1 - (y - Top) / Math.Max(1, Bottom - Top)) * 2 * 12 - 12;
         // Rounded to 0.5 dB, e.g. 3.3 → 3.5, so dragging moves in the same steps as the wheel.
-        return Math.Round(Math.Clamp(db, -12, 12) * 2) / 2; // 0.5dB steps
+        return Math.Round(Math.Clamp(db, -EqualizerApo.MaxGain, EqualizerApo.MaxGain) * 2) / 2; // 0.5dB steps
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public sealed class EqView : FrameworkElement
 
     void Set(int i, double db)
     {
-        db = Math.Clamp(db, -12, 12);
+        db = Math.Clamp(db, -EqualizerApo.MaxGain, EqualizerApo.MaxGain);
         // Unchanged values do not raise Changed, so a drag that holds still does not flood
         // listeners.
         if (_gains[i] == db) return;

@@ -44,10 +44,10 @@ public static class KaraokeTiming
     }
 
     /// <summary>The pacing the words themselves call for.</summary>
-    public static double Natural(string text) => 1 + Weights(text).Sum() * PerUnit;
+    public static double Natural(string text) => Lead + Weights(text).Sum() * PerUnit;
 
     /// <summary>The slowest pacing a line may be given.</summary>
-    public static double Slowest(string text) => 1 + Weights(text).Sum() * 0.3;
+    public static double Slowest(string text) => Lead + Weights(text).Sum() * 0.3;
 
     /// <summary>How long to sweep this line, given how long we may take before the next one must arrive.</summary>
     public static double Duration(string text, double gapToNext)
