@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Windows;
 
 namespace DynamicIsland.Services;

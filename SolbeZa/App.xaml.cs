@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using DynamicIsland.Services;
 using DynamicIsland.Views;
-using SolbeZa;
 
 namespace SolbeZa;
 

@@ -1,11 +1,3 @@
-using System.IO;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using MediaPath = System.Windows.Shapes.Path;
-using Microsoft.Win32;
-
 namespace SolbeZa
 {
     /// <summary>

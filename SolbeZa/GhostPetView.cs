@@ -1,15 +1,3 @@
-using System;
-using System.Linq;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using Microsoft.Win32;
-
 namespace SolbeZa;
 
 public sealed class GhostPetView : System.Windows.FrameworkElement

@@ -6,8 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using AnimationEasingMode = System.Windows.Media.Animation.EasingMode;
-using UIElement = System.Windows.UIElement;
 using System.Windows.Media.Effects;
 using DynamicIsland.Services;
 
@@ -384,7 +382,7 @@ public sealed class MusicRecordView : Grid
 
                 _coverFront.Source = art;
                 var fadeDur = TimeSpan.FromMilliseconds(480);
-                var ease = new CubicEase { EasingMode = AnimationEasingMode.EaseOut };
+                var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
                 _coverFront.BeginAnimation(UIElement.OpacityProperty,
                     new DoubleAnimation(0, 1, fadeDur) { EasingFunction = ease });
                 _coverFrontScale.BeginAnimation(ScaleTransform.ScaleXProperty,
