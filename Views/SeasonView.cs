@@ -473,10 +473,10 @@ public sealed class SeasonView : FrameworkElement
 
         dc.PushOpacity(Math.Min(1, opacity));
         dc.PushTransform(new RotateTransform(angle, x, y));
-        double r = 30, poleH = 15;
+        double r = 30;
         dc.DrawLine(Pole, new Point(x, y), new Point(x, y - r));
-        // The canopy radius equals the pole height value of 15 and is squashed to 0.75 vertically.
-        double capR = poleH, baseY = y - r + 1;
+        // The canopy radius is 15, squashed to 0.75 vertically.
+        double capR = 15, baseY = y - r + 1;
         for (int q = 0; q < 4; q++)
         {
             // Four 45° wedges cover the angles π..2π, which is the upper half of the ellipse in
